@@ -1,0 +1,231 @@
+-- Schéma de la base de l'ERP utilisée par le plug-in Referencier : les tables, colonnes et fonctions que ses requêtes
+-- et les stand-ins de l'hôte lisent ou écrivent. psql -f schema.sql sur une base vide.
+
+CREATE TABLE param_referencier (
+    no_param_referencier bigserial PRIMARY KEY,
+    libelle varchar(100),
+    no_fournisseur bigint,
+    options text
+);
+
+CREATE TABLE monnaies (
+    no_monnaies bigserial PRIMARY KEY,
+    code varchar(3),
+    taux numeric(18,6) NOT NULL DEFAULT 1
+);
+
+CREATE TABLE magasin (
+    no_magasin bigserial PRIMARY KEY,
+    code_magasin varchar(20) UNIQUE,
+    libelle varchar(100),
+    no_monnaies bigint
+);
+
+CREATE TABLE ref_magasin (
+    no_ref_magasin bigserial PRIMARY KEY,
+    no_param_referencier bigint,
+    code_magasin varchar(20),
+    no_magasin bigint
+);
+
+CREATE TABLE collection (
+    no_collection bigserial PRIMARY KEY,
+    code_collection varchar(20),
+    libelle varchar(100) NOT NULL DEFAULT '',
+    date_debut date,
+    date_fin date
+);
+
+CREATE TABLE ref_collection (
+    no_ref_collection bigserial PRIMARY KEY,
+    no_param_referencier bigint,
+    code_collection varchar(20),
+    no_collection bigint
+);
+
+CREATE TABLE niveau1 (no_niveau1 bigserial PRIMARY KEY, code varchar(20), libelle varchar(100));
+CREATE TABLE niveau2 (no_niveau2 bigserial PRIMARY KEY, code varchar(20), libelle varchar(100));
+CREATE TABLE niveau3 (no_niveau3 bigserial PRIMARY KEY, code varchar(20), libelle varchar(100));
+CREATE TABLE niveau4 (no_niveau4 bigserial PRIMARY KEY, code varchar(20), libelle varchar(100));
+
+CREATE TABLE libtaille (
+    no_libtaille bigserial PRIMARY KEY,
+    libelle varchar(20)
+);
+
+CREATE TABLE modele (
+    no_modele bigserial PRIMARY KEY,
+    code_modele varchar(40),
+    libelle varchar(100),
+    no_marque bigint,
+    no_groupe_taxe bigint NOT NULL DEFAULT 1
+);
+
+CREATE TABLE critmod (
+    no_critmod bigserial PRIMARY KEY,
+    no_modele bigint,
+    libelle varchar(100),
+    pm boolean NOT NULL DEFAULT false,
+    no_collection bigint,
+    no_niveau1 bigint,
+    no_niveau2 bigint,
+    no_niveau3 bigint,
+    no_niveau4 bigint
+);
+
+CREATE TABLE code (
+    no_code bigserial PRIMARY KEY,
+    code varchar(40),
+    typecode integer NOT NULL DEFAULT 0,
+    annulation boolean NOT NULL DEFAULT false
+);
+
+CREATE TABLE critcode (
+    no_code bigint,
+    no_critmod bigint,
+    no_libtaille bigint
+);
+
+CREATE TABLE article (
+    no_article bigserial PRIMARY KEY,
+    no_critmod bigint,
+    no_libtaille bigint,
+    no_magasin bigint,
+    pa_hc numeric(18,4) NOT NULL DEFAULT 0,
+    pva numeric(18,4),
+    pvaht numeric(18,4),
+    stock integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE detvte (
+    no_detvte bigserial PRIMARY KEY,
+    no_article bigint,
+    qt_vte integer,
+    maj integer NOT NULL DEFAULT 2,
+    date_vte date
+);
+
+CREATE TABLE mvtmagasin (
+    no_mvtmagasin bigserial PRIMARY KEY,
+    maj integer NOT NULL DEFAULT 2,
+    typeent integer,
+    annulation boolean NOT NULL DEFAULT false,
+    datevaleur date
+);
+
+CREATE TABLE mvtlig (
+    no_mvtlig bigserial PRIMARY KEY,
+    no_mvtmagasin bigint
+);
+
+CREATE TABLE mvtdet (
+    no_mvtdet bigserial PRIMARY KEY,
+    no_mvtlig bigint,
+    no_article bigint,
+    qt_mvt integer
+);
+
+-- Fichiers importés (Extracteur.AddControlFile).
+CREATE TABLE controle_fichier (
+    no_controle_fichier bigserial PRIMARY KEY,
+    nom_fichier varchar(255),
+    type_import bigint,
+    no_param_referencier bigint,
+    date_import timestamp
+);
+
+-- Commandes fournisseur : les réceptions sur commande (MetierRecCde) les retrouvent par leur tag.
+CREATE TABLE entcde (
+    no_entcde bigserial PRIMARY KEY,
+    tag varchar(50)
+);
+
+CREATE TABLE ligcde (
+    no_ligcde bigserial PRIMARY KEY,
+    no_entcde bigint,
+    no_critmod bigint,
+    no_libtaille bigint,
+    qte integer NOT NULL DEFAULT 0,
+    pa numeric(18,4),
+    pv numeric(18,4),
+    date_liv date
+);
+
+-- Bons d'entrée en stock (MetierEntrer, MetierRecCde) : en-têtes, lignes par critère, détails par taille.
+CREATE TABLE entmvt (
+    no_entmvt bigserial PRIMARY KEY,
+    code_ent bigint,
+    entmulti bigint,
+    flag_type integer NOT NULL DEFAULT 0,
+    no_magasin bigint,
+    no_fournisseur bigint,
+    no_collection bigint,
+    no_entcde bigint,
+    date_ent date,
+    libelle varchar(100),
+    tag varchar(50),
+    memo text,
+    frais numeric(18,4) NOT NULL DEFAULT 0,
+    coef_pa numeric(18,6) NOT NULL DEFAULT 1,
+    maj integer NOT NULL DEFAULT 2,
+    annulation boolean NOT NULL DEFAULT false,
+    cloture boolean NOT NULL DEFAULT false
+);
+
+CREATE TABLE ligmvt (
+    no_ligmvt bigserial PRIMARY KEY,
+    no_entmvt bigint,
+    no_critmod bigint
+);
+
+CREATE TABLE detmvt (
+    no_detmvt bigserial PRIMARY KEY,
+    no_ligmvt bigint,
+    no_article bigint,
+    no_libtaille bigint,
+    qt_liv integer NOT NULL DEFAULT 0,
+    pa_hc numeric(18,4) NOT NULL DEFAULT 0,
+    pa numeric(18,4) NOT NULL DEFAULT 0,
+    pv numeric(18,4) NOT NULL DEFAULT 0,
+    pvht numeric(18,4) NOT NULL DEFAULT 0,
+    no_monnaies2 bigint,
+    pa_hc2 numeric(18,4) NOT NULL DEFAULT 0,
+    pa2 numeric(18,4) NOT NULL DEFAULT 0,
+    pv2 numeric(18,4) NOT NULL DEFAULT 0,
+    pvht2 numeric(18,4) NOT NULL DEFAULT 0
+);
+
+-- Plans de solde ou de promotion (MetierSolde) : en-tête, magasins, prix ou pourcentage par article et démarque.
+CREATE TABLE soldeentete (
+    no_soldeentete bigserial PRIMARY KEY,
+    date_debut date,
+    date_fin date,
+    ndemarque integer NOT NULL DEFAULT 1,
+    periode1 integer NOT NULL DEFAULT 0,
+    periode2 integer NOT NULL DEFAULT 0,
+    periode3 integer NOT NULL DEFAULT 0,
+    periode4 integer NOT NULL DEFAULT 0,
+    periode5 integer NOT NULL DEFAULT 0,
+    promotion boolean NOT NULL DEFAULT false,
+    internet boolean NOT NULL DEFAULT false,
+    magasin boolean NOT NULL DEFAULT false,
+    code varchar(20) NOT NULL DEFAULT '',
+    libelle varchar(100) NOT NULL DEFAULT '',
+    typearrondi integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE soldemagasin (
+    no_soldemagasin bigserial PRIMARY KEY,
+    no_soldeentete bigint,
+    no_magasin bigint,
+    coche boolean NOT NULL DEFAULT false
+);
+
+CREATE TABLE soldeprix (
+    no_soldeprix bigserial PRIMARY KEY,
+    no_soldeentete bigint,
+    no_article bigint,
+    demarque integer,
+    pvs numeric(18,4),
+    pourcentage numeric(9,4)
+);

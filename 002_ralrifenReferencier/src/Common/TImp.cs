@@ -1,0 +1,97 @@
+using System;
+
+namespace mellaNia.Common
+{
+    /// <summary>Les types d'importation, combinables dans la configuration d'une tâche.</summary>
+    [Flags]
+    public enum TImp : long
+    {
+        Aucun = 0,
+        Referencier = 1L << 0,
+        Cat1 = 1L << 1,
+        Cat2 = 1L << 2,
+        Cat3 = 1L << 3,
+        Cat4 = 1L << 4,
+        GrilleTaille = 1L << 5,
+        Taille = 1L << 6,
+        Niv1 = 1L << 7,
+        Niv2 = 1L << 8,
+        Niv3 = 1L << 9,
+        Niv4 = 1L << 10,
+        Saison = 1L << 11,
+        Collection = 1L << 12,
+        Magasin = 1L << 13,
+        Marque = 1L << 14,
+        RFS = 1L << 15,
+        Client = 1L << 16,
+        ChangementDeModele = 1L << 17,
+        Colis = 1L << 18,
+        Modele = 1L << 19,
+        DescriptionInternet = 1L << 20,
+        Disponibilite = 1L << 21,
+        Commande = 1L << 22,
+        CommandeTwo = 1L << 23,
+        AcquittementCde = 1L << 24,
+        RecCde = 1L << 25,
+        Reception = 1L << 26,
+        Transfert = 1L << 27,
+        ChangementPrix = 1L << 28,
+        Solde = 1L << 29,
+        Budget = 1L << 30,
+        Objectif = 1L << 31,
+        Vente = 1L << 32,
+        Inventaire = 1L << 33,
+        ChequeCad = 1L << 34,
+        Reservation = 1L << 35,
+    }
+
+    public enum TBool
+    {
+        False = 0,
+        True = 1,
+    }
+
+    /// <summary>Type de bon des réceptions : livraison, retour de provenance, retour fournisseur (défectueux), ajustement, stock fixe.</summary>
+    public enum TBonMvt
+    {
+        LD,
+        RP,
+        RF,
+        RFD,
+        AE,
+        SF,
+    }
+
+    /// <summary>Les champs qu'une ligne de fichier peut porter.</summary>
+    public enum ChampDImportation
+    {
+        Gencod, Magasin, Collection, Marque, Saison, Code_modele, LibModele, LibCrit, Taille, Qte, PA, PA_Reel, PV, PVHT,
+        EnteteCde, EnteteMvt, memo, DateLiv, DateStockFix, Cle,
+        DateDebutSolde, DateDebut2, DateDebut3, DateDebut4, DateDebut5, DateDebut6, DateFinSolde, Promo, SoldeEnMagasin, SoldeInternet, CodePromo,
+        PVS, PVS2, PVS3, PVS4, PVS5, PVS6, P, P2, P3, P4, P5, P6,
+        Niveau1, Niveau2, Niveau3, Niveau4, Categorie1, Categorie2, Categorie3, Categorie4,
+        NomGrille, NomGrille1, NomGrille2, NomGrille3, NomGrille4, Code_Grille, Indice, VracTaille, Vrac,
+        ecotaxe, garantielegale, garantiedure, qteEclatShowroom, qteCdeShowroom, dateCdeShowroom, EnteteCdeShowroom,
+        ZoneModele, ZoneCritmod, TagCritMod, StockAlert, Poids, Photo, PaysOrigine, Longueur, Largeur, Hauteur, Libellefour, CodeDouane,
+        libelleRFS, libelleRFS2, libelleRFS3, libelleRFS4, TypeDispo, TypeDispoPack, DateDispo, DateDispoPack, DateMEP, StockFounisseur,
+        Remise, MCodeRef, CCodeRef, Groupe3, FCoef,
+    }
+
+    /// <summary>Les options d'une importation.</summary>
+    public enum OptionImportion
+    {
+        MagasinPolaris, TagCle, RechercheModele, StopImportGencod, NoCloture, MvtRp, MvtRpBon, ForceLesTaille0, stocknegatiffix,
+        AutoTransaction, TransactionOff, CrontroleTaille, AutoCollection, AutoModeleCde, TypeDePrix, Inversermonnaies, ChangementMonnaisPA,
+        DateStockFix, TypeDate, ID_Fourniseur, ID_Client,
+        AutoCreateRFS, AutoMarque, AutoRFS, ChaineLibelleRFS, ChaineRFS, CodeBizarre, CodeDoublon, CodeNiv1, CodeNiv2, CodeNiv3, CodeNiv4,
+        CodePolaris, CodeTaille, ConstructionCollectionDateDebut, ConstructionLibelleCategorie1, ConstructionLibelleCategorie2,
+        ConstructionLibelleCategorie3, ConstructionLibelleCategorie4, ConstructionLibelleCollection, ConstructionLibelleNiveau1,
+        ConstructionLibelleNiveau2, ConstructionLibelleNiveau3, ConstructionLibelleNiveau4, ConstructionLibelleRFS,
+        ConstructionNiveau1DateDebut, ConstructionNiveau2DateDebut, ConstructionNiveau3DateDebut, ConstructionNiveau4DateDebut,
+        Constructioncategorie1DateDebut, Constructioncategorie2DateDebut, Constructioncategorie3DateDebut, Constructioncategorie4DateDebut,
+        CreationCategorie1, CreationCategorie2, CreationCategorie3, CreationCategorie4, CreationCollection,
+        CreationNiveau1, CreationNiveau2, CreationNiveau3, CreationNiveau4,
+        CrontroleCat1, CrontroleCat2, CrontroleCat3, CrontroleCat4, CrontroleMarque, CrontroleNiv1, CrontroleNiv2, CrontroleNiv3, CrontroleNiv4,
+        CrontroleRFS, DoubleLigne, RFSPolaris, ShowroomOnly, TypeMedia,
+    }
+}

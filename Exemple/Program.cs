@@ -1,0 +1,75 @@
+using System;
+using System.IO;
+using System.Threading;
+using Port;
+using TemplateObjet;
+
+namespace Exemple
+{
+    /// <summary>
+    /// Le programme de démarrage : fait la part de l'hôte.
+    ///   port ipp|ip|lpt adresse-ou-chemin fichier [titre]   imprime le fichier sur le port
+    ///   testport uri-ipp                                     lance TOptionIPP.TestPort()
+    /// </summary>
+    internal static class Program
+    {
+        static int Main(string[] args)
+        {
+            try
+            {
+                switch (args.Length > 0 ? args[0] : "")
+                {
+                    case "port" when args.Length >= 4:
+                        return Imprimer(args[1], args[2], args[3], args.Length > 4 ? args[4] : null);
+                    case "testport" when args.Length >= 2:
+                        return TesterPort(args[1]);
+                    default:
+                        Console.Error.WriteLine("usage: Exemple port ipp|ip|lpt <adresse-ou-chemin> <fichier> [titre]");
+                        Console.Error.WriteLine("       Exemple testport <uri-ipp>");
+                        return 1;
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine(ex.GetBaseException().Message);
+                return 2;
+            }
+        }
+
+        static TOptionPort OptionPort(string type, string adresse)
+        {
+            switch (type)
+            {
+                case "ipp": return new TOptionIPP { PortName = adresse };
+                case "ip": return new TOptionIP { PortName = adresse };
+                case "lpt": return new TOptionLPT { PortName = adresse };
+                default: throw new ArgumentException("type de port inconnu : " + type);
+            }
+        }
+
+        static int Imprimer(string type, string adresse, string fichier, string titre)
+        {
+            TOptionPort option = OptionPort(type, adresse);
+            IPort port = option.CreatePort();
+            if (titre != null)
+                ((OpenPort.xPort)port).Titre = titre;
+            byte[] donnees = File.ReadAllBytes(fichier);
+            port.Open();
+            port.Write(donnees);
+            port.FlushBlock(null, true);
+            port.Close();
+            Console.WriteLine("{0} : {1} octets envoyés", option.ParamToString(), donnees.Length);
+            return ((OpenPort.xPort)port).IsErreur ? 3 : 0;
+        }
+
+        static int TesterPort(string uri)
+        {
+            var option = new TOptionIPP { PortName = uri };
+            bool resultat = option.TestPort();
+            // TestPort lance l'envoi en tâche de fond (async void) : on lui laisse le temps d'aboutir
+            Thread.Sleep(2000);
+            Console.WriteLine("{0} : TestPort = {1}", option.ParamToString(), resultat);
+            return 0;
+        }
+    }
+}

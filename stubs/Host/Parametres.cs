@@ -1,0 +1,84 @@
+// Stand-in for the host ERP's user parameters (TemplateObjet.ParamsControl), its system cache and its replication
+// constants (RepCommon.Constantes): the called members only.
+using System;
+using System.Data.Common;
+using RepGestionBase;
+using TemplateObjet.ParamsControl.LocalComportement;
+
+namespace TemplateObjet.ParamsControl
+{
+    public interface IParamsValues
+    {
+        LocalComportementValues LocalComportement { get; }
+        SystemCaches.SystemCache SystemCache { get; }
+    }
+
+    /// <summary>Paramètres de l'utilisateur, le cache système lisant la base de la connexion.</summary>
+    public class ParamsValues : IParamsValues
+    {
+        public ParamsValues(DbConnection SqlConnection)
+        {
+            SystemCache = new SystemCaches.SystemCache(SqlConnection);
+        }
+        public LocalComportementValues LocalComportement { get; } = new LocalComportementValues();
+        public SystemCaches.SystemCache SystemCache { get; }
+    }
+
+    public static class TypeParametre
+    {
+        /// <summary>Règle d'arrondi des prix.</summary>
+        public class Arrondi
+        {
+            public MidpointRounding Mode = MidpointRounding.AwayFromZero;
+            public decimal Round(decimal Valeur, int Decimales) => Math.Round(Valeur, Decimales, Mode);
+        }
+    }
+}
+
+namespace TemplateObjet.ParamsControl.LocalComportement
+{
+    public class LocalComportementValues
+    {
+        public int TailleDecimal = 2;
+        public string CollectionDefaut = "";
+    }
+}
+
+namespace TemplateObjet.SystemCaches
+{
+    public class SystemCache
+    {
+        public SystemCache(DbConnection SqlConnection)
+        {
+            Magasins = new CacheMagasins(SqlConnection);
+        }
+        public CacheMagasins Magasins { get; }
+    }
+
+    public class Magasin
+    {
+        public long No;
+        public string Code;
+    }
+
+    public class CacheMagasins
+    {
+        private readonly DbConnection _Connection;
+        public CacheMagasins(DbConnection SqlConnection) { _Connection = SqlConnection; }
+
+        /// <summary>Le magasin de numéro No ; avec Vide, un magasin sans code s'il n'existe pas.</summary>
+        public Magasin GetByNo(string No, bool Vide)
+        {
+            string code = new ContexteMetier(_Connection, null).SqlGet<string>("SELECT code_magasin FROM magasin WHERE no_magasin = {0}", Convert.ToInt64(No));
+            if (code == null && !Vide)
+                return null;
+            return new Magasin { No = Convert.ToInt64(No), Code = code ?? "" };
+        }
+    }
+}
+
+namespace RepCommon.Constantes
+{
+    public enum RepPriorities { Entity, medium, High, Normal, MOYENNE, MediumHigh }
+    public enum JobTypes { Auto, New, Workspace, JobCommunication, ADMIN_USER, Deplacable, ObligatoireEtUnique }
+}
