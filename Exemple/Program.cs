@@ -9,6 +9,7 @@ namespace Exemple
     /// <summary>
     /// Le programme de démarrage : fait la part de l'hôte.
     ///   port ipp|ip|lpt adresse-ou-chemin fichier [titre]   imprime le fichier sur le port
+    ///   partage ipp|ip|lpt adresse-ou-chemin fichier1 fichier2   deux ports ouverts sur le même nom : un seul envoi à la dernière fermeture
     ///   testport uri-ipp                                     lance TOptionIPP.TestPort()
     /// </summary>
     internal static class Program
@@ -21,10 +22,13 @@ namespace Exemple
                 {
                     case "port" when args.Length >= 4:
                         return Imprimer(args[1], args[2], args[3], args.Length > 4 ? args[4] : null);
+                    case "partage" when args.Length >= 5:
+                        return Partager(args[1], args[2], args[3], args[4]);
                     case "testport" when args.Length >= 2:
                         return TesterPort(args[1]);
                     default:
                         Console.Error.WriteLine("usage: Exemple port ipp|ip|lpt <adresse-ou-chemin> <fichier> [titre]");
+                        Console.Error.WriteLine("       Exemple partage ipp|ip|lpt <adresse-ou-chemin> <fichier1> <fichier2>");
                         Console.Error.WriteLine("       Exemple testport <uri-ipp>");
                         return 1;
                 }
@@ -60,6 +64,21 @@ namespace Exemple
             port.Close();
             Console.WriteLine("{0} : {1} octets envoyés", option.ParamToString(), donnees.Length);
             return ((OpenPort.xPort)port).IsErreur ? 3 : 0;
+        }
+
+        static int Partager(string type, string adresse, string fichier1, string fichier2)
+        {
+            IPort port1 = OptionPort(type, adresse).CreatePort();
+            IPort port2 = OptionPort(type, adresse).CreatePort();
+            port1.Open();
+            port2.Open();
+            port1.Write(File.ReadAllBytes(fichier1));
+            port2.Write(File.ReadAllBytes(fichier2));
+            port1.Close();
+            Console.WriteLine("premier port fermé");
+            port2.Close();
+            Console.WriteLine("second port fermé");
+            return ((OpenPort.xPort)port2).IsErreur ? 3 : 0;
         }
 
         static int TesterPort(string uri)
