@@ -43,6 +43,16 @@ namespace Tests.Referencier
         }
 
         [Fact]
+        public void LigneEnErreur_RienNestEnregistre()
+        {
+            var option = Option(TImp.RecCde, "TXT", new[] { (Magasin, 1), (Gencod, 2), (Qte, 3) }, MagasinPolaris);
+            RecCde(option).Importer(Fichier("rec.csv", "M1;3000000000011;3", "M1;3000000000028;trois"), Progress);
+
+            Assert.Contains(Log.Lignes, l => l.StartsWith("Error : Ligne 2 : "));
+            Assert.Equal(0L, Valeur<long>("SELECT count(*) FROM entmvt"));
+        }
+
+        [Fact]
         public void CodeMagasinDuFournisseur_ParLaCorrespondanceDuReferencier()
         {
             Execute("INSERT INTO ref_magasin (no_param_referencier, code_magasin, no_magasin) VALUES (1, 'EXT1', 1)");

@@ -60,8 +60,19 @@ namespace mellaNia.Utilitaire
 
         protected abstract void Import(ProgressTraitment Source, int Cpt, string Ligne);
         protected virtual void Init(ProgressTraitment Source) { }
-        protected virtual void Fin(ProgressTraitment Source) { }
         public virtual void Enregistrement(ProgressTraitment Source) { }
+
+        /// <summary>Après la lecture : rien n'est enregistré si une ligne était en erreur ; une interface enregistre ici.</summary>
+        protected virtual void Fin(ProgressTraitment Source)
+        {
+            if (CptError != 0)
+            {
+                _ToBeContinue = false;
+                return;
+            }
+            if (_IExtracteur.Graphique)
+                Enregistrement(Source);
+        }
 
         public void Importer(string FileName, ProgressTraitment Source)
         {
