@@ -1,5 +1,5 @@
 // Stand-in for the host ERP's log (logger.ULog), its translations (LoadResources.LoadPack.Translate), the progress
-// steps of a treatment (TemplateObjet.ProgressTraitment.Stats) and the replicator's environment: the called members only.
+// steps of a treatment (TemplateObjet.ProgressTraitment.Stats): the called members only.
 // The log keeps its lines in memory and writes them to the console.
 using System;
 using System.Collections.Generic;
@@ -8,6 +8,8 @@ namespace logger
 {
     public class ULog
     {
+        /// <summary>Le fichier où le journal est aussi écrit, s'il en a un.</summary>
+        public string Chemin { get; set; }
         public List<string> Lignes { get; } = new List<string>();
         public bool HasErrors { get; private set; }
         public bool HasWarning { get; private set; }
@@ -16,7 +18,11 @@ namespace logger
         {
             string ligne = Niveau + " : " + Message;
             lock (Lignes)
+            {
                 Lignes.Add(ligne);
+                if (Chemin != null)
+                    System.IO.File.AppendAllText(Chemin, ligne + Environment.NewLine);
+            }
             Console.WriteLine(ligne);
         }
 
@@ -26,6 +32,12 @@ namespace logger
         public void Error(string Message) { HasErrors = true; Ecrire("Error", Message); }
         public void Error(string Message, Exception Exception) => Error(Message + " : " + Exception);
         public void Critical(string Message) { HasErrors = true; Ecrire("Critical", Message); }
+    }
+
+    public static class SUlogInfo
+    {
+        /// <summary>Le lien vers le journal, pour le message de fin d'une tâche.</summary>
+        public static string GetLien(ULog Log) => Log.Chemin == null ? "" : " Journal : " + Log.Chemin;
     }
 }
 
@@ -73,13 +85,5 @@ namespace TemplateObjet
     public partial class ProgressTraitment
     {
         public ProgressStats Stats { get; } = new ProgressStats();
-    }
-}
-
-namespace RepGestionBase
-{
-    /// <summary>L'environnement du réplicateur qui exécute les tâches.</summary>
-    public class RepEnvironment
-    {
     }
 }

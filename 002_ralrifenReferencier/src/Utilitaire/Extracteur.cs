@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.IO.Compression;
 using LoadResources;
 using mellaNia.Common;
 using mellaNia.EDI;
@@ -164,6 +165,25 @@ namespace mellaNia.Utilitaire
             return string.IsNullOrEmpty(format)
                 ? DateTime.Parse(Valeur, CultureInfo.GetCultureInfo("fr-FR"))
                 : DateTime.ParseExact(Valeur, format, CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>Décompresse dans Dossier les archives zip parmi les fichiers reçus Fichiers ; les fichiers extraits sont ajoutés à Extraits.</summary>
+        public static void DecompressionLocal(string Dossier, Dictionary<string, string> Fichiers, List<string> Extraits)
+        {
+            foreach (string nom in Fichiers.Keys)
+            {
+                string zip = Path.Combine(Dossier, nom);
+                if (!nom.EndsWith(".zip", StringComparison.OrdinalIgnoreCase) || !File.Exists(zip))
+                    continue;
+                using (ZipArchive archive = ZipFile.OpenRead(zip))
+                    foreach (ZipArchiveEntry entree in archive.Entries)
+                        if (entree.Name != "")
+                        {
+                            entree.ExtractToFile(Path.Combine(Dossier, entree.Name), true);
+                            Extraits.Add(entree.Name);
+                        }
+                File.Delete(zip);
+            }
         }
 
         /// <summary>L'instruction qui note le fichier importé dans controle_fichier.</summary>
