@@ -229,3 +229,15 @@ CREATE TABLE soldeprix (
     pvs numeric(18,4),
     pourcentage numeric(9,4)
 );
+
+-- [D] Référentiels (ICategorie1..4, ISaison, IMarque, ISous_Famille, ITailleGrille) : une ligne crée ou met à jour la ligne de son code.
+CREATE TABLE categorie1 (no_categorie1 bigserial PRIMARY KEY, code_categorie1 varchar(20), libelle varchar(100));
+CREATE TABLE categorie2 (no_categorie2 bigserial PRIMARY KEY, code_categorie2 varchar(20), libelle varchar(100));
+CREATE TABLE categorie3 (no_categorie3 bigserial PRIMARY KEY, code_categorie3 varchar(20), libelle varchar(100));
+CREATE TABLE categorie4 (no_categorie4 bigserial PRIMARY KEY, code_categorie4 varchar(20), libelle varchar(100));
+CREATE TABLE saison (no_saison bigserial PRIMARY KEY, code_saison varchar(20), libelle varchar(100));
+CREATE TABLE marque (no_marque bigserial PRIMARY KEY, code_marque varchar(20), nom varchar(100));
+CREATE TABLE sous_famille (no_sous_famille bigserial PRIMARY KEY, code_sous_famille varchar(20), libelle varchar(100));
+CREATE TABLE grille_taille (no_grille_taille bigserial PRIMARY KEY, code_grille_taille varchar(20), libelle varchar(100));
+-- Les tailles de chaque grille.
+CREATE TABLE grille_taille_libtaille (no_grille_taille bigint, no_libtaille bigint);

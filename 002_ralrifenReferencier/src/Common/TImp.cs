@@ -75,6 +75,7 @@ namespace mellaNia.Common
         ZoneModele, ZoneCritmod, TagCritMod, StockAlert, Poids, Photo, PaysOrigine, Longueur, Largeur, Hauteur, Libellefour, CodeDouane,
         libelleRFS, libelleRFS2, libelleRFS3, libelleRFS4, TypeDispo, TypeDispoPack, DateDispo, DateDispoPack, DateMEP, StockFounisseur,
         Remise, MCodeRef, CCodeRef, Groupe3, FCoef,
+        Libelle,
     }
 
     /// <summary>Les options d'une importation.</summary>
