@@ -26,6 +26,19 @@ namespace RepGestionBase.Replication
         public Field ReturnObject(string Nom) => this.FirstOrDefault(f => f.Nom == Nom);
     }
 
+    /// <summary>Un lot d'instructions envoyé au réplicateur, exécuté sur la connexion donnée.</summary>
+    public class Operation
+    {
+        public Instructions Instructions { get; } = new Instructions();
+        public RepCommon.Constantes.RepPriorities Priority { get; set; }
+
+        public NoReturns TraitementOperation(TemplateObjet.ProgressTraitment Source, RepEnvironment RepEnvironment, System.Data.Common.DbConnection SqlConnection)
+        {
+            Instructions.Executer(new ContexteMetier(SqlConnection, null));
+            return new NoReturns();
+        }
+    }
+
     public abstract class Instruction
     {
         public abstract void Executer(ContexteMetier Contexte);

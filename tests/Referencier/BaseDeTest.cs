@@ -42,6 +42,8 @@ namespace Tests.Referencier
                 INSERT INTO critcode (no_code, no_critmod, no_libtaille) VALUES (1, 1, 1), (2, 1, 2);
                 INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin, pa_hc, pva, stock) VALUES (1, 1, 1, 1, 10, 20, 5), (2, 1, 2, 1, 10, 20, 5);
                 INSERT INTO entcde (no_entcde, tag) VALUES (1, 'cde1');");
+            foreach (string table in new[] { "monnaies", "magasin", "param_referencier", "collection", "libtaille", "modele", "critmod", "code", "article", "entcde" })
+                Execute($"SELECT setval(pg_get_serial_sequence('{table}', 'no_{table}'), 100)");
         }
 
         private static string CreerModele()

@@ -11,9 +11,6 @@ namespace Tests.Referencier
     /// <summary>Les paramètres du référencier et les importations de référentiels, par Importer comme la tâche planifiée.</summary>
     public class ReferentielsTests : BaseDeTest
     {
-        // Les lignes de départ ont des numéros donnés : les suivantes prennent ceux des séquences.
-        public ReferentielsTests() => Execute("SELECT setval('magasin_no_magasin_seq', 10), setval('collection_no_collection_seq', 10), setval('libtaille_no_libtaille_seq', 10)");
-
         [Fact]
         public void Referencier_EnregistreLesParametresQueLesImportationsSuivantesUtilisent()
         {
