@@ -229,3 +229,27 @@ CREATE TABLE soldeprix (
     pvs numeric(18,4),
     pourcentage numeric(9,4)
 );
+
+-- [E] Commandes (ICommande, ICommandeTwo) et leurs acquittements (IAcquittementCde), transferts (ITransfert), ventes (IVente),
+-- inventaires (IInventaireBarres) : les colonnes qu'ils écrivent et les tables des inventaires.
+ALTER TABLE entcde ADD COLUMN no_magasin bigint, ADD COLUMN no_fournisseur bigint, ADD COLUMN no_collection bigint, ADD COLUMN date_cde date,
+    ADD COLUMN type_cde varchar(20), ADD COLUMN libelle varchar(100);
+ALTER TABLE ligcde ADD COLUMN pa_hc numeric(18,4), ADD COLUMN qte_confirmee integer, ADD COLUMN date_confirmee date;
+ALTER TABLE mvtmagasin ADD COLUMN no_magasin bigint, ADD COLUMN no_magasin_lie bigint, ADD COLUMN type_mvt varchar(20), ADD COLUMN libelle varchar(100);
+ALTER TABLE mvtlig ADD COLUMN no_critmod bigint;
+ALTER TABLE mvtdet ADD COLUMN no_libtaille bigint, ADD COLUMN pa numeric(18,4);
+ALTER TABLE detvte ADD COLUMN no_magasin bigint, ADD COLUMN pv numeric(18,4), ADD COLUMN no_sous_famille bigint, ADD COLUMN no_vendeur bigint;
+
+CREATE TABLE inventaire (
+    no_inventaire bigserial PRIMARY KEY,
+    no_magasin bigint,
+    date_inventaire date,
+    libelle varchar(100)
+);
+
+CREATE TABLE inventairedet (
+    no_inventairedet bigserial PRIMARY KEY,
+    no_inventaire bigint,
+    no_article bigint,
+    qte integer NOT NULL DEFAULT 0
+);
