@@ -229,3 +229,81 @@ CREATE TABLE soldeprix (
     pvs numeric(18,4),
     pourcentage numeric(9,4)
 );
+
+-- [F] Clients, disponibilités par taille, grilles de colis, budgets et objectifs, chèques cadeaux, réservations,
+-- descriptions internet des modèles (les changements de modèle déplacent critcode et article).
+CREATE TABLE client (
+    no_client bigserial PRIMARY KEY,
+    no_magasin bigint,
+    code_client varchar(20),
+    nom varchar(100),
+    prenom varchar(100),
+    adresse varchar(200),
+    code_postal varchar(10),
+    ville varchar(100),
+    telephone varchar(30),
+    email varchar(100)
+);
+
+CREATE TABLE dispotaille (
+    no_dispotaille bigserial PRIMARY KEY,
+    no_critmod bigint,
+    no_libtaille bigint,
+    libellefour text,
+    ftaille numeric(18,4),
+    typedispo integer NOT NULL DEFAULT 0,
+    stockfournisseur integer,
+    datedispo date,
+    t_lastmodif timestamp
+);
+
+CREATE TABLE colisgrille (
+    no_colisgrille bigserial PRIMARY KEY,
+    libelle varchar(100),
+    poids numeric(18,3),
+    longueur integer,
+    largeur integer,
+    hauteur integer
+);
+
+CREATE TABLE budget (
+    no_budget bigserial PRIMARY KEY,
+    no_magasin bigint,
+    date_debut date,
+    date_fin date,
+    montant numeric(18,4)
+);
+
+CREATE TABLE objectif (
+    no_objectif bigserial PRIMARY KEY,
+    no_magasin bigint,
+    date_debut date,
+    date_fin date,
+    montant numeric(18,4)
+);
+
+CREATE TABLE chequecad (
+    no_chequecad bigserial PRIMARY KEY,
+    numero varchar(40),
+    no_magasin bigint,
+    montant numeric(18,4),
+    date_emission date,
+    date_validite date
+);
+
+CREATE TABLE reservation (
+    no_reservation bigserial PRIMARY KEY,
+    no_magasin bigint,
+    no_client bigint,
+    no_article bigint,
+    qte integer,
+    date_reservation date
+);
+
+CREATE TABLE descriptioninternet (
+    no_descriptioninternet bigserial PRIMARY KEY,
+    no_modele bigint,
+    no_site bigint,
+    libelle varchar(100),
+    description text
+);

@@ -75,6 +75,7 @@ namespace mellaNia.Common
         ZoneModele, ZoneCritmod, TagCritMod, StockAlert, Poids, Photo, PaysOrigine, Longueur, Largeur, Hauteur, Libellefour, CodeDouane,
         libelleRFS, libelleRFS2, libelleRFS3, libelleRFS4, TypeDispo, TypeDispoPack, DateDispo, DateDispoPack, DateMEP, StockFounisseur,
         Remise, MCodeRef, CCodeRef, Groupe3, FCoef,
+        Code_Client, Nom, Prenom, Adresse, CodePostal, Ville, Telephone, Email, Montant, DateDebut, DateFin, Description,
     }
 
     /// <summary>Les options d'une importation.</summary>
