@@ -80,6 +80,26 @@ namespace Tests.Referencier
         }
 
         [Fact]
+        public void ChangementDeModele_CodeEtArticlesVersLeCritereDeMemeLibelle()
+        {
+            Execute("INSERT INTO modele (no_modele, code_modele) VALUES (2, 'MOD2'); INSERT INTO critmod (no_critmod, no_modele, libelle) VALUES (2, 2, 'Bleu')");
+            var option = Opt(TImp.ChangementDeModele, Gencod, Code_modele);
+            Importer(new IChangementDeModele(Replicateur(option), UserParams, option, "1"), "3000000000011;MOD2");
+
+            Assert.Equal(new[] { "1|2", "2|1" }, Lignes("SELECT no_code, no_critmod FROM critcode ORDER BY no_code"));
+            Assert.Equal(new[] { "1|2", "2|1" }, Lignes("SELECT no_article, no_critmod FROM article ORDER BY no_article"));
+        }
+
+        [Fact]
+        public void Description_DuModeleDeLaMarquePourLeSite()
+        {
+            var option = Opt(TImp.DescriptionInternet, Code_modele, LibModele, ChampDImportation.Description);
+            Importer(new IDescription(Replicateur(option), UserParams, option, "1", "", "3"), "MOD1;Chemise en lin;\"<p>Légère; fraîche</p>\"");
+
+            Assert.Equal(new[] { "1|3|Chemise en lin|<p>Légère; fraîche</p>" }, Lignes("SELECT no_modele, no_site, libelle, description FROM descriptioninternet"));
+        }
+
+        [Fact]
         public void MagasinModeleCodeOuClientInconnu_MessageEtAucuneLigne()
         {
             var budget = Option(TImp.Budget, "TXT", new[] { (Magasin, 1), (DateDebut, 2), (DateFin, 3) }); // magasin du fournisseur : ref_magasin
@@ -88,13 +108,16 @@ namespace Tests.Referencier
             Importer(new IDispo(Replicateur(dispo), UserParams, dispo, "1", ""), "MODX;M", "MOD1;XXL");
             var resa = Opt(TImp.Reservation, Magasin, Code_Client, Gencod, Qte);
             Importer(new IReservation(Replicateur(resa), UserParams, resa, "1"), "M1;CX;3000000000011;1");
-            Execute("INSERT INTO client (no_magasin, code_client) VALUES (1, 'C1')");
+            Execute("INSERT INTO client (no_magasin, code_client) VALUES (1, 'C1'); INSERT INTO modele (no_modele, code_modele) VALUES (3, 'MOD3')");
             Importer(new IReservation(Replicateur(resa), UserParams, resa, "1"), "M1;C1;999;1");
+            var changement = Opt(TImp.ChangementDeModele, Gencod, Code_modele);
+            Importer(new IChangementDeModele(Replicateur(changement), UserParams, changement, "1"), "3000000000011;MOD3");
 
             Assert.Equal(new[] { "Error : Le code magasin (ZZ) n'est pas défini", "Error : Le modèle (MODX) n'existe pas dans la base", "Error : La taille (XXL) n'existe pas dans la base",
-                "Error : Le client (CX) n'est pas défini dans le magasin", "Error : Le code (999) n'existe pas dans la base" },
+                "Error : Le client (CX) n'est pas défini dans le magasin", "Error : Le code (999) n'existe pas dans la base", "Error : Le critère (Bleu) n'existe pas dans le modèle (MOD3)" },
                 Log.Lignes.Where(l => l.StartsWith("Error")));
             Assert.Equal(0L, Valeur<long>("SELECT (SELECT count(*) FROM budget) + (SELECT count(*) FROM dispotaille) + (SELECT count(*) FROM reservation)"));
+            Assert.Equal(new[] { "1" }, Lignes("SELECT DISTINCT no_critmod FROM critcode"));
         }
     }
 }

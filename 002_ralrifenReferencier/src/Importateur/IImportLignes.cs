@@ -287,4 +287,57 @@ namespace mellaNia.Importateur
 			       new Field("no_article", code[3]), Nombre("qte", ChampDImportation.Qte), Date("date_reservation", ChampDImportation.DateDebut));
 		}
 	}
+
+	/// <summary>Le code barre de la ligne et les articles de sa taille passent au modèle Code_modele, dans son critère de même libellé
+	/// (ou de libellé LibCrit).</summary>
+	public class IChangementDeModele : IImportLignes
+	{
+		public IChangementDeModele(IExtracteur IExtracteur, IParamsValues UserParams, OptionImp OptionImp, string No_Param_Referencier)
+			: base(IExtracteur, UserParams, OptionImp, No_Param_Referencier, "des changements de modèle")
+		{
+		}
+
+		public override TImp TypeImport { get { return TImp.ChangementDeModele; } }
+
+		protected override void Import(ProgressTraitment Source, int Cpt, string Ligne)
+		{
+			string[] code = Code(Source);
+			if(code == null)
+				return;
+			string no_modele = NoModele(Source);
+			if(no_modele == "")
+				return;
+			InfoChamp libcrit = Champ(ChampDImportation.LibCrit);
+			string libelle = libcrit.Actif ? libcrit.Champ : IExtracteur.DonneeMoiLeNoDe(Source, "SELECT libelle FROM critmod WHERE no_critmod = " + code[1]);
+			string no_critmod = Numero(Source, string.Format("SELECT no_critmod FROM critmod WHERE no_modele = {0} AND libelle = '{1}'", no_modele, libelle.Replace("'", "''")),
+			                           "Le critère ({0}) n'existe pas dans le modèle ({1})", libelle, Champ(ChampDImportation.Code_modele).Champ);
+			if(no_critmod == "")
+				return;
+			Modifier("critcode", "no_code = " + code[0], new Field("no_critmod", no_critmod));
+			Modifier("article", string.Format("no_critmod = {0} AND no_libtaille = {1}", code[1], code[2]), new Field("no_critmod", no_critmod));
+		}
+	}
+
+	/// <summary>Les descriptions internet des modèles de la marque No_Marque pour le site No_Site : titre et texte.</summary>
+	public class IDescription : IImportLignes
+	{
+		private readonly string _No_Site;
+
+		public IDescription(IExtracteur IExtracteur, IParamsValues UserParams, OptionImp OptionImp, string No_Param_Referencier, string No_Marque, string No_Site)
+			: base(IExtracteur, UserParams, OptionImp, No_Param_Referencier, "des descriptions internet", No_Marque)
+		{
+			_No_Site = No_Site;
+		}
+
+		public override TImp TypeImport { get { return TImp.DescriptionInternet; } }
+
+		protected override void Import(ProgressTraitment Source, int Cpt, string Ligne)
+		{
+			string no_modele = NoModele(Source);
+			if(no_modele == "")
+				return;
+			Ecrire("descriptioninternet", new[] { "no_modele", "no_site" }, new Field("no_modele", no_modele), new Field("no_site", _No_Site),
+			       Texte("libelle", ChampDImportation.LibModele), Texte("description", ChampDImportation.Description));
+		}
+	}
 }
