@@ -76,6 +76,7 @@ namespace mellaNia.Common
         libelleRFS, libelleRFS2, libelleRFS3, libelleRFS4, TypeDispo, TypeDispoPack, DateDispo, DateDispoPack, DateMEP, StockFounisseur,
         Remise, MCodeRef, CCodeRef, Groupe3, FCoef,
         Libelle,
+        Code_Client, Nom, Prenom, Adresse, CodePostal, Ville, Telephone, Email, Montant, DateDebut, DateFin, Description,
     }
 
     /// <summary>Les options d'une importation.</summary>
