@@ -343,3 +343,6 @@ CREATE TABLE descriptioninternet (
     libelle varchar(100),
     description text
 );
+
+-- [H] L'exportation EDI prend les commandes créées depuis sa dernière exécution.
+ALTER TABLE entcde ADD COLUMN date_creation timestamp NOT NULL DEFAULT now();

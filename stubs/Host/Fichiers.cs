@@ -38,7 +38,7 @@ namespace NetworkLayer.Utilitaires
 
         private Uri Adresse(string Fichier) => new Uri($"ftp://{URL.Host}:{URL.Port}/{URL.Path.Trim('/')}/{Fichier}".Replace("//" + Fichier, "/" + Fichier));
 
-        private FtpWebResponse Requete(ProgressTraitment Source, string Fichier, string Methode)
+        private FtpWebRequest Creer(ProgressTraitment Source, string Fichier, string Methode)
         {
             Source?.CancelCheck();
             var requete = (FtpWebRequest)WebRequest.Create(Adresse(Fichier));
@@ -46,8 +46,10 @@ namespace NetworkLayer.Utilitaires
             requete.Credentials = new NetworkCredential(URL.Utilisateur, URL.MotDePasse);
             requete.Proxy = _Proxy;
             requete.ConnectionGroupName = _Groupe;
-            return (FtpWebResponse)requete.GetResponse();
+            return requete;
         }
+
+        private FtpWebResponse Requete(ProgressTraitment Source, string Fichier, string Methode) => (FtpWebResponse)Creer(Source, Fichier, Methode).GetResponse();
 
         public void Login(ProgressTraitment Source) => Requete(Source, "", WebRequestMethods.Ftp.PrintWorkingDirectory).Close();
 
@@ -71,6 +73,15 @@ namespace NetworkLayer.Utilitaires
             using (var reponse = Requete(Source, Fichier, WebRequestMethods.Ftp.DownloadFile))
             using (var fichier = File.Create(Destination))
                 reponse.GetResponseStream().CopyTo(fichier);
+        }
+
+        public void Upload(ProgressTraitment Source, string Fichier, string Destination)
+        {
+            FtpWebRequest requete = Creer(Source, Destination, WebRequestMethods.Ftp.UploadFile);
+            using (var flux = requete.GetRequestStream())
+            using (var fichier = File.OpenRead(Fichier))
+                fichier.CopyTo(flux);
+            requete.GetResponse().Close();
         }
 
         public void DeleteRemoteFile(ProgressTraitment Source, string Fichier) => Requete(Source, Fichier, WebRequestMethods.Ftp.DeleteFile).Close();
