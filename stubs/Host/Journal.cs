@@ -32,6 +32,17 @@ namespace logger
         public void Error(string Message) { HasErrors = true; Ecrire("Error", Message); }
         public void Error(string Message, Exception Exception) => Error(Message + " : " + Exception);
         public void Critical(string Message) { HasErrors = true; Ecrire("Critical", Message); }
+
+        /// <summary>Le journal d'audit des traitements (NF525).</summary>
+        public AuditNF525 NF525 => new AuditNF525(this);
+    }
+
+    public class AuditNF525
+    {
+        private readonly ULog _Log;
+        public AuditNF525(ULog Log) { _Log = Log; }
+        /// <summary>Trace d'audit 140 : une importation de données.</summary>
+        public void Audit140_ImportationDonnees(string Libelle) => _Log.Info("Audit 140 : " + Libelle);
     }
 
     public static class SUlogInfo
