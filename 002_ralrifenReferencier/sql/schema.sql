@@ -229,3 +229,198 @@ CREATE TABLE soldeprix (
     pvs numeric(18,4),
     pourcentage numeric(9,4)
 );
+
+-- [C] Importation des modèles (IModeleNew : liste du showroom tmpmodele) et création des modèles du showroom
+-- (UtilitaireTmpModele, MetierModele). Les tables des référentiels que [D] crée aussi le sont ici « IF NOT EXISTS », à l'identique.
+CREATE TABLE IF NOT EXISTS categorie1 (no_categorie1 bigserial PRIMARY KEY, code_categorie1 varchar(20), libelle varchar(100));
+CREATE TABLE IF NOT EXISTS categorie2 (no_categorie2 bigserial PRIMARY KEY, code_categorie2 varchar(20), libelle varchar(100));
+CREATE TABLE IF NOT EXISTS categorie3 (no_categorie3 bigserial PRIMARY KEY, code_categorie3 varchar(20), libelle varchar(100));
+CREATE TABLE IF NOT EXISTS categorie4 (no_categorie4 bigserial PRIMARY KEY, code_categorie4 varchar(20), libelle varchar(100));
+CREATE TABLE IF NOT EXISTS saison (no_saison bigserial PRIMARY KEY, code_saison varchar(20), libelle varchar(100));
+CREATE TABLE IF NOT EXISTS marque (no_marque bigserial PRIMARY KEY, code_marque varchar(20), nom varchar(100));
+CREATE TABLE IF NOT EXISTS sous_famille (no_sous_famille bigserial PRIMARY KEY, code_sous_famille varchar(20), libelle varchar(100));
+CREATE TABLE IF NOT EXISTS grille_taille (no_grille_taille bigserial PRIMARY KEY, code_grille_taille varchar(20), libelle varchar(100));
+CREATE TABLE IF NOT EXISTS grille_taille_libtaille (no_grille_taille bigint, no_libtaille bigint);
+ALTER TABLE sous_famille ADD COLUMN no_groupe_taxe bigint, ADD COLUMN no_etiquette bigint, ADD COLUMN t_coderef integer NOT NULL DEFAULT 0;
+-- La classification des modèles est la sous-famille (modele.no_classification ; no_sous_famille en est l'autre nom).
+CREATE VIEW classification AS SELECT no_sous_famille AS no_classification, code_sous_famille AS code, libelle, t_coderef FROM sous_famille;
+CREATE FUNCTION classLibelle(integer, text) RETURNS text LANGUAGE sql AS 'SELECT $2';
+CREATE FUNCTION getnomclassification(bigint) RETURNS text[] LANGUAGE sql AS 'SELECT ARRAY(SELECT libelle FROM sous_famille WHERE no_sous_famille = $1)';
+-- Correspondances du référencier : le code du fichier et l'élément de l'ERP (NULL : à compléter), ou son libellé.
+CREATE TABLE ref_saison (no_ref_saison bigserial PRIMARY KEY, no_param_referencier bigint, code_saison varchar(20), no_saison bigint);
+CREATE TABLE ref_sous_famille (no_ref_sous_famille bigserial PRIMARY KEY, no_param_referencier bigint, code_sous_famille varchar(20), no_sous_famille bigint);
+CREATE TABLE ref_marque (no_ref_marque bigserial PRIMARY KEY, no_param_referencier bigint, code_marque varchar(20), no_marque bigint);
+CREATE TABLE ref_categorie1 (no_ref_categorie1 bigserial PRIMARY KEY, no_param_referencier bigint, code_categorie1 varchar(20), no_categorie1 bigint);
+CREATE TABLE ref_categorie2 (no_ref_categorie2 bigserial PRIMARY KEY, no_param_referencier bigint, code_categorie2 varchar(20), no_categorie2 bigint);
+CREATE TABLE ref_categorie3 (no_ref_categorie3 bigserial PRIMARY KEY, no_param_referencier bigint, code_categorie3 varchar(20), no_categorie3 bigint);
+CREATE TABLE ref_categorie4 (no_ref_categorie4 bigserial PRIMARY KEY, no_param_referencier bigint, code_categorie4 varchar(20), no_categorie4 bigint);
+CREATE TABLE ref_niveau1 (no_ref_niveau1 bigserial PRIMARY KEY, no_param_referencier bigint, code_niveau1 varchar(20), libelle varchar(100));
+CREATE TABLE ref_niveau2 (no_ref_niveau2 bigserial PRIMARY KEY, no_param_referencier bigint, code_niveau2 varchar(20), libelle varchar(100));
+CREATE TABLE ref_niveau3 (no_ref_niveau3 bigserial PRIMARY KEY, no_param_referencier bigint, code_niveau3 varchar(20), libelle varchar(100));
+CREATE TABLE ref_niveau4 (no_ref_niveau4 bigserial PRIMARY KEY, no_param_referencier bigint, code_niveau4 varchar(20), libelle varchar(100));
+CREATE TABLE ref_taille (no_ref_taille bigserial PRIMARY KEY, no_param_referencier bigint, code_taille varchar(20), libelle varchar(20));
+CREATE TABLE ref_rfs_modele (no_modele bigint, no_ref_sous_famille bigint);
+CREATE TABLE pays (no_pays bigserial PRIMARY KEY, pays varchar(100), province varchar(100) NOT NULL DEFAULT '');
+CREATE TABLE fournisseur (no_fournisseur bigserial PRIMARY KEY, nom varchar(100), quarantaine integer NOT NULL DEFAULT 0);
+CREATE TABLE lienfourmarque (no_fournisseur bigint, no_marque bigint);
+CREATE TABLE colisgrille (no_colisgrille bigserial PRIMARY KEY, libelle varchar(100));
+ALTER TABLE libtaille ADD COLUMN ordre integer NOT NULL DEFAULT 0;
+ALTER TABLE modele
+    ADD COLUMN no_classification bigint,
+    ADD COLUMN no_sous_famille bigint GENERATED ALWAYS AS (no_classification) STORED,
+    ADD COLUMN no_categorie1 bigint, ADD COLUMN no_categorie2 bigint, ADD COLUMN no_categorie3 bigint, ADD COLUMN no_categorie4 bigint,
+    ADD COLUMN no_grille_taille bigint, ADD COLUMN no_pays bigint, ADD COLUMN no_etiquette bigint,
+    ADD COLUMN codedouane varchar(40) NOT NULL DEFAULT '', ADD COLUMN zonage varchar(40) NOT NULL DEFAULT '',
+    ADD COLUMN garantielegale varchar(40) NOT NULL DEFAULT '', ADD COLUMN garantiedure varchar(40) NOT NULL DEFAULT '',
+    ADD COLUMN ecotaxeht numeric(18,4), ADD COLUMN poids integer NOT NULL DEFAULT 0, ADD COLUMN encombrement integer NOT NULL DEFAULT 0,
+    ADD COLUMN volume integer[], ADD COLUMN coderef integer, ADD COLUMN quarantaine integer NOT NULL DEFAULT 0,
+    ADD COLUMN propriete1 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete2 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete3 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete4 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete5 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete6 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete7 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete8 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete9 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete10 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete11 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete12 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete13 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete14 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete15 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete16 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete17 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete18 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete19 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete20 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete21 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete22 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete23 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete24 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete25 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete26 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete27 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete28 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete29 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete30 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete31 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete32 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete33 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete34 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete35 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete36 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete37 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete38 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete39 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete40 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete41 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete42 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete43 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete44 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete45 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete46 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete47 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete48 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete49 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete50 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete51 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete52 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete53 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete54 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete55 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete56 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete57 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete58 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete59 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete60 varchar(100) NOT NULL DEFAULT '';
+ALTER TABLE critmod
+    ADD COLUMN no_saison bigint, ADD COLUMN tag varchar(50) NOT NULL DEFAULT '', ADD COLUMN zonage varchar(40) NOT NULL DEFAULT '',
+    ADD COLUMN vrac boolean NOT NULL DEFAULT false, ADD COLUMN coderef integer, ADD COLUMN no_sequencephoto bigint,
+    ADD COLUMN no_colisgrille bigint, ADD COLUMN no_colisgrille1 bigint, ADD COLUMN no_colisgrille2 bigint, ADD COLUMN no_colisgrille3 bigint, ADD COLUMN no_colisgrille4 bigint,
+    ADD COLUMN quarantaine integer NOT NULL DEFAULT 0,
+    ADD COLUMN propriete1 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete2 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete3 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete4 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete5 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete6 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete7 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete8 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete9 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete10 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete11 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete12 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete13 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete14 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete15 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete16 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete17 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete18 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete19 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete20 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete21 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete22 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete23 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete24 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete25 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete26 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete27 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete28 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete29 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete30 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete31 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete32 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete33 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete34 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete35 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete36 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete37 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete38 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete39 varchar(100) NOT NULL DEFAULT '',
+    ADD COLUMN propriete40 varchar(100) NOT NULL DEFAULT '';
+-- code.type : 1 EAN, 2 code interne, 3 code bizarre, 4 doublon (RepCommon.TTypeDeCode).
+ALTER TABLE code ADD COLUMN type integer NOT NULL DEFAULT 1;
+ALTER TABLE critcode ADD COLUMN no_dispotaille bigint;
+ALTER TABLE article ADD COLUMN pa numeric(18,4) NOT NULL DEFAULT 0, ADD COLUMN pamp numeric(18,4) NOT NULL DEFAULT 0, ADD COLUMN qsm integer NOT NULL DEFAULT 0;
+ALTER TABLE entcde ADD COLUMN entmulti bigint;
+-- Disponibilité de chaque taille d'un critère.
+CREATE TABLE dispotaille (
+    no_dispotaille bigserial PRIMARY KEY,
+    no_critmod bigint,
+    no_libtaille bigint,
+    libellefour varchar(40) NOT NULL DEFAULT '',
+    ftaille numeric(18,4),
+    typedispo integer NOT NULL DEFAULT 0,
+    datedispo timestamp,
+    stockfourn integer NOT NULL DEFAULT 0,
+    t_lastmodif timestamp
+);
+-- Liste du showroom : un modèle importé (JSON de IModeleNew.StructureModele) jusqu'à sa création ; datemodele la demande.
+CREATE TABLE tmpmodele (
+    no_tmpmodele bigserial PRIMARY KEY,
+    modele jsonb,
+    dateinsert timestamp,
+    datemodification timestamp,
+    datemodele timestamp,
+    groupinsert varchar(100),
+    no_fournisseur bigint,
+    no_classification bigint,
+    no_collection bigint,
+    no_marque bigint,
+    no_critmod bigint,
+    no_modele bigint,
+    auto_importation boolean NOT NULL DEFAULT false,
+    iscde boolean NOT NULL DEFAULT false,
+    erreur text,
+    quarantaine integer NOT NULL DEFAULT 0
+);
+CREATE TABLE tmpmodelecde (no_entcde bigint, no_tmpmodele bigint);
+-- Photos des critères (MetierSequencePhoto).
+CREATE TABLE sequencephoto (no_sequencephoto bigserial PRIMARY KEY, quarantaine integer NOT NULL DEFAULT 0);
+CREATE TABLE photo (no_photo bigserial PRIMARY KEY, nom varchar(255), md5 varchar(32), size integer, typemedia integer, quarantaine integer NOT NULL DEFAULT 0);
+CREATE TABLE listesequencephoto (no_sequencephoto bigint, no_photo bigint, index integer);
+-- Messages système (UMessage) et profils abonnés aux alertes.
+CREATE TABLE profil (no_profil bigserial PRIMARY KEY, nom varchar(100));
+CREATE TABLE profil_alerte (no_profil bigint, typeinfosyst integer);
+CREATE TABLE umessage (no_umessage bigserial PRIMARY KEY, expediteur varchar(100), destinataires text, sujet varchar(255), resume text, corps text);

@@ -37,7 +37,7 @@ namespace TemplateObjet.ParamsControl
 
 namespace TemplateObjet.ParamsControl.LocalComportement
 {
-    public class LocalComportementValues
+    public partial class LocalComportementValues // partial: [C] adds members in ModeleHote.cs
     {
         public int TailleDecimal = 2;
         public string CollectionDefaut = "";
@@ -46,7 +46,7 @@ namespace TemplateObjet.ParamsControl.LocalComportement
 
 namespace TemplateObjet.SystemCaches
 {
-    public class SystemCache
+    public partial class SystemCache // partial: [C] adds members in UMessage.cs
     {
         public SystemCache(DbConnection SqlConnection)
         {
@@ -63,7 +63,7 @@ namespace TemplateObjet.SystemCaches
 
     public class CacheMagasins
     {
-        private readonly DbConnection _Connection;
+        internal readonly DbConnection _Connection; // internal: [C] reads the profiles on it (UMessage.cs)
         public CacheMagasins(DbConnection SqlConnection) { _Connection = SqlConnection; }
 
         /// <summary>Le magasin de numéro No ; avec Vide, un magasin sans code s'il n'existe pas.</summary>

@@ -6,11 +6,11 @@ using RepGestionSQL;
 
 namespace RepGestionBase.Replication
 {
-    public class NoReturns
+    public partial class NoReturns // partial: [C] adds members in ModeleHote.cs
     {
     }
 
-    public class Field
+    public partial class Field // partial: [C] adds members in ModeleHote.cs
     {
         public Field(string Nom, object Valeur)
         {

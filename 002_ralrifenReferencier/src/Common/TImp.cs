@@ -75,6 +75,21 @@ namespace mellaNia.Common
         ZoneModele, ZoneCritmod, TagCritMod, StockAlert, Poids, Photo, PaysOrigine, Longueur, Largeur, Hauteur, Libellefour, CodeDouane,
         libelleRFS, libelleRFS2, libelleRFS3, libelleRFS4, TypeDispo, TypeDispoPack, DateDispo, DateDispoPack, DateMEP, StockFounisseur,
         Remise, MCodeRef, CCodeRef, Groupe3, FCoef,
+        // [C] les propriétés des critères et des modèles (IModeleNew)
+        CritPropriete1, CritPropriete2, CritPropriete3, CritPropriete4, CritPropriete5, CritPropriete6, CritPropriete7, CritPropriete8,
+        CritPropriete9, CritPropriete10, CritPropriete11, CritPropriete12, CritPropriete13, CritPropriete14, CritPropriete15,
+        CritPropriete16, CritPropriete17, CritPropriete18, CritPropriete19, CritPropriete20, CritPropriete21, CritPropriete22,
+        CritPropriete23, CritPropriete24, CritPropriete25, CritPropriete26, CritPropriete27, CritPropriete28, CritPropriete29,
+        CritPropriete30, CritPropriete31, CritPropriete32, CritPropriete33, CritPropriete34, CritPropriete35, CritPropriete36,
+        CritPropriete37, CritPropriete38, CritPropriete39, CritPropriete40,
+        ModPropriete1, ModPropriete2, ModPropriete3, ModPropriete4, ModPropriete5, ModPropriete6, ModPropriete7, ModPropriete8,
+        ModPropriete9, ModPropriete10, ModPropriete11, ModPropriete12, ModPropriete13, ModPropriete14, ModPropriete15, ModPropriete16,
+        ModPropriete17, ModPropriete18, ModPropriete19, ModPropriete20, ModPropriete21, ModPropriete22, ModPropriete23, ModPropriete24,
+        ModPropriete25, ModPropriete26, ModPropriete27, ModPropriete28, ModPropriete29, ModPropriete30, ModPropriete31, ModPropriete32,
+        ModPropriete33, ModPropriete34, ModPropriete35, ModPropriete36, ModPropriete37, ModPropriete38, ModPropriete39, ModPropriete40,
+        ModPropriete41, ModPropriete42, ModPropriete43, ModPropriete44, ModPropriete45, ModPropriete46, ModPropriete47, ModPropriete48,
+        ModPropriete49, ModPropriete50, ModPropriete51, ModPropriete52, ModPropriete53, ModPropriete54, ModPropriete55, ModPropriete56,
+        ModPropriete57, ModPropriete58, ModPropriete59, ModPropriete60,
     }
 
     /// <summary>Les options d'une importation.</summary>

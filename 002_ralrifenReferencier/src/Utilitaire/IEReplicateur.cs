@@ -49,5 +49,6 @@ namespace mellaNia.Utilitaire
         public void Warning(string Message) => _Log.Warning(Message);
         public void Erreur(string Message) => _Log.Error(Message);
         public void WriteException(Exception Exception) => _Log.Error(Exception.Message, Exception);
+        public string TmpPath => System.IO.Path.GetTempPath();
     }
 }

@@ -20,6 +20,8 @@ namespace mellaNia.Utilitaire
         void Warning(string Message);
         void Erreur(string Message);
         void WriteException(Exception Exception);
+        /// <summary>Le dossier des fichiers de travail (les photos des modèles).</summary>
+        string TmpPath { get; }
         /// <summary>Vrai quand l'importation est conduite par une interface qui enregistre à la fin de la lecture.</summary>
         bool Graphique { get; }
     }

@@ -382,7 +382,7 @@ namespace mellaNia.TacheCron
                         {
                             if (((f.Attributes & FileAttributes.Directory) != FileAttributes.Directory) && ListPattern[TImp.Modele].IsMatch(f.Name.ToLower()))
                             {
-                                IModele.CreateIModele(IOService, ctx.UserParams, IOService.OptionImp, _Configuration.No_Param_Referencier, ctx.UserParams.LocalComportement.CollectionDefaut, _Configuration.No_Marque, _Configuration.No_Saison, _Configuration.ListMagasin, _Configuration.ForcerMonnaies, _Configuration.No_Monnaies, _Configuration.TempListe).Importer(f.FullName, ctx.ProgressTraitment);
+                                IModeleNew.CreateIModele(IOService, ctx.UserParams, IOService.OptionImp, _Configuration.No_Param_Referencier, ctx.UserParams.LocalComportement.CollectionDefaut, _Configuration.No_Marque, _Configuration.No_Saison, _Configuration.ListMagasin, _Configuration.ForcerMonnaies, _Configuration.No_Monnaies, _Configuration.TempListe).Importer(f.FullName, ctx.ProgressTraitment);
                             }
                         }
 
