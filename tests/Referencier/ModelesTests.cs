@@ -1,0 +1,53 @@
+using System;
+using System.Collections.Generic;
+using mellaNia.Common;
+using mellaNia.Importateur;
+using mellaNia.Utilitaire;
+using Xunit;
+using static mellaNia.Common.ChampDImportation;
+
+namespace Tests.Referencier
+{
+    /// <summary>L'importation des modèles vers la liste du showroom (tmpmodele), puis la création des modèles du showroom.</summary>
+    public class ModelesTests : BaseDeTest
+    {
+        static readonly (ChampDImportation, int)[] Champs =
+        {
+            (Code_modele, 1), (LibModele, 2), (Niveau1, 3), (Taille, 4), (Gencod, 5), (PA, 6), (PV, 7), (Marque, 8), (Collection, 9), (Magasin, 10), (qteCdeShowroom, 11),
+        };
+
+        public ModelesTests()
+        {
+            Execute(@"UPDATE magasin SET code_magasin = '101';
+                INSERT INTO magasin (no_magasin, code_magasin, libelle, no_monnaies) VALUES (2, '102', 'Magasin 2', 1);
+                INSERT INTO marque (no_marque, code_marque, nom) VALUES (1, 'MA', 'Marque A');
+                INSERT INTO ref_marque (no_param_referencier, code_marque, no_marque) VALUES (1, 'MQA', 1);
+                INSERT INTO ref_collection (no_param_referencier, code_collection, no_collection) VALUES (1, 'E24F', 1);
+                INSERT INTO grille_taille (no_grille_taille, code_grille_taille, libelle) VALUES (1, 'G1', 'Adulte');
+                INSERT INTO grille_taille_libtaille (no_grille_taille, no_libtaille) VALUES (1, 1), (1, 2);");
+        }
+
+        IModeleNew Importeur(OptionImp Option) => (IModeleNew)IModeleNew.CreateIModele(Replicateur(Option), UserParams, Option, "1", "1", "", "0", new List<string>(), false, "", true);
+
+        void Importer(string Fichier) => Importeur(Option(TImp.Modele, "TXT", Champs, (OptionImportion.MagasinPolaris, "True"))).Importer(Fichier, Progress);
+
+        static string FichierModele(params string[] Lignes) => Fichier("modeles.csv", Lignes.Length > 0 ? Lignes : new[]
+        {
+            "CHEM01;Chemise  lin;Rouge;S;3100000000015;10;25;MQA;E24F;101;2",
+            "CHEM01;Chemise  lin;Rouge;M;3100000000022;10;25;MQA;E24F;102;1",
+        });
+
+        [Fact]
+        public void Fichier_UneLigneDuShowroomParModele_SansDoublonALaSecondeImportation()
+        {
+            Importer(FichierModele());
+            Importer(FichierModele());
+
+            Assert.Equal(new[] { "CHEM01|Chemise lin|Rouge|1|2|1|1|1" }, Lignes(@"SELECT modele->>'Code_Modele', modele->>'LibelleModele', modele->'Niveau1'->>'LibellePolaris',
+                modele->'GrilleTaille'->>'No', jsonb_array_length(modele->'Tailles'), no_marque, no_collection, count(*) OVER () FROM tmpmodele"));
+            Assert.Equal(new[] { "3100000000015|S|101|2", "3100000000022|M|102|1" }, Lignes(@"SELECT t->>'Gencod', t->>'Taille', c->>'CodeMagasin', c->>'Qte'
+                FROM tmpmodele, jsonb_array_elements(modele->'Tailles') AS t, jsonb_array_elements(t->'CdeMagasins') AS c ORDER BY 1"));
+            Assert.Contains(Log.Lignes, l => l.StartsWith("Info : Modification du groupe : CHEM01"));
+        }
+    }
+}
