@@ -24,7 +24,8 @@ namespace Tests.Referencier
                 INSERT INTO ref_marque (no_param_referencier, code_marque, no_marque) VALUES (1, 'MQA', 1);
                 INSERT INTO ref_collection (no_param_referencier, code_collection, no_collection) VALUES (1, 'E24F', 1);
                 INSERT INTO grille_taille (no_grille_taille, code_grille_taille, libelle) VALUES (1, 'G1', 'Adulte');
-                INSERT INTO grille_taille_libtaille (no_grille_taille, no_libtaille) VALUES (1, 1), (1, 2);");
+                INSERT INTO grille_taille_libtaille (no_grille_taille, no_libtaille) VALUES (1, 1), (1, 2);
+                SELECT setval('modele_no_modele_seq', 10), setval('critmod_no_critmod_seq', 10), setval('code_no_code_seq', 10), setval('article_no_article_seq', 10);");
         }
 
         IModeleNew Importeur(OptionImp Option) => (IModeleNew)IModeleNew.CreateIModele(Replicateur(Option), UserParams, Option, "1", "1", "", "0", new List<string>(), false, "", true);
@@ -48,6 +49,29 @@ namespace Tests.Referencier
             Assert.Equal(new[] { "3100000000015|S|101|2", "3100000000022|M|102|1" }, Lignes(@"SELECT t->>'Gencod', t->>'Taille', c->>'CodeMagasin', c->>'Qte'
                 FROM tmpmodele, jsonb_array_elements(modele->'Tailles') AS t, jsonb_array_elements(t->'CdeMagasins') AS c ORDER BY 1"));
             Assert.Contains(Log.Lignes, l => l.StartsWith("Info : Modification du groupe : CHEM01"));
+        }
+
+        /// <summary>Les lignes du showroom dont la date est posée (il y a plus d'une minute) deviennent des modèles.</summary>
+        bool CreerLesModeles()
+        {
+            Execute("UPDATE tmpmodele SET datemodele = now() - interval '2 minutes'");
+            using (var ctx = new RepGestionBase.ContexteReplicateur(Connection, UserParams, new RepGestionBase.RepEnvironment()))
+                return UtilitaireTmpModele.Traitement(ctx);
+        }
+
+        [Fact]
+        public void Showroom_ModeleCritereArticlesParMagasinEtTailleCodes()
+        {
+            Importer(FichierModele());
+            Assert.True(CreerLesModeles());
+
+            Assert.Equal(new[] { "11|CHEM01|Chemise lin|1|1" }, Lignes("SELECT no_modele, code_modele, libelle, no_marque, no_grille_taille FROM modele WHERE no_modele > 1"));
+            Assert.Equal(new[] { "11|11|Rouge|1" }, Lignes("SELECT no_critmod, no_modele, n.libelle, no_collection FROM critmod JOIN niveau1 AS n USING(no_niveau1)"));
+            Assert.Equal(new[] { "1|1|10.0000|25.0000", "1|2|10.0000|25.0000", "2|1|10.0000|25.0000", "2|2|10.0000|25.0000" },
+                Lignes("SELECT no_magasin, no_libtaille, pa_hc, pva FROM article WHERE no_critmod = 11 ORDER BY 1, 2"));
+            Assert.Equal(new[] { "3100000000015|1|1", "3100000000022|1|2" },
+                Lignes("SELECT c.code, c.type, cc.no_libtaille FROM code AS c JOIN critcode AS cc USING(no_code) JOIN dispotaille AS d USING(no_dispotaille) WHERE cc.no_critmod = 11 ORDER BY 1"));
+            Assert.Equal(new[] { "||False" }, Lignes("SELECT erreur, datemodele, auto_importation FROM tmpmodele"));
         }
     }
 }
