@@ -73,5 +73,21 @@ namespace Tests.Referencier
                 Lignes("SELECT c.code, c.type, cc.no_libtaille FROM code AS c JOIN critcode AS cc USING(no_code) JOIN dispotaille AS d USING(no_dispotaille) WHERE cc.no_critmod = 11 ORDER BY 1"));
             Assert.Equal(new[] { "||False" }, Lignes("SELECT erreur, datemodele, auto_importation FROM tmpmodele"));
         }
+    
+        [Fact]
+        public void Chargement_RendLaStructureDesLignesCreees()
+        {
+            Importer(FichierModele());
+            CreerLesModeles();
+            var ctx = new RepGestionBase.ContexteMetier(Connection, UserParams);
+
+            IModeleNew.StructureModele modele = IModeleNew.LoadModele(ctx, 11);
+            Assert.Equal("CHEM01|Chemise lin|1|Marque A|1|Adulte", string.Join("|", modele.Code_Modele, modele.LibelleModele, modele.Marque.No, modele.Marque.LibellePolaris, modele.GrilleTaille.No, modele.GrilleTaille.LibellePolaris));
+            IModeleNew.StructureModele critere = IModeleNew.LoadCritmod(ctx, 11, 2);
+            Assert.Equal("11|Rouge|1|10.0000|25.0000", string.Join("|", critere.No_CritMod, critere.Niveau1.LibellePolaris, critere.Collection.No, critere.PCF, critere.Pv));
+            Assert.Equal(new[] { "m|3100000000022", "s|3100000000015" }, Array.ConvertAll(critere.Tailles, t => t.Taille + "|" + t.Gencod));
+            IModeleNew.StructureModele grille = IModeleNew.LoadModeleGrille(ctx, 11, new IModeleNew.StructureModele());
+            Assert.Equal(new[] { "m", "s" }, Array.ConvertAll(grille.Tailles, t => t.Taille));
+        }
     }
 }
