@@ -169,7 +169,7 @@ namespace mellaNia.Importateur
 			IExtracteur.CreateContexteMetier(Source).SQLReader("SELECT no_critmod FROM critmod WHERE no_modele = " + no_modele, r => critmods.Add(r.DataReader.GetInt64(0)));
 			foreach(long no_critmod in critmods)
 				Ecrire("dispotaille", new[] { "no_critmod", "no_libtaille" }, new Field("no_critmod", no_critmod), new Field("no_libtaille", no_libtaille),
-				       new Field("libellefour", taille), Nombre("typedispo", ChampDImportation.TypeDispo), Nombre("stockfournisseur", ChampDImportation.StockFounisseur),
+				       new Field("libellefour", taille), Nombre("typedispo", ChampDImportation.TypeDispo), Nombre("stockfourn", ChampDImportation.StockFounisseur),
 				       Date("datedispo", ChampDImportation.DateDispo), new Field("t_lastmodif", DateTime.Now));
 		}
 	}

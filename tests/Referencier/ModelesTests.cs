@@ -1,0 +1,93 @@
+using System;
+using System.Collections.Generic;
+using mellaNia.Common;
+using mellaNia.Importateur;
+using mellaNia.Utilitaire;
+using Xunit;
+using static mellaNia.Common.ChampDImportation;
+
+namespace Tests.Referencier
+{
+    /// <summary>L'importation des modèles vers la liste du showroom (tmpmodele), puis la création des modèles du showroom.</summary>
+    public class ModelesTests : BaseDeTest
+    {
+        static readonly (ChampDImportation, int)[] Champs =
+        {
+            (Code_modele, 1), (LibModele, 2), (Niveau1, 3), (Taille, 4), (Gencod, 5), (PA, 6), (PV, 7), (Marque, 8), (Collection, 9), (Magasin, 10), (qteCdeShowroom, 11),
+        };
+
+        public ModelesTests()
+        {
+            Execute(@"UPDATE magasin SET code_magasin = '101';
+                INSERT INTO magasin (no_magasin, code_magasin, libelle, no_monnaies) VALUES (2, '102', 'Magasin 2', 1);
+                INSERT INTO marque (no_marque, code_marque, nom) VALUES (1, 'MA', 'Marque A');
+                INSERT INTO ref_marque (no_param_referencier, code_marque, no_marque) VALUES (1, 'MQA', 1);
+                INSERT INTO ref_collection (no_param_referencier, code_collection, no_collection) VALUES (1, 'E24F', 1);
+                INSERT INTO grille_taille (no_grille_taille, code_grille_taille, libelle) VALUES (1, 'G1', 'Adulte');
+                INSERT INTO grille_taille_libtaille (no_grille_taille, no_libtaille) VALUES (1, 1), (1, 2);
+                SELECT setval('modele_no_modele_seq', 10), setval('critmod_no_critmod_seq', 10), setval('code_no_code_seq', 10), setval('article_no_article_seq', 10);");
+        }
+
+        IModeleNew Importeur(OptionImp Option) => (IModeleNew)IModeleNew.CreateIModele(Replicateur(Option), UserParams, Option, "1", "1", "", "0", new List<string>(), false, "", true);
+
+        void Importer(string Fichier) => Importeur(Option(TImp.Modele, "TXT", Champs, (OptionImportion.MagasinPolaris, "True"))).Importer(Fichier, Progress);
+
+        static string FichierModele(params string[] Lignes) => Fichier("modeles.csv", Lignes.Length > 0 ? Lignes : new[]
+        {
+            "CHEM01;Chemise  lin;Rouge;S;3100000000015;10;25;MQA;E24F;101;2",
+            "CHEM01;Chemise  lin;Rouge;M;3100000000022;10;25;MQA;E24F;102;1",
+        });
+
+        [Fact]
+        public void Fichier_UneLigneDuShowroomParModele_SansDoublonALaSecondeImportation()
+        {
+            Importer(FichierModele());
+            Importer(FichierModele());
+
+            Assert.Equal(new[] { "CHEM01|Chemise lin|Rouge|1|2|1|1|1" }, Lignes(@"SELECT modele->>'Code_Modele', modele->>'LibelleModele', modele->'Niveau1'->>'LibellePolaris',
+                modele->'GrilleTaille'->>'No', jsonb_array_length(modele->'Tailles'), no_marque, no_collection, count(*) OVER () FROM tmpmodele"));
+            Assert.Equal(new[] { "3100000000015|S|101|2", "3100000000022|M|102|1" }, Lignes(@"SELECT t->>'Gencod', t->>'Taille', c->>'CodeMagasin', c->>'Qte'
+                FROM tmpmodele, jsonb_array_elements(modele->'Tailles') AS t, jsonb_array_elements(t->'CdeMagasins') AS c ORDER BY 1"));
+            Assert.Contains(Log.Lignes, l => l.StartsWith("Info : Modification du groupe : CHEM01"));
+        }
+
+        /// <summary>Les lignes du showroom dont la date est posée (il y a plus d'une minute) deviennent des modèles.</summary>
+        bool CreerLesModeles()
+        {
+            Execute("UPDATE tmpmodele SET datemodele = now() - interval '2 minutes'");
+            using (var ctx = new RepGestionBase.ContexteReplicateur(Connection, UserParams, new RepGestionBase.RepEnvironment()))
+                return UtilitaireTmpModele.Traitement(ctx);
+        }
+
+        [Fact]
+        public void Showroom_ModeleCritereArticlesParMagasinEtTailleCodes()
+        {
+            Importer(FichierModele());
+            Assert.True(CreerLesModeles());
+
+            Assert.Equal(new[] { "11|CHEM01|Chemise lin|1|1" }, Lignes("SELECT no_modele, code_modele, libelle, no_marque, no_grille_taille FROM modele WHERE no_modele > 1"));
+            Assert.Equal(new[] { "11|11|Rouge|1" }, Lignes("SELECT no_critmod, no_modele, n.libelle, no_collection FROM critmod JOIN niveau1 AS n USING(no_niveau1)"));
+            Assert.Equal(new[] { "1|1|10.0000|25.0000", "1|2|10.0000|25.0000", "2|1|10.0000|25.0000", "2|2|10.0000|25.0000" },
+                Lignes("SELECT no_magasin, no_libtaille, pa_hc, pva FROM article WHERE no_critmod = 11 ORDER BY 1, 2"));
+            Assert.Equal(new[] { "3100000000015|1|1", "3100000000022|1|2" },
+                Lignes("SELECT c.code, c.type, cc.no_libtaille FROM code AS c JOIN critcode AS cc USING(no_code) JOIN dispotaille AS d USING(no_dispotaille) WHERE cc.no_critmod = 11 ORDER BY 1"));
+            Assert.Equal(new[] { "||False" }, Lignes("SELECT erreur, datemodele, auto_importation FROM tmpmodele"));
+        }
+    
+        [Fact]
+        public void Chargement_RendLaStructureDesLignesCreees()
+        {
+            Importer(FichierModele());
+            CreerLesModeles();
+            var ctx = new RepGestionBase.ContexteMetier(Connection, UserParams);
+
+            IModeleNew.StructureModele modele = IModeleNew.LoadModele(ctx, 11);
+            Assert.Equal("CHEM01|Chemise lin|1|Marque A|1|Adulte", string.Join("|", modele.Code_Modele, modele.LibelleModele, modele.Marque.No, modele.Marque.LibellePolaris, modele.GrilleTaille.No, modele.GrilleTaille.LibellePolaris));
+            IModeleNew.StructureModele critere = IModeleNew.LoadCritmod(ctx, 11, 2);
+            Assert.Equal("11|Rouge|1|10.0000|25.0000", string.Join("|", critere.No_CritMod, critere.Niveau1.LibellePolaris, critere.Collection.No, critere.PCF, critere.Pv));
+            Assert.Equal(new[] { "m|3100000000022", "s|3100000000015" }, Array.ConvertAll(critere.Tailles, t => t.Taille + "|" + t.Gencod));
+            IModeleNew.StructureModele grille = IModeleNew.LoadModeleGrille(ctx, 11, new IModeleNew.StructureModele());
+            Assert.Equal(new[] { "m", "s" }, Array.ConvertAll(grille.Tailles, t => t.Taille));
+        }
+    }
+}
