@@ -513,7 +513,7 @@ CREATE TABLE tmpmodele (
 CREATE TABLE tmpmodelecde (no_entcde bigint, no_tmpmodele bigint);
 -- Photos des critères (MetierSequencePhoto).
 CREATE TABLE sequencephoto (no_sequencephoto bigserial PRIMARY KEY, quarantaine integer NOT NULL DEFAULT 0);
-CREATE TABLE photo (no_photo bigserial PRIMARY KEY, nom varchar(255), md5 varchar(32), size integer, typemedia integer, quarantaine integer NOT NULL DEFAULT 0);
+CREATE TABLE photo (no_photo bigserial PRIMARY KEY, nom varchar(255), md5 varchar(32), size integer, typemedia integer, donnees bytea, quarantaine integer NOT NULL DEFAULT 0);
 CREATE TABLE listesequencephoto (no_sequencephoto bigint, no_photo bigint, index integer);
 -- Messages système (UMessage) et profils abonnés aux alertes.
 CREATE TABLE profil (no_profil bigserial PRIMARY KEY, nom varchar(100));

@@ -41,6 +41,8 @@ namespace TemplateObjet.ParamsControl.LocalComportement
     {
         public int TailleDecimal = 2;
         public string CollectionDefaut = "";
+        /// <summary>Le plus grand côté, en pixels, d'une photo enregistrée.</summary>
+        public int DiaporamaInsertPhotoMaxSize = 800;
     }
 }
 

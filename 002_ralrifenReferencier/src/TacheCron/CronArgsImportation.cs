@@ -44,5 +44,7 @@ namespace mellaNia.TacheCron
         public bool TypeMagasin = true;
         public bool TypeInternet;
         public bool SansModifStock;
+        /// <summary>Les modèles importés vont à la liste du showroom (tmpmodele).</summary>
+        public bool TempListe = true;
     }
 }
