@@ -89,5 +89,19 @@ namespace Tests.Referencier
             IModeleNew.StructureModele grille = IModeleNew.LoadModeleGrille(ctx, 11, new IModeleNew.StructureModele());
             Assert.Equal(new[] { "m", "s" }, Array.ConvertAll(grille.Tailles, t => t.Taille));
         }
+    
+        [Fact]
+        public void FichierEanCom_LesLignesLINDeviennentUnModeleDuShowroom()
+        {
+            var option = Option(TImp.Modele, "EDI", new[] { (Code_modele, 1), (Niveau1, 4), (Taille, 9), (Gencod, 10), (PA, 11), (PV, 12), (Marque, 14), (Collection, 15) });
+            string Lin(int n, string Gencod, string Taille) =>
+                $"LIN+{n}++{Gencod}:EN'PIA+5+PANT02:SA'PIA+5+MQA:GU'PIA+5+{Taille}:SZ'PIA+5+Bleu:CL'IMD+C+XX6+:::E24F'PRI+AAA:12::NTP'PRI+AAA:30::SRP'";
+            Importeur(option).Importer(Fichier("pricat.edi", "UNA:+.? '", "UNB+UNOC:3+FOURN+CLIENT+240502:1200+43'", "UNH+1+PRICAT:D:96A:UN:EAN008'", "BGM+9+CAT1+9'",
+                Lin(1, "3100000000039", "S"), Lin(2, "3100000000046", "M"), "UNS+S'", "UNT+20+1'", "UNZ+1+43'"), Progress);
+
+            Assert.Equal(new[] { "PANT02|Bleu|1|1|3100000000039 S 12.0 30.0,3100000000046 M 12.0 30.0" }, Lignes(@"SELECT modele->>'Code_Modele', modele->'Niveau1'->>'LibellePolaris', no_marque, no_collection,
+                (SELECT string_agg(concat_ws(' ', t->>'Gencod', t->>'Taille', COALESCE(t->>'PCF', modele->>'PCF'), COALESCE(t->>'Pv', modele->>'Pv')), ',' ORDER BY t->>'Gencod') FROM jsonb_array_elements(modele->'Tailles') AS t)
+                FROM tmpmodele"));
+        }
     }
 }
