@@ -103,5 +103,20 @@ namespace Tests.Referencier
                 (SELECT string_agg(concat_ws(' ', t->>'Gencod', t->>'Taille', COALESCE(t->>'PCF', modele->>'PCF'), COALESCE(t->>'Pv', modele->>'Pv')), ',' ORDER BY t->>'Gencod') FROM jsonb_array_elements(modele->'Tailles') AS t)
                 FROM tmpmodele"));
         }
+    
+        [Fact]
+        public void MarqueOuCollectionInconnueOuSansGrille_MessagesEtAucunModele()
+        {
+            Importer(FichierModele("VES01;Veste;Noir;S;3100000000053;40;90;ZZZ;E24F;101;1", "VES02;Veste;Noir;S;3100000000060;40;90;MQA;H99;101;1",
+                "VES03;Veste;Noir;XL;3100000000077;40;90;MQA;E24F;101;1"));
+            CreerLesModeles();
+
+            Assert.Contains("Error : Le code marque (ZZZ) n'est pas défini", Log.Lignes);
+            Assert.Contains("Error : Le code collection (H99) n'est pas défini", Log.Lignes);
+            Assert.Contains("Error : Aucune grille de taille ne contient les tailles (XL) du modèle VES03-Noir", Log.Lignes);
+            Assert.Equal(new[] { "VES03|VES03-Noir<br/>Erreur d'importation de : VES03-Noir<br/>16777319 : Grille de taille" }, Lignes("SELECT modele->>'Code_Modele', erreur FROM tmpmodele"));
+            Assert.Equal(1L, Valeur<long>("SELECT count(*) FROM modele"));
+            Assert.Equal(new[] { "ZZZ|" }, Lignes("SELECT code_marque, no_marque FROM ref_marque WHERE code_marque = 'ZZZ'"));
+        }
     }
 }
