@@ -8,7 +8,7 @@ using static mellaNia.Common.ChampDImportation;
 
 namespace Tests.Referencier
 {
-    /// <summary>L'importation des modèles vers la liste du showroom (tmpmodele), puis la création des modèles du showroom.</summary>
+    /// <summary>Les modèles importés vers la liste du showroom (tmpmodele), puis créés.</summary>
     public class ModelesTests : BaseDeTest
     {
         static readonly (ChampDImportation, int)[] Champs =
@@ -28,7 +28,7 @@ namespace Tests.Referencier
                 SELECT setval('modele_no_modele_seq', 10), setval('critmod_no_critmod_seq', 10), setval('code_no_code_seq', 10), setval('article_no_article_seq', 10);");
         }
 
-        IModeleNew Importeur(OptionImp Option) => (IModeleNew)IModeleNew.CreateIModele(Replicateur(Option), UserParams, Option, "1", "1", "", "0", new List<string>(), false, "", true);
+        Extracteur Importeur(OptionImp Option) => IModeleNew.CreateIModele(Replicateur(Option), UserParams, Option, "1", "1", "", "0", new List<string>(), false, "", true);
 
         void Importer(string Fichier) => Importeur(Option(TImp.Modele, "TXT", Champs, (OptionImportion.MagasinPolaris, "True"))).Importer(Fichier, Progress);
 
@@ -44,14 +44,14 @@ namespace Tests.Referencier
             Importer(FichierModele());
             Importer(FichierModele());
 
-            Assert.Equal(new[] { "CHEM01|Chemise lin|Rouge|1|2|1|1|1" }, Lignes(@"SELECT modele->>'Code_Modele', modele->>'LibelleModele', modele->'Niveau1'->>'LibellePolaris',
-                modele->'GrilleTaille'->>'No', jsonb_array_length(modele->'Tailles'), no_marque, no_collection, count(*) OVER () FROM tmpmodele"));
+            Assert.Equal(new[] { "CHEM01|Chemise lin|Rouge|1|1|1" }, Lignes(@"SELECT modele->>'Code_Modele', modele->>'LibelleModele', modele->'Niveau1'->>'LibellePolaris',
+                modele->'GrilleTaille'->>'No', no_marque, no_collection FROM tmpmodele"));
             Assert.Equal(new[] { "3100000000015|S|101|2", "3100000000022|M|102|1" }, Lignes(@"SELECT t->>'Gencod', t->>'Taille', c->>'CodeMagasin', c->>'Qte'
-                FROM tmpmodele, jsonb_array_elements(modele->'Tailles') AS t, jsonb_array_elements(t->'CdeMagasins') AS c ORDER BY 1"));
+                FROM tmpmodele, jsonb_array_elements(modele->'Tailles') t, jsonb_array_elements(t->'CdeMagasins') c ORDER BY 1"));
             Assert.Contains(Log.Lignes, l => l.StartsWith("Info : Modification du groupe : CHEM01"));
         }
 
-        /// <summary>Les lignes du showroom dont la date est posée (il y a plus d'une minute) deviennent des modèles.</summary>
+        /// <summary>Les lignes du showroom datées de plus d'une minute deviennent des modèles.</summary>
         bool CreerLesModeles()
         {
             Execute("UPDATE tmpmodele SET datemodele = now() - interval '2 minutes'");
@@ -67,13 +67,12 @@ namespace Tests.Referencier
 
             Assert.Equal(new[] { "11|CHEM01|Chemise lin|1|1" }, Lignes("SELECT no_modele, code_modele, libelle, no_marque, no_grille_taille FROM modele WHERE no_modele > 1"));
             Assert.Equal(new[] { "11|11|Rouge|1" }, Lignes("SELECT no_critmod, no_modele, n.libelle, no_collection FROM critmod JOIN niveau1 AS n USING(no_niveau1)"));
-            Assert.Equal(new[] { "1|1|10.0000|25.0000", "1|2|10.0000|25.0000", "2|1|10.0000|25.0000", "2|2|10.0000|25.0000" },
-                Lignes("SELECT no_magasin, no_libtaille, pa_hc, pva FROM article WHERE no_critmod = 11 ORDER BY 1, 2"));
+            Assert.Equal(new[] { "1-1,1-2,2-1,2-2" }, Lignes("SELECT string_agg(no_magasin || '-' || no_libtaille, ',' ORDER BY 1) FROM article WHERE no_critmod = 11 AND pa_hc = 10 AND pva = 25"));
             Assert.Equal(new[] { "3100000000015|1|1", "3100000000022|1|2" },
                 Lignes("SELECT c.code, c.type, cc.no_libtaille FROM code AS c JOIN critcode AS cc USING(no_code) JOIN dispotaille AS d USING(no_dispotaille) WHERE cc.no_critmod = 11 ORDER BY 1"));
             Assert.Equal(new[] { "||False" }, Lignes("SELECT erreur, datemodele, auto_importation FROM tmpmodele"));
         }
-    
+
         [Fact]
         public void Chargement_RendLaStructureDesLignesCreees()
         {
@@ -89,7 +88,7 @@ namespace Tests.Referencier
             IModeleNew.StructureModele grille = IModeleNew.LoadModeleGrille(ctx, 11, new IModeleNew.StructureModele());
             Assert.Equal(new[] { "m", "s" }, Array.ConvertAll(grille.Tailles, t => t.Taille));
         }
-    
+
         [Fact]
         public void FichierEanCom_LesLignesLINDeviennentUnModeleDuShowroom()
         {
@@ -103,7 +102,7 @@ namespace Tests.Referencier
                 (SELECT string_agg(concat_ws(' ', t->>'Gencod', t->>'Taille', COALESCE(t->>'PCF', modele->>'PCF'), COALESCE(t->>'Pv', modele->>'Pv')), ',' ORDER BY t->>'Gencod') FROM jsonb_array_elements(modele->'Tailles') AS t)
                 FROM tmpmodele"));
         }
-    
+
         [Fact]
         public void MarqueOuCollectionInconnueOuSansGrille_MessagesEtAucunModele()
         {
