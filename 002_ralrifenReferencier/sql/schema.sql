@@ -230,17 +230,125 @@ CREATE TABLE soldeprix (
     pourcentage numeric(9,4)
 );
 
+-- [D] Référentiels (ICategorie1..4, ISaison, IMarque, ISous_Famille, ITailleGrille) : une ligne crée ou met à jour la ligne de son code.
+CREATE TABLE categorie1 (no_categorie1 bigserial PRIMARY KEY, code_categorie1 varchar(20), libelle varchar(100));
+CREATE TABLE categorie2 (no_categorie2 bigserial PRIMARY KEY, code_categorie2 varchar(20), libelle varchar(100));
+CREATE TABLE categorie3 (no_categorie3 bigserial PRIMARY KEY, code_categorie3 varchar(20), libelle varchar(100));
+CREATE TABLE categorie4 (no_categorie4 bigserial PRIMARY KEY, code_categorie4 varchar(20), libelle varchar(100));
+CREATE TABLE saison (no_saison bigserial PRIMARY KEY, code_saison varchar(20), libelle varchar(100));
+CREATE TABLE marque (no_marque bigserial PRIMARY KEY, code_marque varchar(20), nom varchar(100));
+CREATE TABLE sous_famille (no_sous_famille bigserial PRIMARY KEY, code_sous_famille varchar(20), libelle varchar(100));
+CREATE TABLE grille_taille (no_grille_taille bigserial PRIMARY KEY, code_grille_taille varchar(20), libelle varchar(100));
+-- Les tailles de chaque grille.
+CREATE TABLE grille_taille_libtaille (no_grille_taille bigint, no_libtaille bigint);
+
+-- [E] Commandes (ICommande, ICommandeTwo) et leurs acquittements (IAcquittementCde), transferts (ITransfert), ventes (IVente),
+-- inventaires (IInventaireBarres) : les colonnes qu'ils écrivent et les tables des inventaires.
+ALTER TABLE entcde ADD COLUMN no_magasin bigint, ADD COLUMN no_fournisseur bigint, ADD COLUMN no_collection bigint, ADD COLUMN date_cde date,
+    ADD COLUMN type_cde varchar(20), ADD COLUMN libelle varchar(100);
+ALTER TABLE ligcde ADD COLUMN pa_hc numeric(18,4), ADD COLUMN qte_confirmee integer, ADD COLUMN date_confirmee date;
+ALTER TABLE mvtmagasin ADD COLUMN no_magasin bigint, ADD COLUMN no_magasin_lie bigint, ADD COLUMN type_mvt varchar(20), ADD COLUMN libelle varchar(100);
+ALTER TABLE mvtlig ADD COLUMN no_critmod bigint;
+ALTER TABLE mvtdet ADD COLUMN no_libtaille bigint, ADD COLUMN pa numeric(18,4);
+ALTER TABLE detvte ADD COLUMN no_magasin bigint, ADD COLUMN pv numeric(18,4), ADD COLUMN no_sous_famille bigint, ADD COLUMN no_vendeur bigint;
+
+CREATE TABLE inventaire (
+    no_inventaire bigserial PRIMARY KEY,
+    no_magasin bigint,
+    date_inventaire date,
+    libelle varchar(100)
+);
+
+CREATE TABLE inventairedet (
+    no_inventairedet bigserial PRIMARY KEY,
+    no_inventaire bigint,
+    no_article bigint,
+    qte integer NOT NULL DEFAULT 0
+);
+
+-- [F] Clients, disponibilités par taille, grilles de colis, budgets et objectifs, chèques cadeaux, réservations,
+-- descriptions internet des modèles (les changements de modèle déplacent critcode et article).
+CREATE TABLE client (
+    no_client bigserial PRIMARY KEY,
+    no_magasin bigint,
+    code_client varchar(20),
+    nom varchar(100),
+    prenom varchar(100),
+    adresse varchar(200),
+    code_postal varchar(10),
+    ville varchar(100),
+    telephone varchar(30),
+    email varchar(100)
+);
+
+CREATE TABLE dispotaille (
+    no_dispotaille bigserial PRIMARY KEY,
+    no_critmod bigint,
+    no_libtaille bigint,
+    libellefour text,
+    ftaille numeric(18,4),
+    typedispo integer NOT NULL DEFAULT 0,
+    stockfournisseur integer,
+    datedispo date,
+    t_lastmodif timestamp
+);
+
+CREATE TABLE colisgrille (
+    no_colisgrille bigserial PRIMARY KEY,
+    libelle varchar(100),
+    poids numeric(18,3),
+    longueur integer,
+    largeur integer,
+    hauteur integer
+);
+
+CREATE TABLE budget (
+    no_budget bigserial PRIMARY KEY,
+    no_magasin bigint,
+    date_debut date,
+    date_fin date,
+    montant numeric(18,4)
+);
+
+CREATE TABLE objectif (
+    no_objectif bigserial PRIMARY KEY,
+    no_magasin bigint,
+    date_debut date,
+    date_fin date,
+    montant numeric(18,4)
+);
+
+CREATE TABLE chequecad (
+    no_chequecad bigserial PRIMARY KEY,
+    numero varchar(40),
+    no_magasin bigint,
+    montant numeric(18,4),
+    date_emission date,
+    date_validite date
+);
+
+CREATE TABLE reservation (
+    no_reservation bigserial PRIMARY KEY,
+    no_magasin bigint,
+    no_client bigint,
+    no_article bigint,
+    qte integer,
+    date_reservation date
+);
+
+CREATE TABLE descriptioninternet (
+    no_descriptioninternet bigserial PRIMARY KEY,
+    no_modele bigint,
+    no_site bigint,
+    libelle varchar(100),
+    description text
+);
+
+-- [H] L'exportation EDI prend les commandes créées depuis sa dernière exécution.
+ALTER TABLE entcde ADD COLUMN date_creation timestamp NOT NULL DEFAULT now();
+
 -- [C] Importation des modèles (IModeleNew : liste du showroom tmpmodele) et création des modèles du showroom
--- (UtilitaireTmpModele, MetierModele). Les tables des référentiels que [D] crée aussi le sont ici « IF NOT EXISTS », à l'identique.
-CREATE TABLE IF NOT EXISTS categorie1 (no_categorie1 bigserial PRIMARY KEY, code_categorie1 varchar(20), libelle varchar(100));
-CREATE TABLE IF NOT EXISTS categorie2 (no_categorie2 bigserial PRIMARY KEY, code_categorie2 varchar(20), libelle varchar(100));
-CREATE TABLE IF NOT EXISTS categorie3 (no_categorie3 bigserial PRIMARY KEY, code_categorie3 varchar(20), libelle varchar(100));
-CREATE TABLE IF NOT EXISTS categorie4 (no_categorie4 bigserial PRIMARY KEY, code_categorie4 varchar(20), libelle varchar(100));
-CREATE TABLE IF NOT EXISTS saison (no_saison bigserial PRIMARY KEY, code_saison varchar(20), libelle varchar(100));
-CREATE TABLE IF NOT EXISTS marque (no_marque bigserial PRIMARY KEY, code_marque varchar(20), nom varchar(100));
-CREATE TABLE IF NOT EXISTS sous_famille (no_sous_famille bigserial PRIMARY KEY, code_sous_famille varchar(20), libelle varchar(100));
-CREATE TABLE IF NOT EXISTS grille_taille (no_grille_taille bigserial PRIMARY KEY, code_grille_taille varchar(20), libelle varchar(100));
-CREATE TABLE IF NOT EXISTS grille_taille_libtaille (no_grille_taille bigint, no_libtaille bigint);
+-- (UtilitaireTmpModele, MetierModele), sur les référentiels de [D] et les disponibilités (dispotaille) et grilles de colis de [F].
 ALTER TABLE sous_famille ADD COLUMN no_groupe_taxe bigint, ADD COLUMN no_etiquette bigint, ADD COLUMN t_coderef integer NOT NULL DEFAULT 0;
 -- La classification des modèles est la sous-famille (modele.no_classification ; no_sous_famille en est l'autre nom).
 CREATE VIEW classification AS SELECT no_sous_famille AS no_classification, code_sous_famille AS code, libelle, t_coderef FROM sous_famille;
@@ -263,7 +371,6 @@ CREATE TABLE ref_rfs_modele (no_modele bigint, no_ref_sous_famille bigint);
 CREATE TABLE pays (no_pays bigserial PRIMARY KEY, pays varchar(100), province varchar(100) NOT NULL DEFAULT '');
 CREATE TABLE fournisseur (no_fournisseur bigserial PRIMARY KEY, nom varchar(100), quarantaine integer NOT NULL DEFAULT 0);
 CREATE TABLE lienfourmarque (no_fournisseur bigint, no_marque bigint);
-CREATE TABLE colisgrille (no_colisgrille bigserial PRIMARY KEY, libelle varchar(100));
 ALTER TABLE libtaille ADD COLUMN ordre integer NOT NULL DEFAULT 0;
 ALTER TABLE modele
     ADD COLUMN no_classification bigint,
@@ -384,18 +491,6 @@ ALTER TABLE code ADD COLUMN type integer NOT NULL DEFAULT 1;
 ALTER TABLE critcode ADD COLUMN no_dispotaille bigint;
 ALTER TABLE article ADD COLUMN pa numeric(18,4) NOT NULL DEFAULT 0, ADD COLUMN pamp numeric(18,4) NOT NULL DEFAULT 0, ADD COLUMN qsm integer NOT NULL DEFAULT 0;
 ALTER TABLE entcde ADD COLUMN entmulti bigint;
--- Disponibilité de chaque taille d'un critère.
-CREATE TABLE dispotaille (
-    no_dispotaille bigserial PRIMARY KEY,
-    no_critmod bigint,
-    no_libtaille bigint,
-    libellefour varchar(40) NOT NULL DEFAULT '',
-    ftaille numeric(18,4),
-    typedispo integer NOT NULL DEFAULT 0,
-    datedispo timestamp,
-    stockfourn integer NOT NULL DEFAULT 0,
-    t_lastmodif timestamp
-);
 -- Liste du showroom : un modèle importé (JSON de IModeleNew.StructureModele) jusqu'à sa création ; datemodele la demande.
 CREATE TABLE tmpmodele (
     no_tmpmodele bigserial PRIMARY KEY,

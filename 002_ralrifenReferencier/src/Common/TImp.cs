@@ -75,6 +75,8 @@ namespace mellaNia.Common
         ZoneModele, ZoneCritmod, TagCritMod, StockAlert, Poids, Photo, PaysOrigine, Longueur, Largeur, Hauteur, Libellefour, CodeDouane,
         libelleRFS, libelleRFS2, libelleRFS3, libelleRFS4, TypeDispo, TypeDispoPack, DateDispo, DateDispoPack, DateMEP, StockFounisseur,
         Remise, MCodeRef, CCodeRef, Groupe3, FCoef,
+        Libelle,
+        Code_Client, Nom, Prenom, Adresse, CodePostal, Ville, Telephone, Email, Montant, DateDebut, DateFin, Description,
         // [C] les propriétés des critères et des modèles (IModeleNew)
         CritPropriete1, CritPropriete2, CritPropriete3, CritPropriete4, CritPropriete5, CritPropriete6, CritPropriete7, CritPropriete8,
         CritPropriete9, CritPropriete10, CritPropriete11, CritPropriete12, CritPropriete13, CritPropriete14, CritPropriete15,
