@@ -285,11 +285,11 @@ CREATE TABLE dispotaille (
     no_dispotaille bigserial PRIMARY KEY,
     no_critmod bigint,
     no_libtaille bigint,
-    libellefour text,
+    libellefour varchar(40) NOT NULL DEFAULT '',
     ftaille numeric(18,4),
     typedispo integer NOT NULL DEFAULT 0,
-    stockfournisseur integer,
-    datedispo date,
+    stockfourn integer NOT NULL DEFAULT 0,
+    datedispo timestamp,
     t_lastmodif timestamp
 );
 
@@ -348,7 +348,7 @@ CREATE TABLE descriptioninternet (
 ALTER TABLE entcde ADD COLUMN date_creation timestamp NOT NULL DEFAULT now();
 
 -- [C] Importation des modèles (IModeleNew : liste du showroom tmpmodele) et création des modèles du showroom
--- (UtilitaireTmpModele, MetierModele), sur les référentiels de [D] et les disponibilités (dispotaille) et grilles de colis de [F].
+-- (UtilitaireTmpModele, MetierModele). Les tables des référentiels sont celles de [D], dispotaille et colisgrille celles de [F].
 ALTER TABLE sous_famille ADD COLUMN no_groupe_taxe bigint, ADD COLUMN no_etiquette bigint, ADD COLUMN t_coderef integer NOT NULL DEFAULT 0;
 -- La classification des modèles est la sous-famille (modele.no_classification ; no_sous_famille en est l'autre nom).
 CREATE VIEW classification AS SELECT no_sous_famille AS no_classification, code_sous_famille AS code, libelle, t_coderef FROM sous_famille;

@@ -34,7 +34,7 @@ namespace Tests.Referencier
             var option = Opt(TImp.Disponibilite, Code_modele, Taille, TypeDispo, StockFounisseur, DateDispo);
             Importer(new IDispo(Replicateur(option), UserParams, option, "1", ""), "MOD1;M;2;15;01/06/2024");
 
-            Assert.Equal(new[] { "1|2|M|2|15|2024-06-01" }, Lignes("SELECT no_critmod, no_libtaille, libellefour, typedispo, stockfournisseur, to_char(datedispo, 'YYYY-MM-DD') FROM dispotaille"));
+            Assert.Equal(new[] { "1|2|M|2|15|2024-06-01" }, Lignes("SELECT no_critmod, no_libtaille, libellefour, typedispo, stockfourn, to_char(datedispo, 'YYYY-MM-DD') FROM dispotaille"));
         }
 
         [Fact]

@@ -24,8 +24,7 @@ namespace Tests.Referencier
                 INSERT INTO ref_marque (no_param_referencier, code_marque, no_marque) VALUES (1, 'MQA', 1);
                 INSERT INTO ref_collection (no_param_referencier, code_collection, no_collection) VALUES (1, 'E24F', 1);
                 INSERT INTO grille_taille (no_grille_taille, code_grille_taille, libelle) VALUES (1, 'G1', 'Adulte');
-                INSERT INTO grille_taille_libtaille (no_grille_taille, no_libtaille) VALUES (1, 1), (1, 2);
-                SELECT setval('modele_no_modele_seq', 10), setval('critmod_no_critmod_seq', 10), setval('code_no_code_seq', 10), setval('article_no_article_seq', 10);");
+                INSERT INTO grille_taille_libtaille (no_grille_taille, no_libtaille) VALUES (1, 1), (1, 2);");
         }
 
         Extracteur Importeur(OptionImp Option) => IModeleNew.CreateIModele(Replicateur(Option), UserParams, Option, "1", "1", "", "0", new List<string>(), false, "", true);
@@ -65,11 +64,11 @@ namespace Tests.Referencier
             Importer(FichierModele());
             Assert.True(CreerLesModeles());
 
-            Assert.Equal(new[] { "11|CHEM01|Chemise lin|1|1" }, Lignes("SELECT no_modele, code_modele, libelle, no_marque, no_grille_taille FROM modele WHERE no_modele > 1"));
-            Assert.Equal(new[] { "11|11|Rouge|1" }, Lignes("SELECT no_critmod, no_modele, n.libelle, no_collection FROM critmod JOIN niveau1 AS n USING(no_niveau1)"));
-            Assert.Equal(new[] { "1-1,1-2,2-1,2-2" }, Lignes("SELECT string_agg(no_magasin || '-' || no_libtaille, ',' ORDER BY 1) FROM article WHERE no_critmod = 11 AND pa_hc = 10 AND pva = 25"));
+            Assert.Equal(new[] { "101|CHEM01|Chemise lin|1|1" }, Lignes("SELECT no_modele, code_modele, libelle, no_marque, no_grille_taille FROM modele WHERE no_modele > 1"));
+            Assert.Equal(new[] { "101|101|Rouge|1" }, Lignes("SELECT no_critmod, no_modele, n.libelle, no_collection FROM critmod JOIN niveau1 AS n USING(no_niveau1)"));
+            Assert.Equal(new[] { "1-1,1-2,2-1,2-2" }, Lignes("SELECT string_agg(no_magasin || '-' || no_libtaille, ',' ORDER BY 1) FROM article WHERE no_critmod = 101 AND pa_hc = 10 AND pva = 25"));
             Assert.Equal(new[] { "3100000000015|1|1", "3100000000022|1|2" },
-                Lignes("SELECT c.code, c.type, cc.no_libtaille FROM code AS c JOIN critcode AS cc USING(no_code) JOIN dispotaille AS d USING(no_dispotaille) WHERE cc.no_critmod = 11 ORDER BY 1"));
+                Lignes("SELECT c.code, c.type, cc.no_libtaille FROM code AS c JOIN critcode AS cc USING(no_code) JOIN dispotaille AS d USING(no_dispotaille) WHERE cc.no_critmod = 101 ORDER BY 1"));
             Assert.Equal(new[] { "||False" }, Lignes("SELECT erreur, datemodele, auto_importation FROM tmpmodele"));
         }
 
@@ -80,12 +79,12 @@ namespace Tests.Referencier
             CreerLesModeles();
             var ctx = new RepGestionBase.ContexteMetier(Connection, UserParams);
 
-            IModeleNew.StructureModele modele = IModeleNew.LoadModele(ctx, 11);
+            IModeleNew.StructureModele modele = IModeleNew.LoadModele(ctx, 101);
             Assert.Equal("CHEM01|Chemise lin|1|Marque A|1|Adulte", string.Join("|", modele.Code_Modele, modele.LibelleModele, modele.Marque.No, modele.Marque.LibellePolaris, modele.GrilleTaille.No, modele.GrilleTaille.LibellePolaris));
-            IModeleNew.StructureModele critere = IModeleNew.LoadCritmod(ctx, 11, 2);
-            Assert.Equal("11|Rouge|1|10.0000|25.0000", string.Join("|", critere.No_CritMod, critere.Niveau1.LibellePolaris, critere.Collection.No, critere.PCF, critere.Pv));
+            IModeleNew.StructureModele critere = IModeleNew.LoadCritmod(ctx, 101, 2);
+            Assert.Equal("101|Rouge|1|10.0000|25.0000", string.Join("|", critere.No_CritMod, critere.Niveau1.LibellePolaris, critere.Collection.No, critere.PCF, critere.Pv));
             Assert.Equal(new[] { "m|3100000000022", "s|3100000000015" }, Array.ConvertAll(critere.Tailles, t => t.Taille + "|" + t.Gencod));
-            IModeleNew.StructureModele grille = IModeleNew.LoadModeleGrille(ctx, 11, new IModeleNew.StructureModele());
+            IModeleNew.StructureModele grille = IModeleNew.LoadModeleGrille(ctx, 101, new IModeleNew.StructureModele());
             Assert.Equal(new[] { "m", "s" }, Array.ConvertAll(grille.Tailles, t => t.Taille));
         }
 

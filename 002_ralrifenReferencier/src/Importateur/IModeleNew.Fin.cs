@@ -212,7 +212,7 @@ namespace mellaNia.Importateur
                 {
                     new Field("no_critmod", stModele.No_CritMod), new Field("no_libtaille", Convert.ToInt64(Grilles[stModele.GrilleTaille.No][taille.Taille].No_LibTaille)),
                     new Field("libellefour", taille.TailleFour), new Field("ftaille", taille.FTaille), new Field("typedispo", (int)taille.TypeDispo),
-                    new Field("datedispo", taille.DateDispo), new Field("stockfournisseur", taille.StockFourn), new Field("t_lastmodif", DateTime.Now),
+                    new Field("datedispo", taille.DateDispo), new Field("stockfourn", taille.StockFourn), new Field("t_lastmodif", DateTime.Now),
                 }));
             c.SendToReplicateur(instructions, RepPriorities.Normal, JobTypes.JobCommunication);
             c.Execute("UPDATE critcode AS cc SET no_dispotaille = d.no_dispotaille FROM dispotaille AS d WHERE d.no_critmod = cc.no_critmod AND d.no_libtaille = cc.no_libtaille AND cc.no_critmod = " + stModele.No_CritMod);
