@@ -8,7 +8,7 @@ using static mellaNia.Common.ChampDImportation;
 
 namespace Tests.Referencier
 {
-    /// <summary>L'importation des modèles vers la liste du showroom (tmpmodele), puis la création des modèles du showroom.</summary>
+    /// <summary>Les modèles importés vers la liste du showroom (tmpmodele), puis créés.</summary>
     public class ModelesTests : BaseDeTest
     {
         static readonly (ChampDImportation, int)[] Champs =
@@ -24,11 +24,10 @@ namespace Tests.Referencier
                 INSERT INTO ref_marque (no_param_referencier, code_marque, no_marque) VALUES (1, 'MQA', 1);
                 INSERT INTO ref_collection (no_param_referencier, code_collection, no_collection) VALUES (1, 'E24F', 1);
                 INSERT INTO grille_taille (no_grille_taille, code_grille_taille, libelle) VALUES (1, 'G1', 'Adulte');
-                INSERT INTO grille_taille_libtaille (no_grille_taille, no_libtaille) VALUES (1, 1), (1, 2);
-                SELECT setval('modele_no_modele_seq', 10), setval('critmod_no_critmod_seq', 10), setval('code_no_code_seq', 10), setval('article_no_article_seq', 10);");
+                INSERT INTO grille_taille_libtaille (no_grille_taille, no_libtaille) VALUES (1, 1), (1, 2);");
         }
 
-        IModeleNew Importeur(OptionImp Option) => (IModeleNew)IModeleNew.CreateIModele(Replicateur(Option), UserParams, Option, "1", "1", "", "0", new List<string>(), false, "", true);
+        Extracteur Importeur(OptionImp Option) => IModeleNew.CreateIModele(Replicateur(Option), UserParams, Option, "1", "1", "", "0", new List<string>(), false, "", true);
 
         void Importer(string Fichier) => Importeur(Option(TImp.Modele, "TXT", Champs, (OptionImportion.MagasinPolaris, "True"))).Importer(Fichier, Progress);
 
@@ -44,14 +43,14 @@ namespace Tests.Referencier
             Importer(FichierModele());
             Importer(FichierModele());
 
-            Assert.Equal(new[] { "CHEM01|Chemise lin|Rouge|1|2|1|1|1" }, Lignes(@"SELECT modele->>'Code_Modele', modele->>'LibelleModele', modele->'Niveau1'->>'LibellePolaris',
-                modele->'GrilleTaille'->>'No', jsonb_array_length(modele->'Tailles'), no_marque, no_collection, count(*) OVER () FROM tmpmodele"));
+            Assert.Equal(new[] { "CHEM01|Chemise lin|Rouge|1|1|1" }, Lignes(@"SELECT modele->>'Code_Modele', modele->>'LibelleModele', modele->'Niveau1'->>'LibellePolaris',
+                modele->'GrilleTaille'->>'No', no_marque, no_collection FROM tmpmodele"));
             Assert.Equal(new[] { "3100000000015|S|101|2", "3100000000022|M|102|1" }, Lignes(@"SELECT t->>'Gencod', t->>'Taille', c->>'CodeMagasin', c->>'Qte'
-                FROM tmpmodele, jsonb_array_elements(modele->'Tailles') AS t, jsonb_array_elements(t->'CdeMagasins') AS c ORDER BY 1"));
+                FROM tmpmodele, jsonb_array_elements(modele->'Tailles') t, jsonb_array_elements(t->'CdeMagasins') c ORDER BY 1"));
             Assert.Contains(Log.Lignes, l => l.StartsWith("Info : Modification du groupe : CHEM01"));
         }
 
-        /// <summary>Les lignes du showroom dont la date est posée (il y a plus d'une minute) deviennent des modèles.</summary>
+        /// <summary>Les lignes du showroom datées de plus d'une minute deviennent des modèles.</summary>
         bool CreerLesModeles()
         {
             Execute("UPDATE tmpmodele SET datemodele = now() - interval '2 minutes'");
@@ -65,15 +64,14 @@ namespace Tests.Referencier
             Importer(FichierModele());
             Assert.True(CreerLesModeles());
 
-            Assert.Equal(new[] { "11|CHEM01|Chemise lin|1|1" }, Lignes("SELECT no_modele, code_modele, libelle, no_marque, no_grille_taille FROM modele WHERE no_modele > 1"));
-            Assert.Equal(new[] { "11|11|Rouge|1" }, Lignes("SELECT no_critmod, no_modele, n.libelle, no_collection FROM critmod JOIN niveau1 AS n USING(no_niveau1)"));
-            Assert.Equal(new[] { "1|1|10.0000|25.0000", "1|2|10.0000|25.0000", "2|1|10.0000|25.0000", "2|2|10.0000|25.0000" },
-                Lignes("SELECT no_magasin, no_libtaille, pa_hc, pva FROM article WHERE no_critmod = 11 ORDER BY 1, 2"));
+            Assert.Equal(new[] { "101|CHEM01|Chemise lin|1|1" }, Lignes("SELECT no_modele, code_modele, libelle, no_marque, no_grille_taille FROM modele WHERE no_modele > 1"));
+            Assert.Equal(new[] { "101|101|Rouge|1" }, Lignes("SELECT no_critmod, no_modele, n.libelle, no_collection FROM critmod JOIN niveau1 AS n USING(no_niveau1)"));
+            Assert.Equal(new[] { "1-1,1-2,2-1,2-2" }, Lignes("SELECT string_agg(no_magasin || '-' || no_libtaille, ',' ORDER BY 1) FROM article WHERE no_critmod = 101 AND pa_hc = 10 AND pva = 25"));
             Assert.Equal(new[] { "3100000000015|1|1", "3100000000022|1|2" },
-                Lignes("SELECT c.code, c.type, cc.no_libtaille FROM code AS c JOIN critcode AS cc USING(no_code) JOIN dispotaille AS d USING(no_dispotaille) WHERE cc.no_critmod = 11 ORDER BY 1"));
+                Lignes("SELECT c.code, c.type, cc.no_libtaille FROM code AS c JOIN critcode AS cc USING(no_code) JOIN dispotaille AS d USING(no_dispotaille) WHERE cc.no_critmod = 101 ORDER BY 1"));
             Assert.Equal(new[] { "||False" }, Lignes("SELECT erreur, datemodele, auto_importation FROM tmpmodele"));
         }
-    
+
         [Fact]
         public void Chargement_RendLaStructureDesLignesCreees()
         {
@@ -81,13 +79,42 @@ namespace Tests.Referencier
             CreerLesModeles();
             var ctx = new RepGestionBase.ContexteMetier(Connection, UserParams);
 
-            IModeleNew.StructureModele modele = IModeleNew.LoadModele(ctx, 11);
+            IModeleNew.StructureModele modele = IModeleNew.LoadModele(ctx, 101);
             Assert.Equal("CHEM01|Chemise lin|1|Marque A|1|Adulte", string.Join("|", modele.Code_Modele, modele.LibelleModele, modele.Marque.No, modele.Marque.LibellePolaris, modele.GrilleTaille.No, modele.GrilleTaille.LibellePolaris));
-            IModeleNew.StructureModele critere = IModeleNew.LoadCritmod(ctx, 11, 2);
-            Assert.Equal("11|Rouge|1|10.0000|25.0000", string.Join("|", critere.No_CritMod, critere.Niveau1.LibellePolaris, critere.Collection.No, critere.PCF, critere.Pv));
+            IModeleNew.StructureModele critere = IModeleNew.LoadCritmod(ctx, 101, 2);
+            Assert.Equal("101|Rouge|1|10.0000|25.0000", string.Join("|", critere.No_CritMod, critere.Niveau1.LibellePolaris, critere.Collection.No, critere.PCF, critere.Pv));
             Assert.Equal(new[] { "m|3100000000022", "s|3100000000015" }, Array.ConvertAll(critere.Tailles, t => t.Taille + "|" + t.Gencod));
-            IModeleNew.StructureModele grille = IModeleNew.LoadModeleGrille(ctx, 11, new IModeleNew.StructureModele());
+            IModeleNew.StructureModele grille = IModeleNew.LoadModeleGrille(ctx, 101, new IModeleNew.StructureModele());
             Assert.Equal(new[] { "m", "s" }, Array.ConvertAll(grille.Tailles, t => t.Taille));
+        }
+
+        [Fact]
+        public void FichierEanCom_LesLignesLINDeviennentUnModeleDuShowroom()
+        {
+            var option = Option(TImp.Modele, "EDI", new[] { (Code_modele, 1), (Niveau1, 4), (Taille, 9), (Gencod, 10), (PA, 11), (PV, 12), (Marque, 14), (Collection, 15) });
+            string Lin(int n, string Gencod, string Taille) =>
+                $"LIN+{n}++{Gencod}:EN'PIA+5+PANT02:SA'PIA+5+MQA:GU'PIA+5+{Taille}:SZ'PIA+5+Bleu:CL'IMD+C+XX6+:::E24F'PRI+AAA:12::NTP'PRI+AAA:30::SRP'";
+            Importeur(option).Importer(Fichier("pricat.edi", "UNA:+.? '", "UNB+UNOC:3+FOURN+CLIENT+240502:1200+43'", "UNH+1+PRICAT:D:96A:UN:EAN008'", "BGM+9+CAT1+9'",
+                Lin(1, "3100000000039", "S"), Lin(2, "3100000000046", "M"), "UNS+S'", "UNT+20+1'", "UNZ+1+43'"), Progress);
+
+            Assert.Equal(new[] { "PANT02|Bleu|1|1|3100000000039 S 12.0 30.0,3100000000046 M 12.0 30.0" }, Lignes(@"SELECT modele->>'Code_Modele', modele->'Niveau1'->>'LibellePolaris', no_marque, no_collection,
+                (SELECT string_agg(concat_ws(' ', t->>'Gencod', t->>'Taille', COALESCE(t->>'PCF', modele->>'PCF'), COALESCE(t->>'Pv', modele->>'Pv')), ',' ORDER BY t->>'Gencod') FROM jsonb_array_elements(modele->'Tailles') AS t)
+                FROM tmpmodele"));
+        }
+
+        [Fact]
+        public void MarqueOuCollectionInconnueOuSansGrille_MessagesEtAucunModele()
+        {
+            Importer(FichierModele("VES01;Veste;Noir;S;3100000000053;40;90;ZZZ;E24F;101;1", "VES02;Veste;Noir;S;3100000000060;40;90;MQA;H99;101;1",
+                "VES03;Veste;Noir;XL;3100000000077;40;90;MQA;E24F;101;1"));
+            CreerLesModeles();
+
+            Assert.Contains("Error : Le code marque (ZZZ) n'est pas défini", Log.Lignes);
+            Assert.Contains("Error : Le code collection (H99) n'est pas défini", Log.Lignes);
+            Assert.Contains("Error : Aucune grille de taille ne contient les tailles (XL) du modèle VES03-Noir", Log.Lignes);
+            Assert.Equal(new[] { "VES03|VES03-Noir<br/>Erreur d'importation de : VES03-Noir<br/>16777319 : Grille de taille" }, Lignes("SELECT modele->>'Code_Modele', erreur FROM tmpmodele"));
+            Assert.Equal(1L, Valeur<long>("SELECT count(*) FROM modele"));
+            Assert.Equal(new[] { "ZZZ|" }, Lignes("SELECT code_marque, no_marque FROM ref_marque WHERE code_marque = 'ZZZ'"));
         }
     }
 }
