@@ -1,6 +1,12 @@
 -- Schéma de la base de l'ERP utilisée par le plug-in Referencier : les tables, colonnes et fonctions que ses requêtes
 -- et les stand-ins de l'hôte lisent ou écrivent. psql -f schema.sql sur une base vide.
 
+-- Les paramètres de l'hôte enregistrés dans la base (ParamLocation.InDataBase), par leur nom.
+CREATE TABLE parametre (
+    nom varchar(100) PRIMARY KEY,
+    valeur text
+);
+
 CREATE TABLE param_referencier (
     no_param_referencier bigserial PRIMARY KEY,
     libelle varchar(100),

@@ -108,16 +108,6 @@ namespace TemplateObjet
     }
 }
 
-namespace TemplateObjet
-{
-    /// <summary>Les paramètres de l'utilisateur lus par leur nom : aucun n'est réglé ici, chacun a sa valeur par défaut.</summary>
-    public static class ParamsValuesNommes
-    {
-        public static int GetInt32(this ParamsControl.IParamsValues UserParams, string Nom) => 0;
-        public static string GetString(this ParamsControl.IParamsValues UserParams, string Nom) => "";
-    }
-}
-
 namespace TemplateObjet.ParamsControl.LocalComportement
 {
     public partial class LocalComportementValues

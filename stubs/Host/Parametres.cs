@@ -11,17 +11,26 @@ namespace TemplateObjet.ParamsControl
     {
         LocalComportementValues LocalComportement { get; }
         SystemCaches.SystemCache SystemCache { get; }
+        /// <summary>La valeur du paramètre Nom enregistré dans la base (parametre) ; 0 ou "" s'il n'y est pas.</summary>
+        int GetInt32(string Nom);
+        string GetString(string Nom);
     }
 
     /// <summary>Paramètres de l'utilisateur, le cache système lisant la base de la connexion.</summary>
     public class ParamsValues : IParamsValues
     {
+        private readonly DbConnection _Connection;
+
         public ParamsValues(DbConnection SqlConnection)
         {
+            _Connection = SqlConnection;
             SystemCache = new SystemCaches.SystemCache(SqlConnection);
         }
         public LocalComportementValues LocalComportement { get; } = new LocalComportementValues();
         public SystemCaches.SystemCache SystemCache { get; }
+
+        public string GetString(string Nom) => new ContexteMetier(_Connection, this).SqlGet<string>("SELECT valeur FROM parametre WHERE nom = '{0}'", Nom.Replace("'", "''")) ?? "";
+        public int GetInt32(string Nom) => int.TryParse(GetString(Nom), out int valeur) ? valeur : 0;
     }
 
     public static class TypeParametre

@@ -83,7 +83,7 @@ namespace mellaNia.Common
         }
     }
 
-    /// <summary>La valeur d'une option : un TBool, un TBonMvt ou une chaîne.</summary>
+    /// <summary>La valeur d'une option : un TBool, un TBonMvt, un TypeMedia ou une chaîne.</summary>
     public class InfoOption
     {
         public object Donnee;
@@ -120,6 +120,8 @@ namespace mellaNia.Common
         {
             if (Option == OptionImportion.MvtRpBon)
                 return TBonMvt.LD;
+            if (Option == OptionImportion.TypeMedia)
+                return RepCommon.TypeMedia.Aucun;
             if (_OptionsTexte.Contains(Option) || Option.ToString().StartsWith("Construction"))
                 return "";
             return TBool.False;
