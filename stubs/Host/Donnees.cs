@@ -95,7 +95,9 @@ namespace RepGestionBase
         public NoReturns SendToReplicateur(Instruction Instruction, RepPriorities Priority, JobTypes JobType, object Contexte = null, bool Attente = false)
         {
             Instruction.Executer(this);
-            return new NoReturns();
+            var retour = new NoReturns();
+            retour.ListMagic.AddRange(Instruction.Magics);
+            return retour;
         }
     }
 }

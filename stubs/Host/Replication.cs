@@ -42,6 +42,8 @@ namespace RepGestionBase.Replication
     public abstract class Instruction
     {
         public abstract void Executer(ContexteMetier Contexte);
+        /// <summary>Les champs dont l'exécution a créé la valeur (MagicField).</summary>
+        public virtual IEnumerable<Field> Magics => Enumerable.Empty<Field>();
     }
 
     public class Instructions : Instruction
@@ -50,6 +52,7 @@ namespace RepGestionBase.Replication
         public int Count => _Liste.Count;
         public void Add(Instruction Instruction) => _Liste.Add(Instruction);
         public void Clear() => _Liste.Clear();
+        public override IEnumerable<Field> Magics => _Liste.SelectMany(i => i.Magics);
         public override void Executer(ContexteMetier Contexte)
         {
             foreach (Instruction instruction in _Liste)
@@ -67,6 +70,7 @@ namespace RepGestionBase.Replication
         }
         public string Table { get; }
         public Fields Fields { get; } = new Fields();
+        public override IEnumerable<Field> Magics => Fields.OfType<MagicField>();
 
         /// <summary>UPDATE ... WHERE Condition ; sans ligne mise à jour et avec Inserer, INSERT.</summary>
         protected void UpdateOuInsert(ContexteMetier Contexte, string Condition, object[] ValeursCondition, bool Inserer)
