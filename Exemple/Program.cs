@@ -11,6 +11,9 @@ namespace Exemple
     ///   port ipp|ip|lpt adresse-ou-chemin fichier [titre]   imprime le fichier sur le port
     ///   partage ipp|ip|lpt adresse-ou-chemin fichier1 fichier2   deux ports ouverts sur le même nom : un seul envoi à la dernière fermeture
     ///   testport uri-ipp                                     lance TOptionIPP.TestPort()
+    ///   plugin                                               ce que le plug-in Referencier déclare à l'hôte
+    ///   tache libellé arguments.xml                          lance une tâche planifiée du plug-in sur la base (REFERENCIER_DB)
+    ///   showroom                                             crée les modèles de la liste du showroom
     /// </summary>
     internal static class Program
     {
@@ -26,10 +29,17 @@ namespace Exemple
                         return Partager(args[1], args[2], args[3], args[4]);
                     case "testport" when args.Length >= 2:
                         return TesterPort(args[1]);
+                    case "plugin":
+                        return Hote.Plugin();
+                    case "tache" when args.Length >= 3:
+                        return Hote.Tache(args[1], args[2]);
+                    case "showroom":
+                        return Hote.Showroom();
                     default:
                         Console.Error.WriteLine("usage: Exemple port ipp|ip|lpt <adresse-ou-chemin> <fichier> [titre]");
                         Console.Error.WriteLine("       Exemple partage ipp|ip|lpt <adresse-ou-chemin> <fichier1> <fichier2>");
                         Console.Error.WriteLine("       Exemple testport <uri-ipp>");
+                        Console.Error.WriteLine("       Exemple plugin | tache <libellé> <arguments.xml> | showroom");
                         return 1;
                 }
             }

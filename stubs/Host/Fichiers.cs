@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Net;
 using System.Xml.Serialization;
 using logger;
@@ -36,7 +37,7 @@ namespace NetworkLayer.Utilitaires
             public DateTime Date;
         }
 
-        private Uri Adresse(string Fichier) => new Uri($"ftp://{URL.Host}:{URL.Port}/{URL.Path.Trim('/')}/{Fichier}".Replace("//" + Fichier, "/" + Fichier));
+        private Uri Adresse(string Fichier) => new Uri($"ftp://{URL.Host}:{URL.Port}/" + string.Join("/", new[] { URL.Path.Trim('/'), Fichier }.Where(p => p != "")));
 
         private FtpWebRequest Creer(ProgressTraitment Source, string Fichier, string Methode)
         {

@@ -41,7 +41,8 @@ namespace ralrifen_Systeme.Utilitaire
 
         public MetierSequencePhoto(IParamsValues UserParams) { _UserParams = UserParams; }
 
-        /// <summary>Les nouvelles photos prennent les rangs qui suivent les photos gardées, plutôt que celui qui leur est donné.</summary>
+        /// <summary>Les nouvelles photos prennent les rangs qui suivent les photos gardées, plutôt que celui qui leur est donné
+        /// (une photo ajoutée à un rang donné remplace celle qui l'occupait).</summary>
         public bool ForceCalculIndex { get; set; }
 
         public static ImageFormat GetImageFormat(string Fichier)
@@ -94,6 +95,7 @@ namespace ralrifen_Systeme.Utilitaire
                 object noPhoto = Contexte.SQLReader(string.Format("INSERT INTO photo (nom, md5, size, typemedia, donnees) VALUES ({0}, {1}, {2}, {3}, decode({4}, 'base64')) RETURNING no_photo",
                     StringSQL.Litteral(Path.GetFileName(photo.Fichier)), StringSQL.Litteral(Md5Hash.HexaHash(octets)), octets.Length, (int)photo.Type, StringSQL.Litteral(System.Convert.ToBase64String(octets))));
                 int rang = ForceCalculIndex || photo.Index == null ? index++ : photo.Index.Value;
+                Contexte.Execute($"DELETE FROM listesequencephoto WHERE no_sequencephoto = {_No_SequencePhoto} AND index = {rang}");
                 Contexte.Execute($"INSERT INTO listesequencephoto (no_sequencephoto, no_photo, index) VALUES ({_No_SequencePhoto}, {noPhoto}, {rang})");
             }
             if (_Lien.HasValue)

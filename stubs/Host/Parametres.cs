@@ -25,6 +25,7 @@ namespace TemplateObjet.ParamsControl
         {
             _Connection = SqlConnection;
             SystemCache = new SystemCaches.SystemCache(SqlConnection);
+            LocalComportement.CollectionDefaut = GetString("CollectionDefaut");
         }
         public LocalComportementValues LocalComportement { get; } = new LocalComportementValues();
         public SystemCaches.SystemCache SystemCache { get; }

@@ -520,6 +520,7 @@ ORDER BY lsp.index", No_CritMod);
                             testmodification = true;
                             return;
                         }
+                        cpt++;
                     }
                     else
                     {
