@@ -6,6 +6,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 using logger;
 using TemplateObjet;
@@ -54,14 +55,15 @@ namespace NetworkLayer.Utilitaires
 
         public void Login(ProgressTraitment Source) => Requete(Source, "", WebRequestMethods.Ftp.PrintWorkingDirectory).Close();
 
+        /// <summary>Les fichiers du dossier (LIST, sans les sous-dossiers), avec leur date de modification (MDTM).</summary>
         public InfoFileFTP[] GetFileListAll(ProgressTraitment Source)
         {
             var noms = new List<string>();
-            using (var reponse = Requete(Source, "", WebRequestMethods.Ftp.ListDirectory))
+            using (var reponse = Requete(Source, "", WebRequestMethods.Ftp.ListDirectoryDetails))
             using (var lecteur = new StreamReader(reponse.GetResponseStream()))
                 for (string ligne = lecteur.ReadLine(); ligne != null; ligne = lecteur.ReadLine())
-                    if (ligne != "")
-                        noms.Add(System.IO.Path.GetFileName(ligne));
+                    if (ligne.StartsWith("-"))
+                        noms.Add(Regex.Match(ligne, @"^(\S+\s+){8}(.*)$").Groups[2].Value);
             return noms.ConvertAll(nom =>
             {
                 using (var reponse = Requete(Source, nom, WebRequestMethods.Ftp.GetDateTimestamp))

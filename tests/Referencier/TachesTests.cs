@@ -1,9 +1,16 @@
 using System;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using mellaNia;
 using mellaNia.Common;
 using mellaNia.Importateur;
 using mellaNia.TacheCron;
+using PlugIns;
 using RepGestionBase;
+using TemplateObjet.ParamsControl;
 using Xunit;
 using static mellaNia.Common.ChampDImportation;
 
@@ -48,6 +55,100 @@ namespace Tests.Referencier
             Execute("DELETE FROM ligcde; DELETE FROM entcde WHERE tag = 'cde2'");
             Commandes(Option(TImp.Commande, "EDI", new[] { (Magasin, 2), (Gencod, 3), (Qte, 4), (PA, 5), (PV, 6), (DateLiv, 7), (EnteteCde, 8) }, Polaris, TypeDate), fichier);
             Assert.Equal(avant, Lignes(lignes));
+        }
+    
+
+        [Fact]
+        public void PlugInfos_DeclareSesParametresEtSesTroisTaches()
+        {
+            var plugin = new PlugInfos();
+            var parametres = new ParamsSet();
+            plugin.SetParamsList(parametres);
+
+            Assert.Equal("ralrifen-Referencier", plugin.Name);
+            Assert.Equal(new[] { IOLicence.IOLicenceOptions.mellaNia }, plugin.LicenceNeed);
+            Assert.Contains(parametres.Categories, c => c.Id == "OptionImportation" && c.Parent == "OptionsGenerales");
+            Assert.Equal(new[] { "ParamsGTSousFamille", "ParamsEtipSousFamille", "ParamsSaisonSousFamille" }, parametres.Params.Select(p => p.Nom));
+            Assert.Equal(new[] { typeof(TacheCronImportation), typeof(TacheCronExportEDI), typeof(TacheCronPhotoParDossier) },
+                plugin.Entries.OfType<PluginCronTache>().Select(e => e.TypeTache));
+            Assert.All(plugin.Entries.OfType<PluginCronTache>(), e => Assert.Equal(2, e.Droits.Length));
+        }
+
+        /// <summary>La tâche Importations sur un dossier : les paramètres du référencier, puis chaque fichier à son importateur.</summary>
+        [Fact]
+        public void Importations_DuDossier_ChaqueFichierASonImportateur_ArchiveEtSuppression()
+        {
+            string source = Dossier(), archive = Dossier();
+            File.WriteAllLines(Path.Combine(source, "referencier.txt"), new[] { "Magasin;Magasin;1", "Magasin;Libelle;2", "RecCde;Magasin;1", "RecCde;Gencod;2", "RecCde;Qte;3", "RecCde;MagasinPolaris;True", "Client;Code_Client;1" });
+            File.WriteAllLines(Path.Combine(source, "magasins.csv"), new[] { "M2;Lyon" });
+            using (var zip = ZipFile.Open(Path.Combine(source, "magasins.zip"), ZipArchiveMode.Create))
+                using (var entree = new StreamWriter(zip.CreateEntry("magasins-zip.csv").Open()))
+                    entree.WriteLine("M3;Nantes");
+            File.WriteAllLines(Path.Combine(source, "receptions.csv"), new[] { "M1;3000000000011;2" });
+            File.WriteAllLines(Path.Combine(source, "clients.csv"), new[] { "C1" });
+            Execute("INSERT INTO parametre VALUES ('CollectionDefaut', '1')");
+
+            var sortie = new TacheCronImportation { LastExecutionWithoutError = DateTime.Now }.Lancer(Contexte(), new StringReader($@"<CronArgsImportation>
+                <No_Param_Referencier>1</No_Param_Referencier><URL Path=""{source}"" /><NameFiles>*.txt;*.csv;*.zip</NameFiles>
+                <Archive>true</Archive><CheminArchive>{archive}</CheminArchive><DeleteServeur>true</DeleteServeur>
+                <TypeImportations>Referencier Magasin Client RecCde</TypeImportations><TypeFileImport>
+                <ImportFile TImp=""Referencier"" TypeFile=""referencier*"" /><ImportFile TImp=""Magasin"" TypeFile=""magasins*.csv"" />
+                <ImportFile TImp=""Client"" TypeFile=""clients*"" /><ImportFile TImp=""RecCde"" TypeFile=""receptions*"" /></TypeFileImport>
+                <No_Magasin>1</No_Magasin></CronArgsImportation>"));
+
+            Assert.Equal(new[] { "M1|Magasin 1", "M2|Lyon", "M3|Nantes" }, Lignes("SELECT code_magasin, libelle FROM magasin ORDER BY 1"));
+            Assert.Equal(new[] { "1|2" }, Lignes("SELECT e.no_magasin, d.qt_liv FROM entmvt e JOIN ligmvt USING(no_entmvt) JOIN detmvt d USING(no_ligmvt)"));
+            Assert.Empty(Directory.GetFiles(source));
+            Assert.Equal(5, ZipFile.OpenRead(Assert.Single(Directory.GetFiles(archive))).Entries.Count);
+            // la licence ne permet pas l'importation des clients : le fichier est laissé, la tâche est en erreur
+            Assert.Empty(Lignes("SELECT * FROM client"));
+            Assert.True(sortie.IsError);
+            Assert.Contains("Votre licence ne vous permet pas d'importer les clients", File.ReadAllText(sortie.Message.Substring(sortie.Message.IndexOf(": ") + 2)));
+        }
+    
+
+        /// <summary>La tâche Importations par FTP (REFERENCIER_FTP, vsftpd sur cette machine) : les fichiers plus anciens que la dernière exécution ne sont pas repris.</summary>
+        [Fact]
+        public void Importations_ParFTP_SansRetelechargerLesAnciens_SupprimeLesFichiersPris()
+        {
+            var ftp = new Uri(Environment.GetEnvironmentVariable("REFERENCIER_FTP") ?? "ftp://ftpref:ftpref@127.0.0.1:2121/home/ftpref");
+            string dossier = ftp.AbsolutePath, prefixe = "magasins-" + Guid.NewGuid().ToString("N");
+            File.WriteAllLines(Path.Combine(dossier, prefixe + "-ancien.csv"), new[] { "M8;Ancien" });
+            File.SetLastWriteTime(Path.Combine(dossier, prefixe + "-ancien.csv"), DateTime.Now.AddDays(-10));
+            File.WriteAllLines(Path.Combine(dossier, prefixe + "-nouveau.csv"), new[] { "M7;Nouveau" });
+            Execute($"UPDATE param_referencier SET options = '{Option(TImp.Magasin, "TXT", new[] { (Magasin, 1), (Libelle, 2) }).ToXml().Replace("'", "''")}'");
+            string[] compte = ftp.UserInfo.Split(':');
+
+            new TacheCronImportation { LastExecutionWithoutError = DateTime.Now }.Lancer(Contexte(), new StringReader($@"<CronArgsImportation>
+                <No_Param_Referencier>1</No_Param_Referencier><URL Host=""{ftp.Host}"" Port=""{ftp.Port}"" Path="""" Utilisateur=""{compte[0]}"" MotDePasse=""{compte[1]}"" />
+                <NameFiles>{prefixe}*</NameFiles><NonReTelechargement>true</NonReTelechargement><DeleteServeur>true</DeleteServeur><TypeImportations>Magasin</TypeImportations>
+                <TypeFileImport><ImportFile TImp=""Magasin"" TypeFile=""{prefixe}*"" /></TypeFileImport></CronArgsImportation>"));
+
+            Assert.Equal(new[] { "M1", "M7" }, Lignes("SELECT code_magasin FROM magasin ORDER BY 1"));
+            Assert.Equal(new[] { prefixe + "-ancien.csv" }, Directory.GetFiles(dossier, prefixe + "*").Select(Path.GetFileName));
+            File.Delete(Path.Combine(dossier, prefixe + "-ancien.csv"));
+        }
+
+        /// <summary>La tâche Importation de photos : les images nommées d'après FormeNom vont, réduites, à la séquence de photos de leur critère.</summary>
+        [Fact]
+        public void Photos_DuDossier_ALaSequenceDuCritere_UneSeuleFoisSiInchangees()
+        {
+            string source = Dossier();
+            foreach (var (nom, largeur) in new[] { ("mod1_1.png", 1200), ("mod1_2.png", 300), ("inconnu_1.png", 100) })
+                using (var image = new Bitmap(largeur, 200))
+                    image.Save(Path.Combine(source, nom), ImageFormat.Png);
+            Execute("UPDATE modele SET code_modele = 'mod1'");
+            string arguments = $"<CronArgsPhotoParDossier><URL Path=\"{source}\" /><NameFiles>*.png</NameFiles><FormeNom>&lt;modele&gt;_&lt;ordre&gt;.png</FormeNom><TypeMedia>Photo</TypeMedia></CronArgsPhotoParDossier>";
+
+            var sortie = new TacheCronPhotoParDossier { LastExecutionWithoutError = DateTime.Now }.Lancer(Contexte(), new StringReader(arguments));
+            new TacheCronPhotoParDossier { LastExecutionWithoutError = DateTime.Now }.Lancer(Contexte(), new StringReader(arguments));
+
+            Assert.Equal(new[] { "1|mod1_1.png", "2|mod1_2.png" }, Lignes("SELECT l.index, p.nom FROM critmod AS c JOIN listesequencephoto AS l USING(no_sequencephoto) JOIN photo AS p USING(no_photo) ORDER BY 1"));
+            Assert.Equal(2L, Valeur<long>("SELECT count(*) FROM photo"));
+            using (var image = Image.FromStream(new MemoryStream(Valeur<byte[]>("SELECT donnees FROM photo WHERE nom = 'mod1_1.png'"))))
+                Assert.Equal(800, image.Width);
+            Assert.True(sortie.IsError);
+            Assert.Contains("Aucun modèle trouvé pour les photos : <br/>inconnu_1.png", File.ReadAllText(sortie.Message.Substring(sortie.Message.IndexOf(": ") + 2)));
         }
     }
 }
