@@ -434,4 +434,4 @@ CREATE TABLE listesequencephoto (no_sequencephoto bigint, no_photo bigint, index
 -- Messages système (UMessage) et profils abonnés aux alertes.
 CREATE TABLE profil (no_profil bigserial PRIMARY KEY, nom varchar(100));
 CREATE TABLE profil_alerte (no_profil bigint, typeinfosyst integer);
-CREATE TABLE umessage (no_umessage bigserial PRIMARY KEY, expediteur varchar(100), destinataires text, sujet varchar(255), resume text, corps text);
+CREATE TABLE umessage (no_umessage bigserial PRIMARY KEY, expediteur varchar(100), destinataires text, sujet varchar(255), resume text, corps text, piecesjointes text);

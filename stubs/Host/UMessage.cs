@@ -16,18 +16,19 @@ namespace ralrifen_Systeme.IMail
     public class UMessage
     {
         private readonly List<string> _Destinataires = new List<string>();
+        private readonly List<string> _PiecesJointes = new List<string>();
         public string BigBody { get; set; } = "";
         public string SmallBody { get; set; } = "";
         public string Subject { get; set; } = "";
 
         public void AddRecipients(string[] Destinataires) => _Destinataires.AddRange(Destinataires);
-        public void AddAttachment(UMessageAttachment PieceJointe) { }
+        public void AddAttachment(UMessageAttachment PieceJointe) => _PiecesJointes.Add(PieceJointe.Nom);
 
         /// <summary>Envoie le message : il est écrit dans umessage.</summary>
         public void SendNow(ContexteMetier Contexte, string Expediteur, bool Html, bool Immediat)
-            => Contexte.Execute(string.Format("INSERT INTO umessage (expediteur, destinataires, sujet, resume, corps) VALUES ({0}, {1}, {2}, {3}, {4})",
+            => Contexte.Execute(string.Format("INSERT INTO umessage (expediteur, destinataires, sujet, resume, corps, piecesjointes) VALUES ({0}, {1}, {2}, {3}, {4}, {5})",
                 StringSQL.Litteral(Expediteur), StringSQL.Litteral(string.Join(";", _Destinataires)), StringSQL.Litteral(Subject),
-                StringSQL.Litteral(SmallBody), StringSQL.Litteral(BigBody)));
+                StringSQL.Litteral(SmallBody), StringSQL.Litteral(BigBody), StringSQL.Litteral(string.Join(";", _PiecesJointes))));
     }
 }
 

@@ -74,7 +74,7 @@ namespace mellaNia.Common
         ecotaxe, garantielegale, garantiedure, qteEclatShowroom, qteCdeShowroom, dateCdeShowroom, EnteteCdeShowroom,
         ZoneModele, ZoneCritmod, TagCritMod, StockAlert, Poids, Photo, PaysOrigine, Longueur, Largeur, Hauteur, Libellefour, CodeDouane,
         libelleRFS, libelleRFS2, libelleRFS3, libelleRFS4, TypeDispo, TypeDispoPack, DateDispo, DateDispoPack, DateMEP, StockFounisseur,
-        Remise, MCodeRef, CCodeRef, Groupe3, FCoef,
+        Remise, MCodeRef, CCodeRef, Groupe3, FCoef, GencodBis,
         Libelle,
         Code_Client, Nom, Prenom, Adresse, CodePostal, Ville, Telephone, Email, Montant, DateDebut, DateFin, Description,
         // [C] les propriétés des critères et des modèles (IModeleNew)

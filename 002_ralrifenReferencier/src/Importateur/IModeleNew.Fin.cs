@@ -125,9 +125,6 @@ namespace mellaNia.Importateur
             return code;
         }
 
-        /// <summary>Le second code barre de la ligne : aucun champ ne le porte.</summary>
-        private string GencodBis(string Ligne) => "";
-
         private GroupRef _Pays(ContexteMetier c, string Pays)
         {
             if (!_DicPays.ContainsKey(Pays))

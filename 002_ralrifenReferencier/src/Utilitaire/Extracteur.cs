@@ -143,6 +143,9 @@ namespace mellaNia.Utilitaire
             return Nettoyer ? champ.Champ : champ.ChampBrut;
         }
 
+        /// <summary>Le second code barre de la ligne (champ GencodBis).</summary>
+        protected string GencodBis(string Ligne) => _InfoImportation[ChampDImportation.GencodBis].Champ;
+
         /// <summary>Le numéro du magasin de code CodeMagasin, "" s'il n'existe pas.</summary>
         protected string NoMagasin(ProgressTraitment Source, string CodeMagasin)
         {
