@@ -112,7 +112,14 @@ namespace Port
         public MemoryStream MemoryStream;
         public bool IsErreur;
         public TcpClient tcpClient;
-        public Stream stream;
+        private Stream _stream;
+
+        /// <summary>Le flux du port : celui du périphérique ouvert, sinon celui de la connexion TCP.</summary>
+        public Stream stream
+        {
+            get { return _stream ?? tcpClient?.GetStream(); }
+            set { _stream = value; }
+        }
 
         public DonneePort()
         {

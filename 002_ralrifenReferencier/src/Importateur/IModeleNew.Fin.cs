@@ -90,7 +90,7 @@ namespace mellaNia.Importateur
             });
             Cle = Cle + "-" + Code;
             if (groupe.No == null)
-                _NonDefini(Code, Err, ref Open, Table, Colonne, MsgNonDefini, DicInstruction);
+                _NonDefini(Code, Err, Table, Colonne, MsgNonDefini, DicInstruction ?? _DicInstruction);
             return groupe;
         }
 
@@ -101,19 +101,8 @@ namespace mellaNia.Importateur
             Cle = Cle + "-" + Code;
             if (libelle != null)
                 return libelle.ToString();
-            _NonDefini(Code, Err, ref Open, Table, Colonne, MsgNonDefini, DicInstruction);
+            _NonDefini(Code, Err, Table, Colonne, MsgNonDefini, DicInstruction ?? _DicInstruction);
             return Libelle;
-        }
-
-        private void _NonDefini(string Code, List<string> Err, ref bool Open, string Table, string Colonne, string MsgNonDefini, Dictionary<string, InstInsertToUpdateMagic> DicInstruction)
-        {
-            Open = true;
-            if (Err.Contains(Code))
-                return;
-            Err.Add(Code);
-            MessageErr(string.Format(MsgNonDefini, Code));
-            (DicInstruction ?? _DicInstruction)[Code] = new InstInsertToUpdateMagic(Table, new[] { Colonne, "no_param_referencier" },
-                new[] { new Field(Colonne, Code), new Field("no_param_referencier", _No_Param_Referencier) });
         }
 
         /// <summary>Le code RFS (sous-famille) de la ligne, à la taille de la colonne.</summary>

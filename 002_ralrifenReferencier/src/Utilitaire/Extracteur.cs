@@ -117,18 +117,23 @@ namespace mellaNia.Utilitaire
             string no = _IExtracteur.DonneeMoiLeNoDe(Source, string.Format(RequeteFormat, Code.Replace("'", "''"), _No_Param_Referencier));
             if (_AModifier(no))
                 return no;
-            if (!Err.Contains(Code))
-            {
-                Err.Add(Code);
-                MessageErr(LoadPack.StringFormat(MsgNonDefini, Code));
-                var instruction = new InstInsertToUpdateMagic(RefTable, new[] { RefChamp, "no_param_referencier" },
-                    new[] { new Field(RefChamp, Code), new Field("no_param_referencier", _No_Param_Referencier) });
-                if (DicInstruction != null)
-                    DicInstruction[RefTable + "-" + Code] = instruction;
-                else
-                    _Instructions.Add(instruction);
-            }
+            _NonDefini(Code, Err, RefTable, RefChamp, MsgNonDefini, DicInstruction);
             return "";
+        }
+
+        /// <summary>Signale une fois le code non défini, et ajoute sa correspondance à compléter à DicInstruction (sous le code) ou aux instructions.</summary>
+        protected void _NonDefini(string Code, List<string> Err, string RefTable, string RefChamp, string MsgNonDefini, Dictionary<string, InstInsertToUpdateMagic> DicInstruction)
+        {
+            if (Err.Contains(Code))
+                return;
+            Err.Add(Code);
+            MessageErr(LoadPack.StringFormat(MsgNonDefini, Code));
+            var instruction = new InstInsertToUpdateMagic(RefTable, new[] { RefChamp, "no_param_referencier" },
+                new[] { new Field(RefChamp, Code), new Field("no_param_referencier", _No_Param_Referencier) });
+            if (DicInstruction != null)
+                DicInstruction[Code] = instruction;
+            else
+                _Instructions.Add(instruction);
         }
 
         protected bool _AModifier(string No) => !string.IsNullOrEmpty(No) && No != "%nil%" && No != "0";

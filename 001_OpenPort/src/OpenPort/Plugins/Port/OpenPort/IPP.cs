@@ -681,7 +681,6 @@ namespace Port
             try
             {
                 _DonneePort.tcpClient = new System.Net.Sockets.TcpClient(Uri.Host, Uri.Port);
-                _DonneePort.stream = _DonneePort.tcpClient.GetStream();
                 _DonneePort._Open = true;
             }
             catch
@@ -786,7 +785,6 @@ namespace Port
 
                                                     Uri uriImprimante = _OptionIP.GetUri();
                                                     _DonneePort.tcpClient = new System.Net.Sockets.TcpClient(uriImprimante.Host, uriImprimante.Port);
-                                                    _DonneePort.stream = _DonneePort.tcpClient.GetStream();
 
                                                     continue; // Retourner au début de la boucle
                                                 }
