@@ -52,9 +52,9 @@ namespace mellaNia.Importateur
 
         protected override void Fin(ProgressTraitment Source)
         {
-            _ToBeContinue = CptError == 0;
-            if (_ToBeContinue)
+            if (CptError == 0)
                 OptionImp = _Lue;
+            base.Fin(Source);
         }
 
         public override void Enregistrement(ProgressTraitment Source)

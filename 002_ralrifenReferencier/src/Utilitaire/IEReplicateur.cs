@@ -14,7 +14,6 @@ namespace mellaNia.Utilitaire
     /// <summary>L'hôte des importations des tâches planifiées : la base du réplicateur, les paramètres du référencier, le journal de la tâche.</summary>
     public class IEReplicateur : IExtracteur
     {
-        private readonly ProgressTraitment _ProgressTraitment;
         private readonly RepEnvironment _RepEnvironment;
         private readonly IParamsValues _UserParams;
         private InfoTables _InfoTables;
@@ -22,7 +21,6 @@ namespace mellaNia.Utilitaire
 
         public IEReplicateur(ProgressTraitment ProgressTraitment, DbConnection SqlConnection, RepEnvironment RepEnvironment, string No_Param_Referencier)
         {
-            _ProgressTraitment = ProgressTraitment;
             this.SqlConnection = SqlConnection;
             _RepEnvironment = RepEnvironment;
             _UserParams = new ParamsValues(SqlConnection);
@@ -43,12 +41,13 @@ namespace mellaNia.Utilitaire
 
         public void SendToReplicateur(ProgressTraitment Source, Instruction Instruction) => CreateContexteMetier(Source).SendToReplicateur(Instruction, RepPriorities.Normal, JobTypes.Auto);
 
-        public string DonneeMoiLeNoDe(ProgressTraitment Source, string Sql) => CreateContexteMetier(Source).SqlGet<string>(Sql.Replace("{", "{{").Replace("}", "}}")) ?? "";
+        public string DonneeMoiLeNoDe(ProgressTraitment Source, string Sql) => Convert.ToString(CreateContexteMetier(Source).SQLReader(Sql), System.Globalization.CultureInfo.InvariantCulture);
 
         public void Message(string Message) => _Log.Info(Message);
         public void Warning(string Message) => _Log.Warning(Message);
         public void Erreur(string Message) => _Log.Error(Message);
         public void WriteException(Exception Exception) => _Log.Error(Exception.Message, Exception);
-        public string TmpPath => System.IO.Path.GetTempPath();
+        /// <summary>Le dossier des fichiers temporaires du réplicateur.</summary>
+        public string TmpPath => _RepEnvironment.Daemon.Config.TmpExePath;
     }
 }
