@@ -60,16 +60,22 @@ namespace mellaNia.TacheCron
                         commande.Lignes.Add(new[] { data.DataReader.GetString(5), data.DataReader.GetString(6), Montant(data.DataReader.GetDecimal(7)), Montant(data.DataReader.GetDecimal(8)) });
                     });
 
-                    string dossier = Path.Combine(ctx.Daemon.Config.TmpExePath, "export-" + ctx.Daemon.Licence.Name + "-" + NoTache);
+                    bool ftp = _Configuration.URL.Host != "";
+                    string dossier = ftp ? Path.Combine(ctx.Daemon.Config.TmpExePath, "export-" + ctx.Daemon.Licence.Name + "-" + NoTache) : _Configuration.URL.Path;
                     Directory.CreateDirectory(dossier);
+                    var fichiers = new List<string>();
                     foreach (Commande commande in commandes.Values)
                     {
                         string nom = LoadPack.StringFormat("ORDERS-{0}.edi", commande.No);
                         File.WriteAllText(Path.Combine(dossier, nom), Message(commande), Encoding.ASCII);
-                        Depose(ctx, dossier, nom);
+                        fichiers.Add(nom);
                         ctx.Logs.Info(LoadPack.StringFormat("Exportation de la commande {0} : {1}", commande.Tag, nom));
                     }
-                    Directory.Delete(dossier, true);
+                    if (ftp)
+                    {
+                        Depose(ctx, dossier, fichiers);
+                        Directory.Delete(dossier, true);
+                    }
                     ctx.Logs.Info(LoadPack.StringFormat("{0} commande(s) exportée(s)", commandes.Count));
                 }
                 catch (Exception e)
@@ -118,24 +124,20 @@ namespace mellaNia.TacheCron
             return message.ToString();
         }
 
-        /// <summary>Dépose le fichier sur le serveur FTP, ou le copie dans le dossier, de l'URL des arguments.</summary>
-        private void Depose(ContexteReplicateur ctx, string Dossier, string Nom)
+        /// <summary>Dépose les fichiers du dossier sur le serveur FTP de l'URL des arguments.</summary>
+        private void Depose(ContexteReplicateur ctx, string Dossier, List<string> Fichiers)
         {
-            if (_Configuration.URL.Host != "")
+            var ftpclient = new FtpClient(ctx.Daemon.Config.Proxy) { URL = _Configuration.URL };
+            ftpclient.Login(ctx.ProgressTraitment);
+            try
             {
-                var ftpclient = new FtpClient(ctx.Daemon.Config.Proxy) { URL = _Configuration.URL };
-                ftpclient.Login(ctx.ProgressTraitment);
-                try
-                {
-                    ftpclient.Upload(ctx.ProgressTraitment, Path.Combine(Dossier, Nom), Nom);
-                }
-                finally
-                {
-                    ftpclient.Close();
-                }
+                foreach (string nom in Fichiers)
+                    ftpclient.Upload(ctx.ProgressTraitment, Path.Combine(Dossier, nom), nom);
             }
-            else
-                File.Copy(Path.Combine(Dossier, Nom), Path.Combine(_Configuration.URL.Path, Nom), true);
+            finally
+            {
+                ftpclient.Close();
+            }
         }
     }
 }
