@@ -40,20 +40,8 @@ namespace mellaNia.Importateur
 
 		public override void Enregistrement(ProgressTraitment Source)
 		{
-			ContexteMetier metier = IExtracteur.CreateContexteMetier(Source);
-			metier.Transaction(true);
-			try
-			{
-				metier.SendToReplicateur(_Lignes, RepPriorities.Entity, JobTypes.Auto);
-				metier.SendToReplicateur(AddControlFile(), RepPriorities.Entity, JobTypes.Auto);
-				metier.Commit();
-				IExtracteur.Message(LoadPack.StringFormat("{0} ligne(s) enregistrée(s)", _Lignes.Count));
-			}
-			catch(Exception e)
-			{
-				metier.RollBack();
-				throw new Exception("RollBack", e);
-			}
+			EnTransaction(Source, metier => metier.SendToReplicateur(_Lignes, RepPriorities.Entity, JobTypes.Auto));
+			IExtracteur.Message(LoadPack.StringFormat("{0} ligne(s) enregistrée(s)", _Lignes.Count));
 		}
 
 		/// <summary>Crée ou met à jour la ligne de Table qui a les valeurs des colonnes Cles ; les champs inactifs (null) sont ignorés.</summary>
@@ -71,24 +59,7 @@ namespace mellaNia.Importateur
 
 		protected Field Nombre(string Colonne, ChampDImportation Champ) => this.Champ(Champ).Actif ? new Field(Colonne, this.Champ(Champ).ChampNumeric) : null;
 
-		protected Field Date(string Colonne, ChampDImportation Champ) =>
-			this.Champ(Champ).Actif && this.Champ(Champ).Champ != "" ? new Field(Colonne, DeFormatDate(this.Champ(Champ).Champ, OptionImportion.TypeDate)) : null;
-
-		/// <summary>Le magasin de la ligne (code de l'ERP avec MagasinPolaris, sinon correspondance du référencier), Defaut sans champ Magasin ;
-		/// "" avec un message s'il n'est pas défini.</summary>
-		protected string NoMagasinLigne(ProgressTraitment Source, string Defaut)
-		{
-			InfoChamp champ = Champ(ChampDImportation.Magasin);
-			if(!champ.Actif)
-				return Defaut;
-			if(_InfoImportation[OptionImportion.MagasinPolaris].TBool == TBool.True)
-				return NoMagasin(Source, champ.Champ);
-			string code = "", cle = "";
-			string no = _CalculNo(Source, champ.Champ, _ErrMagasin, _RMagasin, ref _OpenMagasin, ref code, "ref_magasin", "code_magasin", LoadPack.Translate("Le code magasin ({0}) n'est pas défini"), ref cle);
-			IExtracteur.SendToReplicateur(Source, _Instructions);
-			_Instructions.Clear();
-			return no;
-		}
+		protected Field Date(string Colonne, ChampDImportation Champ) => DateChamp(Champ) is DateTime date ? new Field(Colonne, date) : null;
 
 		/// <summary>Le modèle de la ligne (de la marque No_Marque quand elle est donnée), "" avec un message s'il n'existe pas.</summary>
 		protected string NoModele(ProgressTraitment Source)
@@ -213,8 +184,8 @@ namespace mellaNia.Importateur
 			if(no_magasin == "")
 				return;
 			Field montant = Nombre("montant", ChampDImportation.Montant);
-			if(_ForcerMonnaies && montant != null)
-				montant.Valeur = RetourMonnaiesMagasin(IExtracteur.CreateContexteMetier(Source), no_magasin).ToConvert((decimal)montant.Valeur, _MetierMonnaiesParites, _UserParams.LocalComportement.TailleDecimal);
+			if(montant != null)
+				montant.Valeur = EnMonnaie((decimal)montant.Valeur, no_magasin);
 			string table = TypeImport.ToString().ToLower();
 			Ecrire(table, new[] { "no_magasin", "date_debut", "date_fin" }, new Field("no_magasin", no_magasin),
 			       Date("date_debut", ChampDImportation.DateDebut), Date("date_fin", ChampDImportation.DateFin), montant);

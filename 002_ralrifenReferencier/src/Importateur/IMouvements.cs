@@ -36,26 +36,6 @@ namespace mellaNia.Importateur
 			_RModele = new RModele(this, No_Marque);
 		}
 
-		/// <summary>Le numéro du magasin de la ligne : son champ Magasin par la correspondance du référencier (par le code de l'ERP
-		/// avec MagasinPolaris), sinon Defaut ; "" avec un message s'il n'est pas défini.</summary>
-		protected string Magasin(ProgressTraitment Source, string Defaut)
-		{
-			InfoChamp champ = _InfoImportation[ChampDImportation.Magasin];
-			if (!champ.Actif)
-			{
-				if (Defaut == "")
-					MessageErr(LoadPack.StringFormat("Le code magasin ({0}) n'est pas défini", ""));
-				return Defaut;
-			}
-			string code = ALaBonneTaille(champ.Champ, IExtracteur.InfoTables["ref_magasin"].Champs["code_magasin"]), codeOut = "", cle = "";
-			if (_InfoImportation[OptionImportion.MagasinPolaris].TBool == TBool.True)
-				return NoMagasin(Source, code);
-			string no = _CalculNo(Source, code, _ErrMagasin, _RMagasin, ref _OpenMagasin, ref codeOut, "ref_magasin", "code_magasin", LoadPack.Translate("Le code magasin ({0}) n'est pas défini"), ref cle);
-			IExtracteur.SendToReplicateur(Source, _Instructions);
-			_Instructions.Clear();
-			return no;
-		}
-
 		/// <summary>Les articles de la ligne dans le magasin, par son code barre ou, avec RechercheModele, par son modèle.
 		/// Aucun, avec un message, si le code est inconnu ou si (DansLeMagasin) ses articles n'existent pas dans le magasin.</summary>
 		protected List<Article> Articles(ProgressTraitment Source, int Cpt, string Ligne, string No_Magasin, bool DansLeMagasin)
@@ -100,16 +80,11 @@ namespace mellaNia.Importateur
 			InfoChamp champ = _InfoImportation[Champ];
 			if (champ.Champ == "")
 				return null;
-			decimal prix = champ.ChampNumeric / (_InfoImportation[OptionImportion.TypeDePrix].TBool == TBool.True ? 100 : 1);
-			return _ForcerMonnaies ? RetourMonnaiesMagasin(IExtracteur.CreateContexteMetier(), No_Magasin).ToConvert(prix, _MetierMonnaiesParites, _UserParams.LocalComportement.TailleDecimal) : prix;
+			return EnMonnaie(champ.ChampNumeric / (_InfoImportation[OptionImportion.TypeDePrix].TBool == TBool.True ? 100 : 1), No_Magasin);
 		}
 
-		/// <summary>La date de la ligne (champ DateLiv au format de l'option TypeDate), sinon Defaut.</summary>
-		protected DateTime? DateLigne(DateTime? Defaut)
-		{
-			InfoChamp champ = _InfoImportation[ChampDImportation.DateLiv];
-			return champ.Champ != "" ? DeFormatDate(champ.Champ, OptionImportion.TypeDate) : Defaut;
-		}
+		/// <summary>La date de la ligne (champ DateLiv), sinon Defaut.</summary>
+		protected DateTime? DateLigne(DateTime? Defaut) => DateChamp(ChampDImportation.DateLiv) ?? Defaut;
 
 		protected string Libelle => LoadPack.StringFormat("Importation du fichier {0}", new FileInfo(_FileName).Name);
 
@@ -117,8 +92,8 @@ namespace mellaNia.Importateur
 
 		/// <summary>Insère une ligne de Table et rend son numéro.</summary>
 		protected static long Inserer(ContexteMetier Metier, string Table, params Field[] Fields)
-			=> Metier.SqlGet<long>("{0}", string.Format("INSERT INTO {0} ({1}) VALUES ({2}) RETURNING no_{0}", Table,
-			                                            string.Join(", ", Fields.Select(f => f.Nom)), string.Join(", ", Fields.Select(f => StringSQL.Litteral(f.Valeur)))));
+			=> Convert.ToInt64(Metier.SendToReplicateur(new InsInsertMagic(Table, Fields.Concat(new[] { new MagicField("no_" + Table) }).ToArray()),
+			                                            RepPriorities.Entity, JobTypes.Auto).ListMagic[0].Valeur);
 
 		protected static void AjouteStock(ContexteMetier Metier, long No_Article, int Qte)
 			=> Metier.Execute(string.Format("UPDATE article SET stock = stock + {0} WHERE no_article = {1}", Qte, No_Article));
@@ -127,22 +102,7 @@ namespace mellaNia.Importateur
 		/// <summary>Écrit les documents des lignes lues.</summary>
 		protected abstract void Ecrire(ProgressTraitment Source, ContexteMetier Metier);
 
-		public override void Enregistrement(ProgressTraitment Source)
-		{
-			ContexteMetier metier = IExtracteur.CreateContexteMetier(Source);
-			metier.Transaction(true);
-			try
-			{
-				Ecrire(Source, metier);
-				metier.SendToReplicateur(AddControlFile(), RepPriorities.Entity, JobTypes.Auto, null, false);
-				metier.Commit();
-			}
-			catch (Exception e)
-			{
-				metier.RollBack();
-				throw new Exception("RollBack", e);
-			}
-		}
+		public override void Enregistrement(ProgressTraitment Source) => EnTransaction(Source, metier => Ecrire(Source, metier));
 	}
 
 	/// <summary>
@@ -187,7 +147,7 @@ namespace mellaNia.Importateur
 
 		protected override void Import(ProgressTraitment Source, int Cpt, string Ligne)
 		{
-			string no_magasin = Magasin(Source, _No_Magasin);
+			string no_magasin = NoMagasinLigne(Source, _No_Magasin);
 			if (no_magasin == "")
 				return;
 			Article article = Articles(Source, Cpt, Ligne, no_magasin, false).LastOrDefault();
@@ -341,7 +301,7 @@ namespace mellaNia.Importateur
 
 		protected override void Import(ProgressTraitment Source, int Cpt, string Ligne)
 		{
-			string no_magasin = Magasin(Source, _No_MagasinE);
+			string no_magasin = NoMagasinLigne(Source, _No_MagasinE);
 			if (no_magasin == "")
 				return;
 			Article e = Articles(Source, Cpt, Ligne, no_magasin, true).LastOrDefault();
@@ -407,7 +367,7 @@ namespace mellaNia.Importateur
 
 		protected override void Import(ProgressTraitment Source, int Cpt, string Ligne)
 		{
-			var magasins = _InfoImportation[ChampDImportation.Magasin].Actif ? new List<string> { Magasin(Source, "") } : _ListMagasin;
+			var magasins = _InfoImportation[ChampDImportation.Magasin].Actif ? new List<string> { NoMagasinLigne(Source, "") } : _ListMagasin;
 			foreach (string no_magasin in magasins.Where(m => m != ""))
 			{
 				var prix = new[] { ("pva", ChampDImportation.PV), ("pvaht", ChampDImportation.PVHT), ("pa_hc", ChampDImportation.PA) }
@@ -452,7 +412,7 @@ namespace mellaNia.Importateur
 
 		protected override void Import(ProgressTraitment Source, int Cpt, string Ligne)
 		{
-			string no_magasin = Magasin(Source, "");
+			string no_magasin = NoMagasinLigne(Source, "");
 			Article article = no_magasin == "" ? null : Articles(Source, Cpt, Ligne, no_magasin, true).LastOrDefault();
 			if (article != null)
 				_Ventes.Add(new[]
@@ -494,7 +454,7 @@ namespace mellaNia.Importateur
 
 		protected override void Import(ProgressTraitment Source, int Cpt, string Ligne)
 		{
-			string no_magasin = Magasin(Source, "");
+			string no_magasin = NoMagasinLigne(Source, "");
 			Article article = no_magasin == "" ? null : Articles(Source, Cpt, Ligne, no_magasin, true).LastOrDefault();
 			if (article == null)
 				return;

@@ -194,6 +194,55 @@ namespace mellaNia.Utilitaire
             }
         }
 
+        /// <summary>Le numéro du magasin de la ligne : son champ Magasin par la correspondance du référencier (par le code de l'ERP
+        /// avec MagasinPolaris), sinon Defaut ; "" avec un message s'il n'est pas défini.</summary>
+        protected string NoMagasinLigne(ProgressTraitment Source, string Defaut)
+        {
+            InfoChamp champ = _InfoImportation[ChampDImportation.Magasin];
+            if (!champ.Actif)
+            {
+                if (Defaut == "")
+                    MessageErr(LoadPack.StringFormat("Le code magasin ({0}) n'est pas défini", ""));
+                return Defaut;
+            }
+            string code = ALaBonneTaille(champ.Champ, IExtracteur.InfoTables["ref_magasin"].Champs["code_magasin"]), codeOut = "", cle = "";
+            if (_InfoImportation[OptionImportion.MagasinPolaris].TBool == TBool.True)
+                return NoMagasin(Source, code);
+            string no = _CalculNo(Source, code, _ErrMagasin, _RMagasin, ref _OpenMagasin, ref codeOut, "ref_magasin", "code_magasin", LoadPack.Translate("Le code magasin ({0}) n'est pas défini"), ref cle);
+            IExtracteur.SendToReplicateur(Source, _Instructions);
+            _Instructions.Clear();
+            return no;
+        }
+
+        /// <summary>La date du champ (au format de l'option TypeDate), null s'il est vide.</summary>
+        protected DateTime? DateChamp(ChampDImportation Champ)
+        {
+            string valeur = _InfoImportation[Champ].Champ;
+            return valeur != "" ? DeFormatDate(valeur, OptionImportion.TypeDate) : (DateTime?)null;
+        }
+
+        /// <summary>Avec ForcerMonnaies, le montant converti de la monnaie du magasin dans la monnaie forcée.</summary>
+        protected decimal EnMonnaie(decimal Montant, string No_Magasin) =>
+            _ForcerMonnaies ? RetourMonnaiesMagasin(IExtracteur.CreateContexteMetier(), No_Magasin).ToConvert(Montant, _MetierMonnaiesParites, _UserParams.LocalComportement.TailleDecimal) : Montant;
+
+        /// <summary>Écrit dans une transaction, avec le fichier noté dans controle_fichier ; l'annule sur une erreur.</summary>
+        protected void EnTransaction(ProgressTraitment Source, Action<ContexteMetier> Ecriture)
+        {
+            ContexteMetier metier = IExtracteur.CreateContexteMetier(Source);
+            metier.Transaction(true);
+            try
+            {
+                Ecriture(metier);
+                metier.SendToReplicateur(AddControlFile(), RepCommon.Constantes.RepPriorities.Entity, RepCommon.Constantes.JobTypes.Auto);
+                metier.Commit();
+            }
+            catch (Exception e)
+            {
+                metier.RollBack();
+                throw new Exception("RollBack", e);
+            }
+        }
+
         /// <summary>L'instruction qui note le fichier importé dans controle_fichier.</summary>
         protected Instruction AddControlFile() =>
             new InstInsertToUpdateMagic("controle_fichier", new[] { "nom_fichier", "type_import" }, new[]
