@@ -1,6 +1,10 @@
 -- Schéma de la base de l'ERP utilisée par le plug-in Referencier : les tables, colonnes et fonctions que ses requêtes
 -- et les stand-ins de l'hôte lisent ou écrivent. psql -f schema.sql sur une base vide.
 
+-- Comme dans la base de l'ERP, les codes et libellés que les requêtes comparent en minuscules ignorent la casse (citext).
+CREATE EXTENSION IF NOT EXISTS citext;
+CREATE EXTENSION IF NOT EXISTS unaccent;
+
 -- Les paramètres de l'hôte enregistrés dans la base (ParamLocation.InDataBase), par leur nom.
 CREATE TABLE parametre (
     nom varchar(100) PRIMARY KEY,
@@ -49,22 +53,31 @@ CREATE TABLE ref_collection (
     no_collection bigint
 );
 
-CREATE TABLE niveau1 (no_niveau1 bigserial PRIMARY KEY, code varchar(20), libelle varchar(100));
-CREATE TABLE niveau2 (no_niveau2 bigserial PRIMARY KEY, code varchar(20), libelle varchar(100));
-CREATE TABLE niveau3 (no_niveau3 bigserial PRIMARY KEY, code varchar(20), libelle varchar(100));
-CREATE TABLE niveau4 (no_niveau4 bigserial PRIMARY KEY, code varchar(20), libelle varchar(100));
+CREATE TABLE niveau1 (no_niveau1 bigserial PRIMARY KEY, code varchar(20), libelle citext);
+CREATE TABLE niveau2 (no_niveau2 bigserial PRIMARY KEY, code varchar(20), libelle citext);
+CREATE TABLE niveau3 (no_niveau3 bigserial PRIMARY KEY, code varchar(20), libelle citext);
+CREATE TABLE niveau4 (no_niveau4 bigserial PRIMARY KEY, code varchar(20), libelle citext);
 
 CREATE TABLE libtaille (
     no_libtaille bigserial PRIMARY KEY,
-    libelle varchar(20)
+    libelle varchar(20),
+    ordre integer NOT NULL DEFAULT 0
 );
 
 CREATE TABLE modele (
     no_modele bigserial PRIMARY KEY,
-    code_modele varchar(40),
-    libelle varchar(100),
+    code_modele citext,
+    libelle citext,
     no_marque bigint,
-    no_groupe_taxe bigint NOT NULL DEFAULT 1
+    no_groupe_taxe bigint NOT NULL DEFAULT 1,
+    no_classification bigint,
+    no_sous_famille bigint GENERATED ALWAYS AS (no_classification) STORED,
+    no_categorie1 bigint, no_categorie2 bigint, no_categorie3 bigint, no_categorie4 bigint,
+    no_grille_taille bigint, no_pays bigint, no_etiquette bigint,
+    codedouane varchar(40) NOT NULL DEFAULT '', zonage varchar(40) NOT NULL DEFAULT '',
+    garantielegale varchar(40) NOT NULL DEFAULT '', garantiedure varchar(40) NOT NULL DEFAULT '',
+    ecotaxeht numeric(18,4), poids integer NOT NULL DEFAULT 0, encombrement integer NOT NULL DEFAULT 0,
+    volume integer[], coderef integer, quarantaine integer NOT NULL DEFAULT 0
 );
 
 CREATE TABLE critmod (
@@ -76,20 +89,26 @@ CREATE TABLE critmod (
     no_niveau1 bigint,
     no_niveau2 bigint,
     no_niveau3 bigint,
-    no_niveau4 bigint
+    no_niveau4 bigint,
+    no_saison bigint, tag varchar(50) NOT NULL DEFAULT '', zonage varchar(40) NOT NULL DEFAULT '',
+    vrac boolean NOT NULL DEFAULT false, coderef integer, no_sequencephoto bigint,
+    no_colisgrille bigint, no_colisgrille1 bigint, no_colisgrille2 bigint, no_colisgrille3 bigint, no_colisgrille4 bigint,
+    quarantaine integer NOT NULL DEFAULT 0
 );
 
 CREATE TABLE code (
     no_code bigserial PRIMARY KEY,
     code varchar(40),
     typecode integer NOT NULL DEFAULT 0,
-    annulation boolean NOT NULL DEFAULT false
+    annulation boolean NOT NULL DEFAULT false,
+    type integer NOT NULL DEFAULT 1 -- type : 1 EAN, 2 code interne, 3 code bizarre, 4 doublon (RepCommon.TTypeDeCode)
 );
 
 CREATE TABLE critcode (
     no_code bigint,
     no_critmod bigint,
-    no_libtaille bigint
+    no_libtaille bigint,
+    no_dispotaille bigint
 );
 
 CREATE TABLE article (
@@ -100,7 +119,10 @@ CREATE TABLE article (
     pa_hc numeric(18,4) NOT NULL DEFAULT 0,
     pva numeric(18,4),
     pvaht numeric(18,4),
-    stock integer NOT NULL DEFAULT 0
+    stock integer NOT NULL DEFAULT 0,
+    pa numeric(18,4) NOT NULL DEFAULT 0,
+    pamp numeric(18,4) NOT NULL DEFAULT 0,
+    qsm integer NOT NULL DEFAULT 0
 );
 
 CREATE TABLE detvte (
@@ -108,7 +130,11 @@ CREATE TABLE detvte (
     no_article bigint,
     qt_vte integer,
     maj integer NOT NULL DEFAULT 2,
-    date_vte date
+    date_vte date,
+    no_magasin bigint,
+    pv numeric(18,4),
+    no_sous_famille bigint,
+    no_vendeur bigint
 );
 
 CREATE TABLE mvtmagasin (
@@ -116,19 +142,26 @@ CREATE TABLE mvtmagasin (
     maj integer NOT NULL DEFAULT 2,
     typeent integer,
     annulation boolean NOT NULL DEFAULT false,
-    datevaleur date
+    datevaleur date,
+    no_magasin bigint,
+    no_magasin_lie bigint,
+    type_mvt varchar(20),
+    libelle varchar(100)
 );
 
 CREATE TABLE mvtlig (
     no_mvtlig bigserial PRIMARY KEY,
-    no_mvtmagasin bigint
+    no_mvtmagasin bigint,
+    no_critmod bigint
 );
 
 CREATE TABLE mvtdet (
     no_mvtdet bigserial PRIMARY KEY,
     no_mvtlig bigint,
     no_article bigint,
-    qt_mvt integer
+    qt_mvt integer,
+    no_libtaille bigint,
+    pa numeric(18,4)
 );
 
 -- Fichiers importés (Extracteur.AddControlFile).
@@ -143,7 +176,15 @@ CREATE TABLE controle_fichier (
 -- Commandes fournisseur : les réceptions sur commande (MetierRecCde) les retrouvent par leur tag.
 CREATE TABLE entcde (
     no_entcde bigserial PRIMARY KEY,
-    tag varchar(50)
+    tag varchar(50),
+    no_magasin bigint,
+    no_fournisseur bigint,
+    no_collection bigint,
+    date_cde date,
+    type_cde varchar(20),
+    libelle varchar(100),
+    date_creation timestamp NOT NULL DEFAULT now(), -- l'exportation EDI prend les commandes créées depuis sa dernière exécution
+    entmulti bigint
 );
 
 CREATE TABLE ligcde (
@@ -154,7 +195,10 @@ CREATE TABLE ligcde (
     qte integer NOT NULL DEFAULT 0,
     pa numeric(18,4),
     pv numeric(18,4),
-    date_liv date
+    date_liv date,
+    pa_hc numeric(18,4),
+    qte_confirmee integer,
+    date_confirmee date
 );
 
 -- Bons d'entrée en stock (MetierEntrer, MetierRecCde) : en-têtes, lignes par critère, détails par taille.
@@ -242,22 +286,15 @@ CREATE TABLE categorie2 (no_categorie2 bigserial PRIMARY KEY, code_categorie2 va
 CREATE TABLE categorie3 (no_categorie3 bigserial PRIMARY KEY, code_categorie3 varchar(20), libelle varchar(100));
 CREATE TABLE categorie4 (no_categorie4 bigserial PRIMARY KEY, code_categorie4 varchar(20), libelle varchar(100));
 CREATE TABLE saison (no_saison bigserial PRIMARY KEY, code_saison varchar(20), libelle varchar(100));
-CREATE TABLE marque (no_marque bigserial PRIMARY KEY, code_marque varchar(20), nom varchar(100));
-CREATE TABLE sous_famille (no_sous_famille bigserial PRIMARY KEY, code_sous_famille varchar(20), libelle varchar(100));
+CREATE TABLE marque (no_marque bigserial PRIMARY KEY, code_marque varchar(20), nom citext);
+CREATE TABLE sous_famille (no_sous_famille bigserial PRIMARY KEY, code_sous_famille varchar(20), libelle varchar(100),
+    no_groupe_taxe bigint, no_etiquette bigint, t_coderef integer NOT NULL DEFAULT 0);
 CREATE TABLE grille_taille (no_grille_taille bigserial PRIMARY KEY, code_grille_taille varchar(20), libelle varchar(100));
 -- Les tailles de chaque grille.
 CREATE TABLE grille_taille_libtaille (no_grille_taille bigint, no_libtaille bigint);
 
 -- [E] Commandes (ICommande, ICommandeTwo) et leurs acquittements (IAcquittementCde), transferts (ITransfert), ventes (IVente),
--- inventaires (IInventaireBarres) : les colonnes qu'ils écrivent et les tables des inventaires.
-ALTER TABLE entcde ADD COLUMN no_magasin bigint, ADD COLUMN no_fournisseur bigint, ADD COLUMN no_collection bigint, ADD COLUMN date_cde date,
-    ADD COLUMN type_cde varchar(20), ADD COLUMN libelle varchar(100);
-ALTER TABLE ligcde ADD COLUMN pa_hc numeric(18,4), ADD COLUMN qte_confirmee integer, ADD COLUMN date_confirmee date;
-ALTER TABLE mvtmagasin ADD COLUMN no_magasin bigint, ADD COLUMN no_magasin_lie bigint, ADD COLUMN type_mvt varchar(20), ADD COLUMN libelle varchar(100);
-ALTER TABLE mvtlig ADD COLUMN no_critmod bigint;
-ALTER TABLE mvtdet ADD COLUMN no_libtaille bigint, ADD COLUMN pa numeric(18,4);
-ALTER TABLE detvte ADD COLUMN no_magasin bigint, ADD COLUMN pv numeric(18,4), ADD COLUMN no_sous_famille bigint, ADD COLUMN no_vendeur bigint;
-
+-- inventaires (IInventaireBarres) : les tables des inventaires.
 CREATE TABLE inventaire (
     no_inventaire bigserial PRIMARY KEY,
     no_magasin bigint,
@@ -350,16 +387,15 @@ CREATE TABLE descriptioninternet (
     description text
 );
 
--- [H] L'exportation EDI prend les commandes créées depuis sa dernière exécution.
-ALTER TABLE entcde ADD COLUMN date_creation timestamp NOT NULL DEFAULT now();
-
 -- [C] Importation des modèles (IModeleNew : liste du showroom tmpmodele) et création des modèles du showroom
 -- (UtilitaireTmpModele, MetierModele). Les tables des référentiels sont celles de [D], dispotaille et colisgrille celles de [F].
-ALTER TABLE sous_famille ADD COLUMN no_groupe_taxe bigint, ADD COLUMN no_etiquette bigint, ADD COLUMN t_coderef integer NOT NULL DEFAULT 0;
 -- La classification des modèles est la sous-famille (modele.no_classification ; no_sous_famille en est l'autre nom).
 CREATE VIEW classification AS SELECT no_sous_famille AS no_classification, code_sous_famille AS code, libelle, t_coderef FROM sous_famille;
 CREATE FUNCTION classLibelle(integer, text) RETURNS text LANGUAGE sql AS 'SELECT $2';
 CREATE FUNCTION getnomclassification(bigint) RETURNS text[] LANGUAGE sql AS 'SELECT ARRAY(SELECT libelle FROM sous_famille WHERE no_sous_famille = $1)';
+-- Le texte sans ses accents ; le code de référence du critère, ou celui du modèle quand le critère n'en a pas.
+CREATE FUNCTION polaris_unaccent(text) RETURNS text LANGUAGE sql AS 'SELECT unaccent($1)';
+CREATE FUNCTION coderef(integer, integer) RETURNS text LANGUAGE sql AS 'SELECT COALESCE($2, $1)::text';
 -- Correspondances du référencier : le code du fichier et l'élément de l'ERP (NULL : à compléter), ou son libellé.
 CREATE TABLE ref_saison (no_ref_saison bigserial PRIMARY KEY, no_param_referencier bigint, code_saison varchar(20), no_saison bigint);
 CREATE TABLE ref_sous_famille (no_ref_sous_famille bigserial PRIMARY KEY, no_param_referencier bigint, code_sous_famille varchar(20), no_sous_famille bigint);
@@ -377,26 +413,6 @@ CREATE TABLE ref_rfs_modele (no_modele bigint, no_ref_sous_famille bigint);
 CREATE TABLE pays (no_pays bigserial PRIMARY KEY, pays varchar(100), province varchar(100) NOT NULL DEFAULT '');
 CREATE TABLE fournisseur (no_fournisseur bigserial PRIMARY KEY, nom varchar(100), quarantaine integer NOT NULL DEFAULT 0);
 CREATE TABLE lienfourmarque (no_fournisseur bigint, no_marque bigint);
-ALTER TABLE libtaille ADD COLUMN ordre integer NOT NULL DEFAULT 0;
-ALTER TABLE modele
-    ADD COLUMN no_classification bigint,
-    ADD COLUMN no_sous_famille bigint GENERATED ALWAYS AS (no_classification) STORED,
-    ADD COLUMN no_categorie1 bigint, ADD COLUMN no_categorie2 bigint, ADD COLUMN no_categorie3 bigint, ADD COLUMN no_categorie4 bigint,
-    ADD COLUMN no_grille_taille bigint, ADD COLUMN no_pays bigint, ADD COLUMN no_etiquette bigint,
-    ADD COLUMN codedouane varchar(40) NOT NULL DEFAULT '', ADD COLUMN zonage varchar(40) NOT NULL DEFAULT '',
-    ADD COLUMN garantielegale varchar(40) NOT NULL DEFAULT '', ADD COLUMN garantiedure varchar(40) NOT NULL DEFAULT '',
-    ADD COLUMN ecotaxeht numeric(18,4), ADD COLUMN poids integer NOT NULL DEFAULT 0, ADD COLUMN encombrement integer NOT NULL DEFAULT 0,
-    ADD COLUMN volume integer[], ADD COLUMN coderef integer, ADD COLUMN quarantaine integer NOT NULL DEFAULT 0;
-ALTER TABLE critmod
-    ADD COLUMN no_saison bigint, ADD COLUMN tag varchar(50) NOT NULL DEFAULT '', ADD COLUMN zonage varchar(40) NOT NULL DEFAULT '',
-    ADD COLUMN vrac boolean NOT NULL DEFAULT false, ADD COLUMN coderef integer, ADD COLUMN no_sequencephoto bigint,
-    ADD COLUMN no_colisgrille bigint, ADD COLUMN no_colisgrille1 bigint, ADD COLUMN no_colisgrille2 bigint, ADD COLUMN no_colisgrille3 bigint, ADD COLUMN no_colisgrille4 bigint,
-    ADD COLUMN quarantaine integer NOT NULL DEFAULT 0;
--- code.type : 1 EAN, 2 code interne, 3 code bizarre, 4 doublon (RepCommon.TTypeDeCode).
-ALTER TABLE code ADD COLUMN type integer NOT NULL DEFAULT 1;
-ALTER TABLE critcode ADD COLUMN no_dispotaille bigint;
-ALTER TABLE article ADD COLUMN pa numeric(18,4) NOT NULL DEFAULT 0, ADD COLUMN pamp numeric(18,4) NOT NULL DEFAULT 0, ADD COLUMN qsm integer NOT NULL DEFAULT 0;
-ALTER TABLE entcde ADD COLUMN entmulti bigint;
 -- Les propriétés des modèles (propriete1..60) et des critères (propriete1..40).
 DO $$
 BEGIN

@@ -193,15 +193,13 @@ namespace ralrifen_GestionStock.Metier.Mouvement
             public void SetNoColisGrille3(long? No) => _Colonnes["no_colisgrille3"] = No;
             public void SetNoColisGrille4(long? No) => _Colonnes["no_colisgrille4"] = No;
 
-            /// <summary>Le niveau Numero (couleur...) : le numéro donné, ou celui du libellé (créé s'il n'existe pas).</summary>
+            /// <summary>Le niveau Numero (couleur...) : le numéro donné, ou celui du libellé (créé s'il n'existe pas ; "" est le niveau aucun).</summary>
             public void SetNiveau(int Numero, long? No, string Libelle)
             {
                 if (No != null && No != 0)
                     _Colonnes["no_niveau" + Numero] = No;
-                else if (Libelle != "")
-                    _Niveaux[Numero] = Libelle;
                 else
-                    _Colonnes["no_niveau" + Numero] = null;
+                    _Niveaux[Numero] = Libelle;
             }
 
             /// <summary>L'article du magasin et de la taille, écrit (créé ou mis à jour) à la sauvegarde.</summary>

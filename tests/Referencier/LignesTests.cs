@@ -80,14 +80,16 @@ namespace Tests.Referencier
         }
 
         [Fact]
-        public void ChangementDeModele_CodeEtArticlesVersLeCritereDeMemeLibelle()
+        public void ChangementDeModele_CodeArticlesEtDisponibiliteVersLeCritereDeMemeLibelle()
         {
-            Execute("INSERT INTO modele (no_modele, code_modele) VALUES (2, 'MOD2'); INSERT INTO critmod (no_critmod, no_modele, libelle) VALUES (2, 2, 'Bleu')");
+            Execute(@"INSERT INTO modele (no_modele, code_modele) VALUES (2, 'MOD2'); INSERT INTO critmod (no_critmod, no_modele, libelle) VALUES (2, 2, 'Bleu');
+                INSERT INTO dispotaille (no_dispotaille, no_critmod, no_libtaille) VALUES (1, 1, 1); UPDATE critcode SET no_dispotaille = 1 WHERE no_code = 1");
             var option = Opt(TImp.ChangementDeModele, Gencod, Code_modele);
             Importer(new IChangementDeModele(Replicateur(option), UserParams, option, "1"), "3000000000011;MOD2");
 
             Assert.Equal(new[] { "1|2", "2|1" }, Lignes("SELECT no_code, no_critmod FROM critcode ORDER BY no_code"));
             Assert.Equal(new[] { "1|2", "2|1" }, Lignes("SELECT no_article, no_critmod FROM article ORDER BY no_article"));
+            Assert.Equal(new[] { "1|2" }, Lignes("SELECT no_code, d.no_critmod FROM critcode JOIN dispotaille AS d USING(no_dispotaille)"));
         }
 
         [Fact]

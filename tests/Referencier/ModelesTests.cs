@@ -72,6 +72,20 @@ namespace Tests.Referencier
             Assert.Equal(new[] { "||False" }, Lignes("SELECT erreur, datemodele, auto_importation FROM tmpmodele"));
         }
 
+        /// <summary>Le fournisseur renvoie son catalogue à d'autres prix : le modèle est retrouvé par son code, ses magasins restent ceux du fichier.</summary>
+        [Fact]
+        public void Reimportation_ModeleRetrouve_NiArticleNiMagasinEnPlus()
+        {
+            Importer(FichierModele("CHEM01;Chemise  lin;Rouge;S;3100000000015;10;25;MQA;E24F;102;2", "CHEM01;Chemise  lin;Rouge;M;3100000000022;10;25;MQA;E24F;102;1"));
+            CreerLesModeles();
+            Importeur(Option(TImp.Modele, "TXT", Champs, (OptionImportion.MagasinPolaris, "True"), (OptionImportion.RechercheModele, "True"))).Importer(
+                FichierModele("CHEM01;Chemise  lin;Rouge;S;3100000000015;11;27;MQA;E24F;102;2", "CHEM01;Chemise  lin;Rouge;M;3100000000022;11;27;MQA;E24F;102;1"), Progress);
+            Assert.True(CreerLesModeles());
+
+            Assert.Equal(new[] { "101|101" }, Lignes("SELECT no_modele, no_critmod FROM tmpmodele"));
+            Assert.Equal(new[] { "2-1,2-2" }, Lignes("SELECT string_agg(no_magasin || '-' || no_libtaille, ',' ORDER BY no_magasin, no_libtaille) FROM article WHERE no_critmod > 1"));
+        }
+
         [Fact]
         public void Chargement_RendLaStructureDesLignesCreees()
         {

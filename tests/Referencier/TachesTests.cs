@@ -134,18 +134,17 @@ namespace Tests.Referencier
         public void Photos_DuDossier_ALaSequenceDuCritere_UneSeuleFoisSiInchangees()
         {
             string source = Dossier();
-            foreach (var (nom, largeur) in new[] { ("mod1_1.png", 1200), ("mod1_2.png", 300), ("inconnu_1.png", 100) })
+            foreach (var (nom, largeur) in new[] { ("MOD1_1.png", 1200), ("MOD1_2.png", 300), ("inconnu_1.png", 100) })
                 using (var image = new Bitmap(largeur, 200))
                     image.Save(Path.Combine(source, nom), ImageFormat.Png);
-            Execute("UPDATE modele SET code_modele = 'mod1'");
             string arguments = $"<CronArgsPhotoParDossier><URL Path=\"{source}\" /><NameFiles>*.png</NameFiles><FormeNom>&lt;modele&gt;_&lt;ordre&gt;.png</FormeNom><TypeMedia>Photo</TypeMedia></CronArgsPhotoParDossier>";
 
             var sortie = new TacheCronPhotoParDossier { LastExecutionWithoutError = DateTime.Now }.Lancer(Contexte(), new StringReader(arguments));
             new TacheCronPhotoParDossier { LastExecutionWithoutError = DateTime.Now }.Lancer(Contexte(), new StringReader(arguments));
 
-            Assert.Equal(new[] { "1|mod1_1.png", "2|mod1_2.png" }, Lignes("SELECT l.index, p.nom FROM critmod AS c JOIN listesequencephoto AS l USING(no_sequencephoto) JOIN photo AS p USING(no_photo) ORDER BY 1"));
+            Assert.Equal(new[] { "1|MOD1_1.png", "2|MOD1_2.png" }, Lignes("SELECT l.index, p.nom FROM critmod AS c JOIN listesequencephoto AS l USING(no_sequencephoto) JOIN photo AS p USING(no_photo) ORDER BY 1"));
             Assert.Equal(2L, Valeur<long>("SELECT count(*) FROM photo"));
-            using (var image = Image.FromStream(new MemoryStream(Valeur<byte[]>("SELECT donnees FROM photo WHERE nom = 'mod1_1.png'"))))
+            using (var image = Image.FromStream(new MemoryStream(Valeur<byte[]>("SELECT donnees FROM photo WHERE nom = 'MOD1_1.png'"))))
                 Assert.Equal(800, image.Width);
             Assert.True(sortie.IsError);
             Assert.Contains("Aucun modèle trouvé pour les photos : <br/>inconnu_1.png", File.ReadAllText(sortie.Message.Substring(sortie.Message.IndexOf(": ") + 2)));

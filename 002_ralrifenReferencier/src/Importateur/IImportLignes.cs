@@ -274,7 +274,9 @@ namespace mellaNia.Importateur
 			if(no_critmod == "")
 				return;
 			Modifier("critcode", "no_code = " + code[0], new Field("no_critmod", no_critmod));
-			Modifier("article", string.Format("no_critmod = {0} AND no_libtaille = {1}", code[1], code[2]), new Field("no_critmod", no_critmod));
+			string taille = string.Format("no_critmod = {0} AND no_libtaille = {1}", code[1], code[2]);
+			Modifier("article", taille, new Field("no_critmod", no_critmod));
+			Modifier("dispotaille", taille, new Field("no_critmod", no_critmod)); // la disponibilité de la taille suit ses articles
 		}
 	}
 

@@ -115,7 +115,6 @@ namespace mellaNia.Importateur
                         modele.No_SequencePhoto = data.DataReader.GetInt64(index);
                 }
                 index++;
-                modele.NoMagasins = new List<GroupRef>();
                 modele.Pm = false;
 
             });
