@@ -46,6 +46,15 @@ namespace Tests.Referencier
             Assert.Equal(new[] { "Grand|4.000|60|40|40", "Petit|1.500|30|20|10" }, Lignes("SELECT libelle, poids, longueur, largeur, hauteur FROM colisgrille ORDER BY libelle"));
         }
 
+        [Fact]
+        public void Colis_ChampEnColonneZeroInactifEtGuillemetDansLeLibelle()
+        {
+            var option = Option(TImp.Colis, "TXT", new[] { (NomGrille, 1), (Poids, 0), (Longueur, 2) });
+            Importer(new IColis(Replicateur(option), UserParams, option, "1"), "Ecran 24\";60");
+
+            Assert.Equal(new[] { "Ecran 24\"||60" }, Lignes("SELECT libelle, poids, longueur FROM colisgrille"));
+        }
+
         [Theory]
         [InlineData(TImp.Budget, false, "1000.0000")]
         [InlineData(TImp.Objectif, true, "2000.0000")]

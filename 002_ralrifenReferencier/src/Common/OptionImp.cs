@@ -139,7 +139,7 @@ namespace mellaNia.Common
             List<string> colonnes = Decoupe(Ligne, Param.Separateur);
             foreach (InfoChamp champ in _Champs.Values)
             {
-                champ.ChampBrut = champ.Colonne <= colonnes.Count ? colonnes[champ.Colonne - 1] : "";
+                champ.ChampBrut = champ.Actif && champ.Colonne <= colonnes.Count ? colonnes[champ.Colonne - 1] : "";
                 champ.Champ = champ.ChampBrut.Trim();
             }
         }
@@ -162,7 +162,7 @@ namespace mellaNia.Common
                     else
                         guillemets = false;
                 }
-                else if (c == '"')
+                else if (c == '"' && courante.Length == 0)
                     guillemets = true;
                 else if (string.CompareOrdinal(Ligne, i, Separateur, 0, Separateur.Length) == 0)
                 {

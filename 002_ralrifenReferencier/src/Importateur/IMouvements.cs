@@ -56,7 +56,7 @@ namespace mellaNia.Importateur
 			{
 				No_CritMod = d.DataReader.GetInt64(0), No_LibTaille = d.DataReader.GetInt64(1),
 				No_Article = d.DataReader.IsDBNull(2) ? (long?)null : d.DataReader.GetInt64(2),
-				PA_HC = d.DataReader.GetDecimal(3), PV = d.DataReader.GetDecimal(4),
+				PA_HC = d.DataReader.IsDBNull(3) ? 0 : d.DataReader.GetDecimal(3), PV = d.DataReader.IsDBNull(4) ? 0 : d.DataReader.GetDecimal(4),
 			}));
 			string code = gencod.Split('-')[0];
 			if (articles.Count == 0)
