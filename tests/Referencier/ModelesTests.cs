@@ -130,5 +130,45 @@ namespace Tests.Referencier
             Assert.Equal(1L, Valeur<long>("SELECT count(*) FROM modele"));
             Assert.Equal(new[] { "ZZZ|" }, Lignes("SELECT code_marque, no_marque FROM ref_marque WHERE code_marque = 'ZZZ'"));
         }
+
+        /// <summary>La seconde importation met à jour la ligne du showroom : une taille sans commande n'y est pas doublée, la taille franco est signalée.</summary>
+        [Fact]
+        public void Showroom_TailleSansCommandeUneFois_TailleFrancoSignalee()
+        {
+            var champs = new List<(ChampDImportation, int)>(Champs) { (FCoef, 12) }.ToArray();
+            for (int i = 0; i < 2; i++)
+                Importeur(Option(TImp.Modele, "TXT", champs, (OptionImportion.MagasinPolaris, "True"))).Importer(FichierModele(
+                    "CHEM01;Chemise  lin;Rouge;S;3100000000015;10;25;MQA;E24F;101;2;1.5", "CHEM01;Chemise  lin;Rouge;M;3100000000022;10;25;MQA;E24F;;;0"), Progress);
+
+            Assert.Equal(new[] { "3100000000015|S", "3100000000022|M" }, Lignes("SELECT t->>'Gencod', t->>'Taille' FROM tmpmodele, jsonb_array_elements(modele->'Tailles') t ORDER BY 1"));
+            Assert.Equal(new[] { "true" }, Lignes("SELECT modele->>'isFTaille' FROM tmpmodele"));
+        }
+
+        /// <summary>Les tailles aux prix du modèle ne le font pas passer en prix par taille ; une taille donnée par son seul libellé fournisseur est retrouvée.</summary>
+        [Fact]
+        public void Creation_PrixDuModele_TailleParLibelleFournisseur()
+        {
+            Importer(FichierModele());
+            Assert.True(CreerLesModeles());
+            Assert.Equal(new[] { "False" }, Lignes("SELECT pm FROM critmod WHERE no_critmod = 101"));
+
+            Execute("INSERT INTO dispotaille (no_critmod, no_libtaille, libellefour) VALUES (1, 1, 'FS')");
+            var modele = new IModeleNew.StructureModele { Code_Modele = "MOD1", No_Modele = 1, No_CritMod = 1, Pv = 20, PCF = 10 };
+            modele.GrilleTaille.No = 1;
+            modele.NoMagasins.Add(new GroupRef { No = 2 });
+            modele.Tailles = new[] { new IModeleNew.structureTaille { TailleFour = "FS" } };
+            Assert.Equal("", IModeleNew.CreationModele(new RepGestionBase.ContexteMetier(Connection, UserParams), modele, false));
+            Assert.Equal(new[] { "1" }, Lignes("SELECT no_libtaille FROM article WHERE no_critmod = 1 AND no_magasin = 2"));
+        }
+
+        /// <summary>Un modèle sans marque, catégorie, pays ni grille se charge avec ces numéros vides.</summary>
+        [Fact]
+        public void Chargement_ModeleSansReferences_NumerosVides()
+        {
+            IModeleNew.StructureModele modele = IModeleNew.LoadModele(new RepGestionBase.ContexteMetier(Connection, UserParams), 1);
+
+            Assert.Equal("MOD1", modele.Code_Modele);
+            Assert.All(new[] { modele.Marque, modele.Fournisseur, modele.Categorie1, modele.Categorie4, modele.Pays, modele.GrilleTaille }, g => Assert.Null(g.No));
+        }
     }
 }

@@ -394,7 +394,7 @@ namespace mellaNia.Importateur
 
                 foreach (structureTaille stTaille in stModele._Tailles.Values)
                 {
-                    if (dictailles.ContainsKey(stTaille.Taille))
+                    if (dictailles.ContainsKey(stTaille.Taille) || stTaille.Taille == "")
                     {
                         MetierModele.Taille taille = null;
                         if (stTaille.Taille != "")
@@ -441,7 +441,7 @@ namespace mellaNia.Importateur
                     }
 
 
-                    if (pcf != -1 && (pcf != stTaille.PCF || pv != stTaille.Pv || pa_reel != stTaille.PA_Reel || pvHT != stTaille.PvHT))
+                    if (pcf != -1 && (pcf != (ZeroToNull(stTaille.PCF) ?? stModele.PCF ?? 0) || pv != (ZeroToNull(stTaille.Pv) ?? stModele.Pv ?? 0) || pa_reel != (ZeroToNull(stTaille.PA_Reel) ?? stModele.PA_Reel ?? 0) || pvHT != (ZeroToNull(stTaille.PvHT) ?? stModele.PvHT ?? 0)))
                     {
                         if (!stModele.No_CritMod.HasValue)
                         {

@@ -34,7 +34,7 @@ namespace mellaNia.Importateur
                 {
                     if (taille.FTaille != 0)
                     {
-                        StructureModele.isFTaille = false;
+                        StructureModele.isFTaille = true;
                     }
                 }
             }
@@ -83,7 +83,7 @@ namespace mellaNia.Importateur
                     }
                     foreach (structureTaille tailleNew in stModele.Tailles)
                     {
-                        bool aCree = false;
+                        bool aCree = st.Tailles.Any(t => t.Taille == tailleNew.Taille);
                         foreach (CdeMagasin cde in tailleNew._CdeMagasins.Values)
                         {
                             foreach (structureTaille taille in st.Tailles)
@@ -425,14 +425,14 @@ namespace mellaNia.Importateur
                     if ((modele.Classification == null || modele.Classification.No == null || modele.Classification.No == 16384) | force == true)
                         modele.Classification = new GroupRef
                         {
-                            No = data.DataReader.GetInt64(i),
+                            No = data.DataReader.IsDBNull(i) ? (long?)null : data.DataReader.GetInt64(i),
                             LibelleFourn = "",
                             LibellePolaris = data.DataReader.GetString(i + 1),
                         };
                     i += 2;
                     modele.Marque = new GroupRef
                     {
-                        No = data.DataReader.GetInt64(i),
+                        No = data.DataReader.IsDBNull(i) ? (long?)null : data.DataReader.GetInt64(i),
                         LibelleFourn = "",
                         LibellePolaris = data.DataReader.GetString(i + 1),
                     };
@@ -440,7 +440,7 @@ namespace mellaNia.Importateur
                     if ((modele.Fournisseur == null || modele.Fournisseur.No == null) | force == true)
                         modele.Fournisseur = new GroupRef
                         {
-                            No = data.DataReader.GetInt64(i),
+                            No = data.DataReader.IsDBNull(i) ? (long?)null : data.DataReader.GetInt64(i),
                             LibelleFourn = "",
                             LibellePolaris = data.DataReader.GetString(i + 1),
                         };
@@ -448,7 +448,7 @@ namespace mellaNia.Importateur
                     if ((modele.Categorie1 == null || modele.Categorie1.No == null || modele.Categorie1.No == 16384) | force == true)
                         modele.Categorie1 = new GroupRef
                         {
-                            No = data.DataReader.GetInt64(i),
+                            No = data.DataReader.IsDBNull(i) ? (long?)null : data.DataReader.GetInt64(i),
                             LibelleFourn = "",
                             LibellePolaris = data.DataReader.GetString(i + 1),
                         };
@@ -456,7 +456,7 @@ namespace mellaNia.Importateur
                     if ((modele.Categorie2 == null || modele.Categorie2.No == null || modele.Categorie2.No == 16384) | force == true)
                         modele.Categorie2 = new GroupRef
                         {
-                            No = data.DataReader.GetInt64(i),
+                            No = data.DataReader.IsDBNull(i) ? (long?)null : data.DataReader.GetInt64(i),
                             LibelleFourn = "",
                             LibellePolaris = data.DataReader.GetString(i + 1),
                         };
@@ -464,7 +464,7 @@ namespace mellaNia.Importateur
                     if ((modele.Categorie3 == null || modele.Categorie3.No == null || modele.Categorie3.No == 16384) | force == true)
                         modele.Categorie3 = new GroupRef
                         {
-                            No = data.DataReader.GetInt64(i),
+                            No = data.DataReader.IsDBNull(i) ? (long?)null : data.DataReader.GetInt64(i),
                             LibelleFourn = "",
                             LibellePolaris = data.DataReader.GetString(i + 1),
                         };
@@ -472,7 +472,7 @@ namespace mellaNia.Importateur
                     if ((modele.Categorie4 == null || modele.Categorie4.No == null || modele.Categorie4.No == 16384) | force == true)
                         modele.Categorie4 = new GroupRef
                         {
-                            No = data.DataReader.GetInt64(i),
+                            No = data.DataReader.IsDBNull(i) ? (long?)null : data.DataReader.GetInt64(i),
                             LibelleFourn = "",
                             LibellePolaris = data.DataReader.GetString(i + 1),
                         };
@@ -480,14 +480,14 @@ namespace mellaNia.Importateur
                     if ((modele.Pays == null || modele.Pays.No == null) | force == true)
                         modele.Pays = new GroupRef
                         {
-                            No = data.DataReader.GetInt64(i),
+                            No = data.DataReader.IsDBNull(i) ? (long?)null : data.DataReader.GetInt64(i),
                             LibelleFourn = "",
                             LibellePolaris = data.DataReader.GetString(i + 1),
                         };
                     i += 2;
                     modele.GrilleTaille = new GroupRef
                     {
-                        No = data.DataReader.GetInt64(i),
+                        No = data.DataReader.IsDBNull(i) ? (long?)null : data.DataReader.GetInt64(i),
                         LibelleFourn = "",
                         LibellePolaris = data.DataReader.GetString(i + 1),
                     };
@@ -496,7 +496,7 @@ namespace mellaNia.Importateur
                         modele.ZoneModele = data.DataReader.GetString(i);
                     i++;
                     if ((modele.Ecotaxe == 0) | force)
-                        modele.Ecotaxe = data.DataReader.GetDecimal(i);
+                        modele.Ecotaxe = data.DataReader.IsDBNull(i) ? 0 : data.DataReader.GetDecimal(i);
                     i++;
                     if ((modele.Poids == "" || modele.Poids == null) | force)
                         modele.Poids = data.DataReader.GetString(i);
