@@ -53,7 +53,7 @@ namespace Exemple
             using (NpgsqlConnection connexion = Connexion())
             using (var lecteur = new StreamReader(Arguments))
             {
-                ContexteReplicateur ctx = Contexte(connexion);
+                using ContexteReplicateur ctx = Contexte(connexion);
                 var sortie = tache.Lancer(ctx, lecteur);
                 Console.WriteLine("{0} : {1}{2}", Libelle, sortie.IsError ? "en erreur" : "sans erreur", sortie.Message);
                 if (!sortie.IsError)

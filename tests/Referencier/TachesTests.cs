@@ -1,9 +1,11 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Text;
 using mellaNia;
 using mellaNia.Common;
 using mellaNia.Importateur;
@@ -55,6 +57,15 @@ namespace Tests.Referencier
             Execute("DELETE FROM ligcde; DELETE FROM entcde WHERE tag = 'cde2'");
             Commandes(Option(TImp.Commande, "EDI", new[] { (Magasin, 2), (Gencod, 3), (Qte, 4), (PA, 5), (PV, 6), (DateLiv, 7), (EnteteCde, 8) }, Polaris, TypeDate), fichier);
             Assert.Equal(avant, Lignes(lignes));
+        }
+
+        [Fact]
+        public void ExportationEDI_UnTagAccentue_EcritEnLatin1()
+        {
+            Commandes(Option(TImp.Commande, "TXT", new[] { (EnteteCde, 1), (Gencod, 2), (Qte, 3), (Magasin, 4) }, Polaris), Fichier("cde.csv", "CDÉ4;3000000000011;1;M1"));
+            string dossier = Dossier();
+            new TacheCronExportEDI { LastExecutionWithoutError = DateTime.Now.AddDays(-1) }.Lancer(Contexte(), new StringReader($"<CronArgsExportationEDI><URL Path=\"{dossier}\" /></CronArgsExportationEDI>"));
+            Assert.Contains("BGM+220+cdé4+9'", File.ReadAllText(Assert.Single(Directory.GetFiles(dossier)), Encoding.GetEncoding("iso-8859-1")));
         }
     
 
@@ -116,17 +127,42 @@ namespace Tests.Referencier
             File.WriteAllLines(Path.Combine(dossier, prefixe + "-ancien.csv"), new[] { "M8;Ancien" });
             File.SetLastWriteTime(Path.Combine(dossier, prefixe + "-ancien.csv"), DateTime.Now.AddDays(-10));
             File.WriteAllLines(Path.Combine(dossier, prefixe + "-nouveau.csv"), new[] { "M7;Nouveau" });
+            File.WriteAllLines(Path.Combine(dossier, prefixe + "-illisible.csv"), new[] { "M6;Illisible" });
+            Process.Start("chmod", "600 " + Path.Combine(dossier, prefixe + "-illisible.csv")).WaitForExit();
+            string archive = Dossier();
             Execute($"UPDATE param_referencier SET options = '{Option(TImp.Magasin, "TXT", new[] { (Magasin, 1), (Libelle, 2) }).ToXml().Replace("'", "''")}'");
             string[] compte = ftp.UserInfo.Split(':');
 
             new TacheCronImportation { LastExecutionWithoutError = DateTime.Now }.Lancer(Contexte(), new StringReader($@"<CronArgsImportation>
                 <No_Param_Referencier>1</No_Param_Referencier><URL Host=""{ftp.Host}"" Port=""{ftp.Port}"" Path="""" Utilisateur=""{compte[0]}"" MotDePasse=""{compte[1]}"" />
-                <NameFiles>{prefixe}*</NameFiles><NonReTelechargement>true</NonReTelechargement><DeleteServeur>true</DeleteServeur><TypeImportations>Magasin</TypeImportations>
+                <NameFiles>{prefixe}*</NameFiles><NonReTelechargement>true</NonReTelechargement><DeleteServeur>true</DeleteServeur><Archive>true</Archive><CheminArchive>{archive}</CheminArchive><TypeImportations>Magasin</TypeImportations>
                 <TypeFileImport><ImportFile TImp=""Magasin"" TypeFile=""{prefixe}*"" /></TypeFileImport></CronArgsImportation>"));
 
             Assert.Equal(new[] { "M1", "M7" }, Lignes("SELECT code_magasin FROM magasin ORDER BY 1"));
-            Assert.Equal(new[] { prefixe + "-ancien.csv" }, Directory.GetFiles(dossier, prefixe + "*").Select(Path.GetFileName));
+            // le fichier illisible n'est pas reçu : ni archivé, ni supprimé du serveur
+            Assert.Equal(new[] { prefixe + "-ancien.csv", prefixe + "-illisible.csv" }, Directory.GetFiles(dossier, prefixe + "*").Select(Path.GetFileName).OrderBy(n => n));
+            Assert.Single(ZipFile.OpenRead(Assert.Single(Directory.GetFiles(archive))).Entries);
             File.Delete(Path.Combine(dossier, prefixe + "-ancien.csv"));
+            File.Delete(Path.Combine(dossier, prefixe + "-illisible.csv"));
+        }
+
+        /// <summary>La tâche Importation de photos par FTP : une photo qui n'a pas pu être téléchargée reste sur le serveur.</summary>
+        [Fact]
+        public void Photos_ParFTP_UnFichierNonTelecharge_ResteSurLeServeur()
+        {
+            var ftp = new Uri(Environment.GetEnvironmentVariable("REFERENCIER_FTP") ?? "ftp://ftpref:ftpref@127.0.0.1:2121/home/ftpref");
+            string fichier = Path.Combine(ftp.AbsolutePath, "photo" + Guid.NewGuid().ToString("N") + "_1.png");
+            using (var image = new Bitmap(10, 10))
+                image.Save(fichier, ImageFormat.Png);
+            Process.Start("chmod", "600 " + fichier).WaitForExit();
+            string[] compte = ftp.UserInfo.Split(':');
+
+            new TacheCronPhotoParDossier { LastExecutionWithoutError = DateTime.Now }.Lancer(Contexte(), new StringReader($@"<CronArgsPhotoParDossier>
+                <URL Host=""{ftp.Host}"" Port=""{ftp.Port}"" Path="""" Utilisateur=""{compte[0]}"" MotDePasse=""{compte[1]}"" /><NameFiles>{Path.GetFileName(fichier)}</NameFiles>
+                <FormeNom>&lt;modele&gt;_&lt;ordre&gt;.png</FormeNom><DeleteServeur>true</DeleteServeur></CronArgsPhotoParDossier>"));
+
+            Assert.True(File.Exists(fichier));
+            File.Delete(fichier);
         }
 
         /// <summary>La tâche Importation de photos : les images nommées d'après FormeNom vont, réduites, à la séquence de photos de leur critère.</summary>
@@ -148,6 +184,22 @@ namespace Tests.Referencier
                 Assert.Equal(800, image.Width);
             Assert.True(sortie.IsError);
             Assert.Contains("Aucun modèle trouvé pour les photos : <br/>inconnu_1.png", File.ReadAllText(sortie.Message.Substring(sortie.Message.IndexOf(": ") + 2)));
+        }
+
+        /// <summary>Une photo de plus dans le dossier que dans la séquence du critère : avec Modifier, elle y est ajoutée.</summary>
+        [Fact]
+        public void Photos_UnePhotoDePlusDansLeDossier_EstAjouteeAvecModifier()
+        {
+            string source = Dossier();
+            string arguments = $"<CronArgsPhotoParDossier><URL Path=\"{source}\" /><NameFiles>*.png</NameFiles><FormeNom>&lt;modele&gt;_&lt;ordre&gt;.png</FormeNom><TypeMedia>Photo</TypeMedia><Modifier>true</Modifier></CronArgsPhotoParDossier>";
+            foreach (string nom in new[] { "MOD1_1.png", "MOD1_2.png" })
+            {
+                using (var image = new Bitmap(100, 100))
+                    image.Save(Path.Combine(source, nom), ImageFormat.Png);
+                new TacheCronPhotoParDossier { LastExecutionWithoutError = DateTime.Now }.Lancer(Contexte(), new StringReader(arguments));
+            }
+
+            Assert.Equal(new[] { "1|MOD1_1.png", "2|MOD1_2.png" }, Lignes("SELECT l.index, p.nom FROM critmod AS c JOIN listesequencephoto AS l USING(no_sequencephoto) JOIN photo AS p USING(no_photo) ORDER BY 1"));
         }
     }
 }

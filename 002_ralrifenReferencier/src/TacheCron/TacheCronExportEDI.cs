@@ -67,7 +67,7 @@ namespace mellaNia.TacheCron
                     foreach (Commande commande in commandes.Values)
                     {
                         string nom = LoadPack.StringFormat("ORDERS-{0}.edi", commande.No);
-                        File.WriteAllText(Path.Combine(dossier, nom), Message(commande), Encoding.ASCII);
+                        File.WriteAllText(Path.Combine(dossier, nom), Message(commande), Encoding.GetEncoding("iso-8859-1"));
                         fichiers.Add(nom);
                         ctx.Logs.Info(LoadPack.StringFormat("Exportation de la commande {0} : {1}", commande.Tag, nom));
                     }

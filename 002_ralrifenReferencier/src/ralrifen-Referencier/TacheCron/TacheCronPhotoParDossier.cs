@@ -115,9 +115,9 @@ namespace mellaNia.TacheCron
                             var lstd = ftps.GetFileListAll(ContexteMetier.ProgressTraitment);
                             foreach (var format in lesformats)
                             {
-                                var reg = new Regex(("^" + format + "$")
-                                    .Replace("?", "(.)")
-                                    .Replace("*", "(.*)"));
+                                var reg = new Regex(("^" + Regex.Escape(format) + "$")
+                                    .Replace(@"\?", "(.)")
+                                    .Replace(@"\*", "(.*)"));
 
                                 foreach (var finfo in lstd)
                                 {
@@ -135,6 +135,7 @@ namespace mellaNia.TacheCron
                                             }
                                             catch (Exception Exception)
                                             {
+                                                ListeDone.Remove(finfo.Name);
                                                 this.InfoWrite();
                                                 this._WriteException(Exception);
                                             }
@@ -162,15 +163,15 @@ namespace mellaNia.TacheCron
 
                         foreach (var format in lesformats)
                         {
-                            var reg = new Regex(("^" + format.ToLower() + "$")
-                                .Replace("?", "(.)")
-                                .Replace("*", "(.*)"));
+                            var reg = new Regex(("^" + Regex.Escape(format.ToLower()) + "$")
+                                .Replace(@"\?", "(.)")
+                                .Replace(@"\*", "(.*)"));
 
                             foreach (var finfo in lstd)
                             {
-                                if (reg.IsMatch(finfo.Name.ToLower()) && !ListeDone.ContainsKey(finfo.Name.ToLower()))
+                                if (reg.IsMatch(finfo.Name.ToLower()) && !ListeDone.ContainsKey(finfo.Name))
                                 {
-                                    ListeDone.Add(finfo.Name.ToLower(), "");
+                                    ListeDone.Add(finfo.Name, "");
                                     _ListeCopy.Add(finfo.Name.ToLower());
                                     finfo.CopyTo(dosecopy.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar + finfo.Name, true);
 
@@ -536,7 +537,7 @@ ORDER BY lsp.index", No_CritMod);
                     }
                 });
 
-                if (cpt == 0 || (testmodification && _Configuration.Modifier))
+                if (cpt == 0 || ((testmodification || cpt != name_files.Count) && _Configuration.Modifier))
                 {
 
                     MetierSequencePhoto metierPhoto = null;
@@ -568,7 +569,7 @@ ORDER BY lsp.index", No_CritMod);
 
                     foreach (var filephoto in name_files)
                     {
-                        metierPhoto.AddPhoto(filephoto.FileName, TypeMedia, bordre ? Convert.ToInt16(filephoto.ordre) : default(int?));
+                        metierPhoto.AddPhoto(filephoto.FileName, TypeMedia, bordre && short.TryParse(filephoto.ordre, out short rang) ? rang : default(int?));
                     }
 
                     try

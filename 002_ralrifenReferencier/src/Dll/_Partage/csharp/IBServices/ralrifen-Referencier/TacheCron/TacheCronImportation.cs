@@ -61,7 +61,7 @@ namespace mellaNia.TacheCron
                             FtpClient.InfoFileFTP[] list = ftpclient.GetFileListAll(ctx.ProgressTraitment);
                             foreach (string n in name)
                             {
-                                Regex reg = new Regex(("^" + n + "$").Replace("?", "(.)").Replace("*", "(.*)"));
+                                Regex reg = new Regex(("^" + Regex.Escape(n) + "$").Replace(@"\?", "(.)").Replace(@"\*", "(.*)"));
 
                                 foreach (FtpClient.InfoFileFTP f in list)
                                 {
@@ -79,6 +79,7 @@ namespace mellaNia.TacheCron
                                             }
                                             catch (Exception ex)
                                             {
+                                                FilesSend.Remove(f.Name);
                                                 IOService.WriteException(ex);
                                             }
                                         }
@@ -104,13 +105,13 @@ namespace mellaNia.TacheCron
                         list.Sort((x, y) => x.Name.CompareTo(y.Name));
                         foreach (string n in name)
                         {
-                            Regex reg = new Regex(("^" + n.ToLower() + "$").Replace("?", "(.)").Replace("*", "(.*)"));
+                            Regex reg = new Regex(("^" + Regex.Escape(n.ToLower()) + "$").Replace(@"\?", "(.)").Replace(@"\*", "(.*)"));
 
                             foreach (FileInfo f in list)
                             {
                                 if (reg.IsMatch(f.Name.ToLower()) && FilesSend.ContainsKey(f.Name.ToLower()) == false)
                                 {
-                                    FilesSend.Add(f.Name.ToLower(), "");
+                                    FilesSend.Add(f.Name.ToLower(), f.Name);
 
                                     IOService.Message(LoadPack.StringFormat("Copie du fichier : {0}", f));
 
@@ -145,7 +146,7 @@ namespace mellaNia.TacheCron
 
                                 foreach (string fl in FilesSend.Keys)
                                 {
-                                    zipfile.AddFile(localpath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar + fl.ToLower(), fl);
+                                    zipfile.AddFile(localpath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar + fl, fl);
                                 }
 
                                 zipfile.Close();
@@ -170,7 +171,7 @@ namespace mellaNia.TacheCron
                         if (fi.TypeFile == "")
                             fi.TypeFile = "*";
 
-                        Regex reg = new Regex(("^" + fi.TypeFile.ToLower() + "$").Replace("?", "(.)").Replace("*", "(.*)"));
+                        Regex reg = new Regex(("^" + Regex.Escape(fi.TypeFile.ToLower()) + "$").Replace(@"\?", "(.)").Replace(@"\*", "(.*)"));
                         ListPattern.Add(fi.TImp, reg);
                     }
 
@@ -572,7 +573,7 @@ namespace mellaNia.TacheCron
 
                             foreach (string name in FilesSend.Keys)
                             {
-                                File.Delete(_Configuration.URL.Path.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar + name);
+                                File.Delete(_Configuration.URL.Path.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar + FilesSend[name]);
                             }
                         }
                     }
