@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using logger;
 using OpenPort;
 using Port;
@@ -62,6 +63,48 @@ namespace Tests.OpenPort
             string controle = Path.Combine(SpoolCups, "c" + Path.GetFileName(DocumentSpoule(etiquette)).Substring(1, 5));
             Attendre(() => File.Exists(controle) ? controle : null);
             Assert.Matches(@"Colis \d+", File.ReadAllText(controle, Encoding.ASCII));
+
+            // un second travail sur la même imprimante, une fois le premier port fermé
+            byte[] seconde = Etiquette("IPP");
+            Imprimer(new TOptionIPP { PortName = UriCups }.CreatePort(), seconde);
+            DocumentSpoule(seconde);
+        }
+
+        /// <summary>Reçoit une requête sur l'imprimante, répond du statut HTTP donné (corps : IPP successful-ok) et rend le corps reçu.</summary>
+        static byte[] Recevoir(HttpListener imprimante, int statut)
+        {
+            var contexte = imprimante.GetContext();
+            var corps = new MemoryStream();
+            contexte.Request.InputStream.CopyTo(corps);
+            contexte.Response.StatusCode = statut;
+            byte[] reponse = { 1, 1, 0, 0, 0, 0, 0, 1, 3 };
+            contexte.Response.OutputStream.Write(reponse, 0, reponse.Length);
+            contexte.Response.Close();
+            return corps.ToArray();
+        }
+
+        [Fact]
+        public async Task Ipp_UnEnvoiEnEchecEstRepris_EnEntier()
+        {
+            var libre = new TcpListener(IPAddress.Loopback, 0);
+            libre.Start();
+            int no = ((IPEndPoint)libre.LocalEndpoint).Port;
+            libre.Stop();
+            var imprimante = new HttpListener();
+            imprimante.Prefixes.Add("http://127.0.0.1:" + no + "/");
+            imprimante.Start();
+            // l'imprimante est occupée au premier envoi, accepte le second
+            var envois = Task.Run(() => new[] { Recevoir(imprimante, 503), Recevoir(imprimante, 200) });
+            byte[] etiquette = Etiquette("Reprise");
+            IPort port = new TOptionIPP { PortName = "ipp://127.0.0.1:" + no + "/printers/occupee" }.CreatePort();
+
+            Imprimer(port, etiquette);
+
+            Assert.Same(envois, await Task.WhenAny(envois, Task.Delay(5000)));
+            byte[] second = (await envois)[1];
+            Assert.Equal(etiquette, second.Skip(second.Length - etiquette.Length));
+            Assert.False(((xPort)port).IsErreur);
+            imprimante.Stop();
         }
 
         [Fact]
@@ -95,6 +138,25 @@ namespace Tests.OpenPort
         }
 
         [Fact]
+        public async Task Lpt_UnPortQuiNAPuSOuvrir_SeRouvreDUnAutreFil()
+        {
+            string peripherique = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            IPort port = new TOptionLPT { PortName = peripherique }.CreatePort();
+            byte[] etiquette = Etiquette("LPT");
+
+            Assert.Throws<UEG_Exception>(() => port.Open());
+            File.WriteAllBytes(peripherique, new byte[0]);
+            var impression = Task.Run(() => Imprimer(port, etiquette));
+            Assert.Same(impression, await Task.WhenAny(impression, Task.Delay(5000)));
+            Assert.Equal(etiquette, File.ReadAllBytes(peripherique));
+
+            // l'hôte peut aussi fermer le port qui n'a pu s'ouvrir
+            File.Delete(peripherique);
+            Assert.Throws<UEG_Exception>(() => port.Open());
+            port.Close();
+        }
+
+        [Fact]
         public void Partage_DeuxPortsUnMemeNom_FermeAuDernierClose()
         {
             string peripherique = Path.GetTempFileName();
@@ -115,6 +177,38 @@ namespace Tests.OpenPort
             File.Delete(peripherique);
         }
 
+        static string Recu(TcpListener ecoute)
+        {
+            using (var client = ecoute.AcceptTcpClient())
+            using (var recu = new MemoryStream())
+            {
+                client.GetStream().CopyTo(recu);
+                return Encoding.ASCII.GetString(recu.ToArray());
+            }
+        }
+
+        [Fact]
+        public void Partage_Ip_FermeAuDernierClose_PuisSeRouvre()
+        {
+            var ecoute = new TcpListener(IPAddress.Loopback, 0);
+            ecoute.Start();
+            var option = new TOptionIP { PortName = "http://127.0.0.1:" + ((IPEndPoint)ecoute.LocalEndpoint).Port };
+            IPort premier = option.CreatePort(), second = option.CreatePort();
+
+            premier.Open();
+            second.Open();
+            premier.Write(Encoding.ASCII.GetBytes("A"));
+            second.Write(Encoding.ASCII.GetBytes("B"));
+            premier.Close();
+            second.Write(Encoding.ASCII.GetBytes("C"));
+            second.Close();
+            Imprimer(option.CreatePort(), Encoding.ASCII.GetBytes("D"));
+
+            Assert.Equal("ABC", Recu(ecoute));
+            Assert.Equal("D", Recu(ecoute));
+            ecoute.Stop();
+        }
+
         [Fact]
         public void TestPort_EnvoieLeFichierTestALImprimante()
         {
@@ -126,7 +220,9 @@ namespace Tests.OpenPort
             Assert.True(new TOptionIPP { PortName = UriCups }.TestPort());
 
             DocumentSpoule(etiquette);
+            Assert.False(new TOptionIPP { PortName = "ipp://127.0.0.1:1/printers/openport" }.TestPort());
             File.Delete(fichierTest);
+            Assert.False(new TOptionIPP { PortName = UriCups }.TestPort());
         }
 
         [Fact]

@@ -155,7 +155,7 @@ namespace Port
                     }
                     else
                     {
-                        _DonneePort = _OpenPort[_OptionIPP.PortName].Donneeport;
+                        _DonneePort = _OpenPort[_OptionIPP.PortName].Donneeport = new DonneePort();
                         _Open();
                         _OpenPort[_OptionIPP.PortName].Cpt = 1;
                     }
@@ -308,13 +308,15 @@ namespace Port
                                 {
                                     ProgressTraitment?.CancelCheck();
 
+                                    memoryStream.Seek(0, SeekOrigin.Begin);
                                     var printTask = client.PrintJobAsync(request,cancellation);
-                                    await Task.WhenAny(printTask, Task.Delay(3000, cancellation)).ConfigureAwait(false);
+                                    await printTask.ConfigureAwait(false);
                                     success = true;
                                 }
                                 catch (CancelException ce)
                                 {
                                     dp.IsErreur= true;
+                                    break;
                                 }
                                 catch (Exception ex)
                                 {
@@ -515,10 +517,17 @@ namespace Port
 
         public override Boolean TestPort()
         {
-            TestPortAsync(GetUri());
+            try
+            {
+                TestPortAsync(GetUri()).Wait();
+            }
+            catch
+            {
+                return false;
+            }
             return true;
         }
-        public async void TestPortAsync(Uri printerUri)
+        public async Task TestPortAsync(Uri printerUri)
         {
             var client = new SharpIppClient();
             using (FileStream stream = File.Open("C:\\var\\Rensaren\\tmp\\zebrafic.txt", FileMode.Open))
@@ -552,7 +561,7 @@ namespace Port
                         }
                     };
                     var printTask = client.PrintJobAsync(request);
-                    await Task.WhenAny(printTask, Task.Delay(1000)).ConfigureAwait(false);
+                    await printTask.ConfigureAwait(false);
                 }
                 finally
                 {
@@ -667,7 +676,10 @@ namespace Port
         private void _Open()
         {
             if (!Open(_OptionIP.GetUri()))
+            {
+                Monitor.Exit(_Mutex);
                 throw new UEG_Exception(Erreur.E_Open_False);
+            }
         }
 		#endregion
 
@@ -735,6 +747,7 @@ namespace Port
                                 ProgressTraitment?.CancelCheck();
 
                                 // Tenter l'impression
+                                memoryStream.Seek(0, SeekOrigin.Begin);
                                 await memoryStream.CopyToAsync(dp.stream, 10240, cancellation).ConfigureAwait(false);
                                 success = true; // Impression réussie
                             }
@@ -742,6 +755,7 @@ namespace Port
                             {
                                 // L'utilisateur a annulé
                                 dp.IsErreur = true;
+                                break;
                             }
                             catch (Exception ex)
                             {
@@ -784,6 +798,7 @@ namespace Port
                                                     retryCount = 0;
 
                                                     Uri uriImprimante = _OptionIP.GetUri();
+                                                    _DonneePort.tcpClient?.Close();
                                                     _DonneePort.tcpClient = new System.Net.Sockets.TcpClient(uriImprimante.Host, uriImprimante.Port);
 
                                                     continue; // Retourner au début de la boucle
@@ -845,7 +860,7 @@ namespace Port
                     }
                     else
                     {
-                        _DonneePort = _OpenPort[_OptionIP.PortName].Donneeport;
+                        _DonneePort = _OpenPort[_OptionIP.PortName].Donneeport = new DonneePort();
                         _Open();
                         _OpenPort[_OptionIP.PortName].Cpt = 1;
                     }
@@ -866,7 +881,7 @@ namespace Port
             {
                 lock (_MutexOpen)
                 {
-                    if (_DonneePort._Open)
+                    if (_DonneePort._Open && --_OpenPort[_OptionIP.PortName].Cpt <= 0)
                         try
                         {
                             var donneePort = _OpenPort[_OptionIP.PortName].Donneeport;
@@ -899,7 +914,8 @@ namespace Port
             }
             finally
             {
-                Monitor.Exit(_Mutex);
+                if (Monitor.IsEntered(_Mutex))
+                    Monitor.Exit(_Mutex);
             }
         }
         #endregion

@@ -101,7 +101,10 @@ namespace Port
         private void _Open()
         {
             if (!Open(_OptionLPT.PortName))
+            {
+                Monitor.Exit(_Mutex);
                 throw new UEG_Exception(Erreur.E_Open_False);
+            }
         }
         #endregion
 
@@ -161,7 +164,8 @@ namespace Port
             }
             finally
             {
-                Monitor.Exit(_Mutex);
+                if (Monitor.IsEntered(_Mutex))
+                    Monitor.Exit(_Mutex);
             }
         }
         #endregion
