@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Threading;
 using Port;
 using TemplateObjet;
 
@@ -95,10 +94,8 @@ namespace Exemple
         {
             var option = new TOptionIPP { PortName = uri };
             bool resultat = option.TestPort();
-            // TestPort lance l'envoi en tâche de fond (async void) : on lui laisse le temps d'aboutir
-            Thread.Sleep(2000);
             Console.WriteLine("{0} : TestPort = {1}", option.ParamToString(), resultat);
-            return 0;
+            return resultat ? 0 : 3;
         }
     }
 }
