@@ -50,6 +50,68 @@ namespace Tests.Referencier
             Assert.Contains(Log.Lignes, l => l.StartsWith("Info : Modification du groupe : CHEM01"));
         }
 
+        /// <summary>Catégorie et niveau créés par construction : de la valeur de leur propre colonne.</summary>
+        [Fact]
+        public void CreationCategorieEtNiveau_ConstruitsDeLeurColonne()
+        {
+            Execute(@"INSERT INTO categorie1 (no_categorie1, code_categorie1, libelle) VALUES (5, 'HOM', 'Homme');
+                INSERT INTO ref_categorie1 (no_param_referencier, code_categorie1, no_categorie1) VALUES (1, 'C-HOM', 5);");
+            Importeur(Option(TImp.Modele, "TXT", new List<(ChampDImportation, int)>(Champs) { (Categorie1, 12) }.ToArray(), (OptionImportion.MagasinPolaris, "True"),
+                (OptionImportion.CreationCategorie1, "True"), (OptionImportion.ConstructionLibelleCategorie1, "C-{0}"),
+                (OptionImportion.CreationNiveau1, "True"), (OptionImportion.ConstructionLibelleNiveau1, "{0} lin"))).Importer(
+                FichierModele("CHEM01;Chemise  lin;Rouge;S;3100000000015;10;25;MQA;E24F;101;2;HOM"), Progress);
+
+            Assert.Equal(new[] { "5|Rouge lin" }, Lignes("SELECT modele->'Categorie1'->>'No', modele->'Niveau1'->>'LibellePolaris' FROM tmpmodele"));
+        }
+
+        /// <summary>Deux modèles du même code, aucun critère du niveau lu : le modèle de la collection la plus récente est pris.</summary>
+        [Fact]
+        public void ModelesDuMemeCode_SansCritereDuNiveau_LeModeleLePlusRecent()
+        {
+            Importer(FichierModele());
+            CreerLesModeles();
+            Execute(@"INSERT INTO collection (no_collection, code_collection, libelle, date_debut, date_fin) VALUES (2, 'E25', 'Eté 2025', '2025-01-01', '2025-12-31');
+                INSERT INTO niveau1 (no_niveau1, libelle) VALUES (50, 'Vert');
+                INSERT INTO modele (no_modele, code_modele, libelle, no_marque, no_classification, no_categorie1, no_categorie2, no_categorie3, no_categorie4, no_grille_taille)
+                    SELECT 102, code_modele, libelle, no_marque, no_classification, no_categorie1, no_categorie2, no_categorie3, no_categorie4, no_grille_taille FROM modele WHERE no_modele = 101;
+                INSERT INTO critmod (no_critmod, no_modele, libelle, no_collection, no_niveau1) VALUES (102, 102, 'Vert', 2, 50);");
+            Importeur(Option(TImp.Modele, "TXT", Champs, (OptionImportion.MagasinPolaris, "True"), (OptionImportion.RechercheModele, "True"))).Importer(
+                FichierModele("CHEM01;Chemise  lin;Bleu;S;3100000000015;10;25;MQA;E24F;101;2"), Progress);
+
+            Assert.Contains(Log.Lignes, l => l.Contains("Impossible de trouver le bon modèle par le critère"));
+            Assert.Equal(new[] { "102" }, Lignes("SELECT no_modele FROM tmpmodele WHERE modele->'Niveau1'->>'LibellePolaris' = 'Bleu'"));
+        }
+
+        /// <summary>Showroom seul : parmi les critères du modèle, seul celui de la liste du showroom est retenu.</summary>
+        [Fact]
+        public void ShowroomSeul_LeCritereDuShowroom()
+        {
+            Importer(FichierModele());
+            CreerLesModeles();
+            Importeur(Option(TImp.Modele, "TXT", Champs, (OptionImportion.MagasinPolaris, "True"), (OptionImportion.RechercheModele, "True"))).Importer(FichierModele(), Progress);
+            Execute(@"INSERT INTO collection (no_collection, code_collection, libelle, date_debut, date_fin) VALUES (2, 'H23', 'Hiver 2023', '2023-01-01', '2023-12-31');
+                INSERT INTO critmod (no_critmod, no_modele, no_collection, no_niveau1, no_niveau2, no_niveau3, no_niveau4)
+                    SELECT 102, 101, 2, no_niveau1, no_niveau2, no_niveau3, no_niveau4 FROM critmod WHERE no_critmod = 101;");
+            Importeur(Option(TImp.Modele, "TXT", Champs, (OptionImportion.MagasinPolaris, "True"), (OptionImportion.RechercheModele, "True"), (OptionImportion.ShowroomOnly, "True"))).Importer(
+                FichierModele(), Progress);
+
+            Assert.Equal(new[] { "101|101" }, Lignes("SELECT no_modele, no_critmod FROM tmpmodele"));
+            Assert.DoesNotContain(Log.Lignes, l => l.StartsWith("Error"));
+        }
+
+        /// <summary>Hors des codes connus, le modèle est retrouvé par son code et les filtres du modèle (classification comprise).</summary>
+        [Fact]
+        public void AutresGencods_LigneDuShowroomRetrouveeParLaClassification()
+        {
+            Execute(@"INSERT INTO sous_famille (no_sous_famille, code_sous_famille, libelle) VALUES (5, 'SF', 'Chemises');
+                INSERT INTO ref_sous_famille (no_param_referencier, code_sous_famille, no_sous_famille) VALUES (1, 'RFS1', 5);");
+            OptionImp option = Option(TImp.Modele, "TXT", new List<(ChampDImportation, int)>(Champs) { (Groupe3, 12) }.ToArray(), (OptionImportion.MagasinPolaris, "True"));
+            Importeur(option).Importer(FichierModele("CHEM01;Chemise  lin;Rouge;S;3100000000015;10;25;MQA;E24F;101;2;RFS1"), Progress);
+            Importeur(option).Importer(FichierModele("CHEM01;Chemise  lin;Rouge;S;3100000000039;10;25;MQA;E24F;101;2;RFS1"), Progress);
+
+            Assert.Equal(new[] { "5" }, Lignes("SELECT no_classification FROM tmpmodele"));
+        }
+
         /// <summary>Les lignes du showroom datées de plus d'une minute deviennent des modèles.</summary>
         bool CreerLesModeles()
         {

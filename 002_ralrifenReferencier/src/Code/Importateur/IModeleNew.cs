@@ -195,6 +195,7 @@ namespace mellaNia.Importateur
                 if (numberModele > 1 && _InfoImportation[OptionImportion.ShowroomOnly].TBool == TBool.False)
                 {
                     numberModele = 0;
+                    no_Modele = null;
 
                     MessageErr(LoadResources.LoadPack.StringFormat("Des modèles du type ({0}) existent déjà ; le programme recherche en fonction du critère. ", new object[] { CodageModele(stModele) }));
 
@@ -260,7 +261,7 @@ namespace mellaNia.Importateur
                                                                   " WHERE {0}",
                                                                   _criteres, sbChampProp.ToString());
 
-                        lSql += " order by co.date_debut asc";
+                        lSql += " order by co.date_debut desc nulls last";
 
                         contextemetier.SQLReader(lSql,
                         d =>
@@ -318,7 +319,7 @@ namespace mellaNia.Importateur
                         " LEFT JOIN niveau2 AS n2 USING(no_niveau2) " +
                         " LEFT JOIN niveau3 AS n3 USING(no_niveau3) " +
                         " LEFT JOIN niveau4 AS n4 USING(no_niveau4) " +
-                        "WHERE c.no_modele = '{0}'", stModele.No_Modele, sbChampPropCritMod.ToString(), _InfoImportation[OptionImportion.ShowroomOnly].TBool == TBool.True ? " and (SELECT count(*) FROM tmpmodele as tm WHERE tm.quarantaine = 0 and tm.no_critmod = m.no_critmod ) > 0)" : ""));
+                        "WHERE c.no_modele = '{0}'{2}", stModele.No_Modele, sbChampPropCritMod.ToString(), _InfoImportation[OptionImportion.ShowroomOnly].TBool == TBool.True ? " and (SELECT count(*) FROM tmpmodele as tm WHERE tm.quarantaine = 0 and tm.no_critmod = c.no_critmod ) > 0" : ""));
 
                     if (_InfoImportation[OptionImportion.CrontroleNiv1].TBool == TBool.False)
                         lSQL.AppendFormat(" AND n1.libelle = '{0}' ", StringSQL.AddSlash(stModele.Niveau1 != null ? stModele.Niveau1.LibelleFourn : "").ToLower());
@@ -466,7 +467,7 @@ namespace mellaNia.Importateur
             {
                 // Si aucun modèle n'a été trouvé on cherche dans l'ensemble des modification                
                 StringBuilder filtre = new StringBuilder();
-                filtre.AppendFormat(String.Format("lower(t.modele->>'Code_Modele') = '{0}' and t.quarantaine = 0", StringSQL.AddSlash(stModele.Code_Modele != null ? stModele.Code_Modele : "").ToLower()));
+                filtre.Append(String.Format("lower(t.modele->>'Code_Modele') = '{0}' and t.quarantaine = 0", StringSQL.AddSlash(stModele.Code_Modele != null ? stModele.Code_Modele : "").ToLower()));
 
                 if (_AModifier(stModele.Marque.No) && _InfoImportation[OptionImportion.CrontroleMarque].TBool == TBool.False)
                     filtre.AppendFormat(" AND (t.modele->'Marque'->>'No') = '{0}'", stModele.Marque.No);
@@ -484,7 +485,7 @@ namespace mellaNia.Importateur
                     filtre.AppendFormat(" AND (t.modele->'Categorie4'->>'No') = '{0}'", stModele.Categorie4.No);
 
                 if (_AModifier(stModele.Classification.No) && _InfoImportation[OptionImportion.CrontroleRFS].TBool == TBool.False)
-                    filtre.AppendFormat(" AND (t.modele->'Classication'->>'No') = '{0}'", stModele.Classification.No);
+                    filtre.AppendFormat(" AND (t.modele->'Classification'->>'No') = '{0}'", stModele.Classification.No);
 
                 if (_InfoImportation[OptionImportion.CrontroleNiv1].TBool == TBool.False)
                     filtre.AppendFormat(" AND lower(t.modele->'Niveau1'->>'LibelleFourn') = '{0}' ", StringSQL.AddSlash(stModele.Niveau1 != null ? stModele.Niveau1.LibelleFourn : "").ToLower());

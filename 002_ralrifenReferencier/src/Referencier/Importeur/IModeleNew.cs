@@ -253,7 +253,7 @@ namespace mellaNia.Importateur
 			{
 				if (_InfoImportation[OptionImportion.CreationCategorie1].TBool == TBool.True)
 				{
-					object AutoCategorie = MetierCategorie.AutoLibelle(c, _InfoImportation[OptionImportion.ConstructionLibelleCategorie1].String, iCollection.Champ, _InfoImportation[OptionImportion.Constructioncategorie1DateDebut].String, _CacheCategorie1);
+					object AutoCategorie = MetierCategorie.AutoLibelle(c, _InfoImportation[OptionImportion.ConstructionLibelleCategorie1].String, icode_categorie1.Champ, _InfoImportation[OptionImportion.Constructioncategorie1DateDebut].String, _CacheCategorie1);
 					if (AutoCategorie != null)
 						icode_categorie1.Champ = AutoCategorie == null ? null : AutoCategorie.ToString();
 				}
@@ -267,7 +267,7 @@ namespace mellaNia.Importateur
 			{
 				if (_InfoImportation[OptionImportion.CreationCategorie2].TBool == TBool.True)
 				{
-					object AutoCategorie = MetierCategorie.AutoLibelle(c, _InfoImportation[OptionImportion.ConstructionLibelleCategorie2].String, iCollection.Champ, _InfoImportation[OptionImportion.Constructioncategorie2DateDebut].String, _CacheCategorie2);
+					object AutoCategorie = MetierCategorie.AutoLibelle(c, _InfoImportation[OptionImportion.ConstructionLibelleCategorie2].String, icode_categorie2.Champ, _InfoImportation[OptionImportion.Constructioncategorie2DateDebut].String, _CacheCategorie2);
 					if (AutoCategorie != null)
 						icode_categorie2.Champ = AutoCategorie == null ? null : AutoCategorie.ToString();
 				}
@@ -281,7 +281,7 @@ namespace mellaNia.Importateur
 			{
 				if (_InfoImportation[OptionImportion.CreationCategorie3].TBool == TBool.True)
 				{
-					object AutoCategorie = MetierCategorie.AutoLibelle(c, _InfoImportation[OptionImportion.ConstructionLibelleCategorie3].String, iCollection.Champ, _InfoImportation[OptionImportion.Constructioncategorie3DateDebut].String, _CacheCategorie3);
+					object AutoCategorie = MetierCategorie.AutoLibelle(c, _InfoImportation[OptionImportion.ConstructionLibelleCategorie3].String, icode_categorie3.Champ, _InfoImportation[OptionImportion.Constructioncategorie3DateDebut].String, _CacheCategorie3);
 					if (AutoCategorie != null)
 						icode_categorie3.Champ = AutoCategorie == null ? null : AutoCategorie.ToString();
 				}
@@ -295,7 +295,7 @@ namespace mellaNia.Importateur
 			{
 				if (_InfoImportation[OptionImportion.CreationCategorie4].TBool == TBool.True)
 				{
-					object AutoCategorie = MetierCategorie.AutoLibelle(c, _InfoImportation[OptionImportion.ConstructionLibelleCategorie4].String, iCollection.Champ, _InfoImportation[OptionImportion.Constructioncategorie4DateDebut].String, _CacheCategorie4);
+					object AutoCategorie = MetierCategorie.AutoLibelle(c, _InfoImportation[OptionImportion.ConstructionLibelleCategorie4].String, icode_categorie4.Champ, _InfoImportation[OptionImportion.Constructioncategorie4DateDebut].String, _CacheCategorie4);
 					if (AutoCategorie != null)
 						icode_categorie4.Champ = AutoCategorie == null ? null : AutoCategorie.ToString();
 				}
@@ -347,7 +347,7 @@ namespace mellaNia.Importateur
 				v.Niveau1.LibelleFourn = ALaBonneTaille(icode_niveau1.Champ, dcniveau1);
 				if (_InfoImportation[OptionImportion.CreationNiveau1].TBool == TBool.True)
 				{
-					object AutoNiveau = MetierCategorie.AutoLibelle(c, _InfoImportation[OptionImportion.ConstructionLibelleNiveau1].String, iCollection.Champ, _InfoImportation[OptionImportion.ConstructionNiveau1DateDebut].String, _CacheNiveau1);
+					object AutoNiveau = MetierCategorie.AutoLibelle(c, _InfoImportation[OptionImportion.ConstructionLibelleNiveau1].String, icode_niveau1.Champ, _InfoImportation[OptionImportion.ConstructionNiveau1DateDebut].String, _CacheNiveau1);
 					if (AutoNiveau != null)
 						icode_niveau1.Champ = AutoNiveau == null ? null : AutoNiveau.ToString();
 				}
@@ -366,7 +366,7 @@ namespace mellaNia.Importateur
 				v.Niveau2.LibelleFourn = ALaBonneTaille(icode_niveau2.Champ, dcniveau2);
 				if (_InfoImportation[OptionImportion.CreationNiveau2].TBool == TBool.True)
 				{
-					object AutoNiveau = MetierCategorie.AutoLibelle(c, _InfoImportation[OptionImportion.ConstructionLibelleNiveau2].String, iCollection.Champ, _InfoImportation[OptionImportion.ConstructionNiveau2DateDebut].String, _CacheNiveau2);
+					object AutoNiveau = MetierCategorie.AutoLibelle(c, _InfoImportation[OptionImportion.ConstructionLibelleNiveau2].String, icode_niveau2.Champ, _InfoImportation[OptionImportion.ConstructionNiveau2DateDebut].String, _CacheNiveau2);
 					if (AutoNiveau != null)
 						icode_niveau2.Champ = AutoNiveau == null ? null : AutoNiveau.ToString();
 				}
@@ -386,7 +386,7 @@ namespace mellaNia.Importateur
 				v.Niveau3.LibelleFourn = ALaBonneTaille(icode_niveau3.Champ, dcniveau3);
 				if (_InfoImportation[OptionImportion.CreationNiveau3].TBool == TBool.True)
 				{
-					object AutoNiveau = MetierCategorie.AutoLibelle(c, _InfoImportation[OptionImportion.ConstructionLibelleNiveau3].String, iCollection.Champ, _InfoImportation[OptionImportion.ConstructionNiveau3DateDebut].String, _CacheNiveau3);
+					object AutoNiveau = MetierCategorie.AutoLibelle(c, _InfoImportation[OptionImportion.ConstructionLibelleNiveau3].String, icode_niveau3.Champ, _InfoImportation[OptionImportion.ConstructionNiveau3DateDebut].String, _CacheNiveau3);
 					if (AutoNiveau != null)
 						icode_niveau3.Champ = AutoNiveau == null ? null : AutoNiveau.ToString();
 				}
@@ -406,7 +406,7 @@ namespace mellaNia.Importateur
 				v.Niveau4.LibelleFourn = ALaBonneTaille(icode_niveau4.Champ, dcniveau4);
 				if (_InfoImportation[OptionImportion.CreationNiveau4].TBool == TBool.True)
 				{
-					object AutoNiveau = MetierCategorie.AutoLibelle(c, _InfoImportation[OptionImportion.ConstructionLibelleNiveau4].String, iCollection.Champ, _InfoImportation[OptionImportion.ConstructionNiveau4DateDebut].String, _CacheNiveau4);
+					object AutoNiveau = MetierCategorie.AutoLibelle(c, _InfoImportation[OptionImportion.ConstructionLibelleNiveau4].String, icode_niveau4.Champ, _InfoImportation[OptionImportion.ConstructionNiveau4DateDebut].String, _CacheNiveau4);
 					if (AutoNiveau != null)
 						icode_niveau4.Champ = AutoNiveau == null ? null : AutoNiveau.ToString();
 				}

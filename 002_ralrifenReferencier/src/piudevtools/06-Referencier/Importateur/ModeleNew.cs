@@ -289,11 +289,6 @@ namespace mellaNia.Importateur
 
         private void ReadNo_Ref_Sous_Famille(ContexteMetier contextemetier, Dictionary<string, long> cacherefrfs, StructureModele stModele)
         {
-            if (_InfoImportation[ChampDImportation.Taille].Actif)
-            {
-                MessageErr(LoadPack.StringFormat("Le code sous-famille ({0}) n'est pas défini pour le modèle {1}, il sera donc importé dans la sous-famille par défaut",
-                    stModele.Classification.LibelleFourn, CodageModele(stModele)));
-            }
             if (cacherefrfs.ContainsKey(stModele.Classification.LibelleFourn))
             {
                 stModele.No_Ref_Sous_Famille = cacherefrfs[stModele.Classification.LibelleFourn];
@@ -302,6 +297,11 @@ namespace mellaNia.Importateur
             stModele.No_Ref_Sous_Famille = (long?)contextemetier.SQLReader(string.Format(_RefSousFamille, StringSQL.AddSlash(stModele.Classification.LibelleFourn), _No_Param_Referencier));
             if (stModele.No_Ref_Sous_Famille != null)
                 cacherefrfs.Add(stModele.Classification.LibelleFourn, (long)stModele.No_Ref_Sous_Famille);
+            if (_InfoImportation[ChampDImportation.Taille].Actif && stModele.No_Ref_Sous_Famille == null)
+            {
+                MessageErr(LoadPack.StringFormat("Le code sous-famille ({0}) n'est pas défini pour le modèle {1}, il sera donc importé dans la sous-famille par défaut",
+                    stModele.Classification.LibelleFourn, CodageModele(stModele)));
+            }
         }
 
         public static bool IsNullOrZero(long? value)

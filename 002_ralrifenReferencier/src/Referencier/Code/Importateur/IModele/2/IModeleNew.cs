@@ -209,9 +209,9 @@ namespace mellaNia.Importateur
 					++dictionary[key];
 					if (data.DataReader.IsDBNull(3))
 						++erreur;
-					if (data.DataReader.GetString(2) != stModele._Tailles[data.DataReader.GetString(0).Trim()].Taille)
+					if (data.DataReader.IsDBNull(2) || data.DataReader.GetString(2) != stModele._Tailles[data.DataReader.GetString(0).Trim()].Taille)
 						++erreur;
-					long noCritModLu = data.DataReader.GetInt64(4);
+					long? noCritModLu = data.DataReader.IsDBNull(4) ? (long?)null : data.DataReader.GetInt64(4);
 					long? noCritMod = stModele.No_CritMod;
 					if (noCritModLu != noCritMod && !doublonSupport)
 						++erreur;
@@ -220,7 +220,7 @@ namespace mellaNia.Importateur
 
 			foreach(int i in dictionary.Values)
 			{
-				if (i != this._ListMagasin.Count)
+				if (i != (stModele.NoMagasins.Count > 0 ? stModele.NoMagasins.Select(x => x.No).Distinct().Count() : this._ListMagasin.Count))
 				{
 					erreur++;
 				}
