@@ -193,17 +193,17 @@ namespace Tests.Referencier
             Assert.Equal(new[] { "ZZZ|" }, Lignes("SELECT code_marque, no_marque FROM ref_marque WHERE code_marque = 'ZZZ'"));
         }
 
-        /// <summary>La seconde importation met à jour la ligne du showroom : une taille sans commande n'y est pas doublée, la taille franco est signalée.</summary>
+        /// <summary>La seconde importation met à jour la ligne du showroom : une taille sans commande n'y est pas doublée, la taille franco est signalée, la date de commande est la nouvelle.</summary>
         [Fact]
         public void Showroom_TailleSansCommandeUneFois_TailleFrancoSignalee()
         {
-            var champs = new List<(ChampDImportation, int)>(Champs) { (FCoef, 12) }.ToArray();
-            for (int i = 0; i < 2; i++)
+            var champs = new List<(ChampDImportation, int)>(Champs) { (FCoef, 12), (dateCdeShowroom, 13) }.ToArray();
+            foreach (string date in new[] { "01/03/2024", "15/04/2024" })
                 Importeur(Option(TImp.Modele, "TXT", champs, (OptionImportion.MagasinPolaris, "True"))).Importer(FichierModele(
-                    "CHEM01;Chemise  lin;Rouge;S;3100000000015;10;25;MQA;E24F;101;2;1.5", "CHEM01;Chemise  lin;Rouge;M;3100000000022;10;25;MQA;E24F;;;0"), Progress);
+                    "CHEM01;Chemise  lin;Rouge;S;3100000000015;10;25;MQA;E24F;101;2;1.5;" + date, "CHEM01;Chemise  lin;Rouge;M;3100000000022;10;25;MQA;E24F;;;0;" + date), Progress);
 
             Assert.Equal(new[] { "3100000000015|S", "3100000000022|M" }, Lignes("SELECT t->>'Gencod', t->>'Taille' FROM tmpmodele, jsonb_array_elements(modele->'Tailles') t ORDER BY 1"));
-            Assert.Equal(new[] { "true" }, Lignes("SELECT modele->>'isFTaille' FROM tmpmodele"));
+            Assert.Equal(new[] { "true|2024-04-15" }, Lignes("SELECT modele->>'isFTaille', modele->>'Dateprecde' FROM tmpmodele"));
         }
 
         /// <summary>Les tailles aux prix du modèle ne le font pas passer en prix par taille ; une taille donnée par son seul libellé fournisseur est retrouvée.</summary>

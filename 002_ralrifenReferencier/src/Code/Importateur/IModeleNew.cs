@@ -565,8 +565,9 @@ namespace mellaNia.Importateur
             {
                 _IExtracteur.Message(LoadResources.LoadPack.StringFormat("{1} : {0}", new object[] { CodageModele(stModele), "Modification du groupe" }));
 
+                StructureModele stFichier = stModele;
                 stModele = fusionFiche(contextemetier, stModele, (Int64)noTmpModele);
-                MettreAJourQuantitesShowroom(contextemetier, stModele);
+                MettreAJourQuantitesShowroom(contextemetier, stFichier, stModele);
             }
 
             #endregion recherche showroom

@@ -63,7 +63,7 @@ namespace mellaNia.Importateur
             return new InsInsertMagic("tmpmodele", champs.ToArray());
         }
 
-        void MettreAJourQuantitesShowroom(ContexteMetier contextemetier, StructureModele stModele)
+        void MettreAJourQuantitesShowroom(ContexteMetier contextemetier, StructureModele stModele, StructureModele stExistant)
         {
             var _qteCdeShowroom = _InfoImportation[ChampDImportation.qteCdeShowroom];
             var _qteEclatShowroom = _InfoImportation[ChampDImportation.qteEclatShowroom];
@@ -75,7 +75,7 @@ namespace mellaNia.Importateur
                 if (_qteCdeShowroom.Actif || _qteEclatShowroom.Actif || _dateCdeShowroom.Actif)
                 {      //MAJ des quantitéss
 
-                    StructureModele st = stModele;
+                    StructureModele st = stExistant;
                     List<structureTaille> LinquesTailles = new List<structureTaille>();
                     if (_dateCdeShowroom.Actif)
                     {
