@@ -115,5 +115,42 @@ namespace Tests.Referencier
             Assert.Equal(new[] { "1|2024-05-03" }, Lignes("SELECT no_entcde, to_char(date_ent, 'YYYY-MM-DD') FROM entmvt"));
             Assert.Equal(new[] { "1|3|12.5000", "2|2|10.0000" }, Lignes("SELECT no_article, qt_liv, pa_hc FROM detmvt ORDER BY no_article"));
         }
+
+        [Fact]
+        public void FichierEanCom_DatesCourtesPrixSansTypeEtSeparateurLibere()
+        {
+            Execute("INSERT INTO entcde (no_entcde, tag) VALUES (2, 'cde:2')");
+            var option = Option(TImp.RecCde, "EDI", new[] { (Magasin, 2), (Gencod, 3), (Qte, 4), (PA, 5), (DateLiv, 7), (EnteteCde, 8) },
+                MagasinPolaris, (OptionImportion.TypeDate, "yyMMdd"));
+            RecCde(option).Importer(Fichier("recadv.edi",
+                "UNA:+.? '", "UNB+UNOC:3+FOURN+CLIENT+240502:1200+42'", "UNH+1+RECADV:D:96A:UN:EAN003'", "BGM+351+BL2+9'",
+                "DTM+171:240502:101'", "DTM+2:240503:101'", "NAD+DP+M1::9'", "RFF+ON:CDE?:2'",
+                "LIN+1++3000000000011:EN'", "QTY+12:3:PCE'", "PRI+AAA:12.5'", "UNS+S'", "UNT+11+1'", "UNZ+1+42'"), Progress);
+
+            Assert.Equal(new[] { "2|2024-05-03" }, Lignes("SELECT no_entcde, to_char(date_ent, 'YYYY-MM-DD') FROM entmvt"));
+            Assert.Equal(new[] { "1|3" }, Lignes("SELECT no_article, qt_liv FROM detmvt"));
+        }
+
+        [Theory]
+        [InlineData("TXT")]
+        [InlineData("EDI")]
+        public void PlanDeSolde_RechercheParRayon_ToutesLesTaillesDeSesModeles(string Format)
+        {
+            Execute(@"INSERT INTO niveau1 (no_niveau1, code) VALUES (1, 'R1');
+                INSERT INTO modele (no_modele, code_modele, libelle) VALUES (2, 'MOD2', 'Pantalon');
+                INSERT INTO critmod (no_critmod, no_modele, libelle, no_collection) VALUES (2, 2, 'Noir', 1);
+                UPDATE critmod SET no_niveau1 = 1;
+                INSERT INTO article (no_article, no_critmod, no_libtaille, no_magasin, pa_hc, pva, stock) VALUES (3, 2, 1, 1, 10, 20, 5), (4, 2, 2, 1, 10, 20, 5);");
+            var option = Format == "TXT"
+                ? Option(TImp.Solde, "TXT", new[] { (Niveau1, 1), (PVS, 2) }, (OptionImportion.RechercheModele, "True"))
+                : Option(TImp.Solde, "EDI", new[] { (Niveau1, 7), (PVS, 13) }, (OptionImportion.RechercheModele, "True"));
+            string fichier = Format == "TXT" ? Fichier("solde.csv", "R1;15") : Fichier("pricat.edi",
+                "UNA:+.? '", "UNB+UNOC:3+FOURN+CLIENT+240502:1200+43'", "UNH+1+PRICAT:D:96A:UN:EAN008'", "BGM+9+P1+9'",
+                "LIN+1++3000000000011:EN'", "FTX+PRD++DIV+R1'", "PRI+INF:15::DPR'", "UNT+6+1'", "UNZ+1+43'");
+            new ISolde(Replicateur(option), UserParams, option, "1", "", new List<string> { "1" }, DateTime.Today, DateTime.Today, false, "", false, true, false, "")
+                .Importer(fichier, Progress);
+
+            Assert.Equal(new[] { "1|15.0000", "2|15.0000", "3|15.0000", "4|15.0000" }, Lignes("SELECT no_article, pvs FROM soldeprix ORDER BY no_article"));
+        }
     }
 }

@@ -175,9 +175,9 @@ namespace mellaNia.Importateur
 				MessageErr(LoadPack.StringFormat("Le code ou le modèle ({0}) n'existe pas dans la base", gencod.Split('-')[0]));
 				return;
 			}
-			OneLigne.No_CritMod 		= (string)((object[])sqlReadr.ContextReturnDatas)[0];
-			OneLigne.No_Groupe_Taxe 	= (string)((object[])sqlReadr.ContextReturnDatas)[3];
-			OneLigne.Pm 				= (bool)((object[])sqlReadr.ContextReturnDatas)[6];
+			OneLigne.No_CritMod 		= (string)((object[])sqlReadr.ContextReturnData)[0];
+			OneLigne.No_Groupe_Taxe 	= (string)((object[])sqlReadr.ContextReturnData)[3];
+			OneLigne.Pm 				= (bool)((object[])sqlReadr.ContextReturnData)[6];
 			
 			InfoDateLiv = _InfoImportation[ChampDImportation.DateLiv];
 			if(InfoDateLiv.Actif)
@@ -219,8 +219,8 @@ namespace mellaNia.Importateur
 			{
 				InfoChamp iPCF, iPA_Reel, iPv, iPvHT, iQte;
 				structureTaille Taille = new structureTaille();
-				Taille.No_Article 		= (string)((object[])sqlReadr.ContextReturnDatas)[2];
-				Taille.No_LibTaille 	= (string)((object[])sqlReadr.ContextReturnDatas)[1];
+				Taille.No_Article 		= (string)((object[])sqlReadr.ContextReturnData)[2];
+				Taille.No_LibTaille 	= (string)((object[])sqlReadr.ContextReturnData)[1];
 				iPCF    	= _InfoImportation[ChampDImportation.PA];
 				if(iPCF.Actif)
 				{
@@ -463,6 +463,7 @@ namespace mellaNia.Importateur
 						if(!_AModifier(ligne.No_Magasin))
 						{
 							MessageErr(LoadPack.StringFormat("Le code magasin ({0}) n'est pas défini, le fichier est ignoré", ligne.Magasin.ToUpper()));
+							metier.RollBack();
 							return;
 						}
 					}
@@ -472,6 +473,7 @@ namespace mellaNia.Importateur
 						if(!_AModifier(ligne.No_Collection))
 						{
 							MessageErr(LoadPack.StringFormat("Le code collection ({0}) n'est pas défini, le fichier est ignoré", ligne.Collection.ToUpper()));
+							metier.RollBack();
 							return;
 						}
 					}

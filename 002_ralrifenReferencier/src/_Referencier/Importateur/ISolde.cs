@@ -216,14 +216,14 @@ namespace mellaNia.Importateur
                         var No_Article = "";
                         if (!SqlDataResult.DataReader.IsDBNull(2))
                             No_Article = SqlDataResult.DataReader.GetString(2);
-                        li.No_CritMod = No_CritMod;
-                        cle = string.Format("'{0}-{1}-{2}-{3}-{4}-{5}", li.No_Magasin, li.No_CritMod, li.Promo, li.TypeInternet, li.TypeMagasin, li.Code_Promo);
+                        var lc = new LigneSolde { No_CritMod = No_CritMod, No_Magasin = li.No_Magasin, DateDebut = li.DateDebut, DateDebut2 = li.DateDebut2, DateDebut3 = li.DateDebut3, DateDebut4 = li.DateDebut4, DateDebut5 = li.DateDebut5, DateDebut6 = li.DateDebut6, DateFin = li.DateFin, Promo = li.Promo, TypeMagasin = li.TypeMagasin, TypeInternet = li.TypeInternet, Code_Promo = li.Code_Promo };
+                        cle = string.Format("'{0}-{1}-{2}-{3}-{4}-{5}", lc.No_Magasin, lc.No_CritMod, lc.Promo, lc.TypeInternet, lc.TypeMagasin, lc.Code_Promo);
                         if (!_DicLignes.ContainsKey(cle))
-                            _DicLignes.Add(cle, li);
+                            _DicLignes.Add(cle, lc);
                         else
-                            li = _DicLignes[cle];
+                            lc = _DicLignes[cle];
 
-                        AddTaille(Reader, li, gencod, No_Article, No_LibTaille);
+                        AddTaille(Reader, lc, gencod, No_Article, No_LibTaille);
 
                         Reader.ContextReturnData = new object[] { No_CritMod, No_LibTaille, No_Article };
                     }
@@ -405,7 +405,7 @@ namespace mellaNia.Importateur
 				/* Pas de prix : erreur */
 				if (nb == 0)
 				{
-					MessageErr(LoadPack.StringFormat("Il n'a pas de prix de vente soldé dans le magasin {0} pour le gencod({0})", gencod, lignesolde.No_Magasin));
+					MessageErr(LoadPack.StringFormat("Il n'a pas de prix de vente soldé dans le magasin {0} pour le gencod({1})", lignesolde.No_Magasin, gencod));
 					return;
 				}
 

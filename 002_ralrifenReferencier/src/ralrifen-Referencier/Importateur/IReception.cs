@@ -169,7 +169,7 @@ namespace mellaNia.Importateur
 				this.MessageErr(LoadPack.StringFormat("Le code ou le modèle ({0}) n'existe pas dans la base", gencod.Split('-')[0]));
 				return;
 			}
-			object[] resultat = (object[])reader.ContextReturnDatas;
+			object[] resultat = (object[])reader.ContextReturnData;
 			lignerec.No_CritMod = (string)resultat[0];
 			lignerec.No_Groupe_Taxe = (string)resultat[3];
 			lignerec.Pm = (bool)resultat[6];
@@ -538,6 +538,7 @@ namespace mellaNia.Importateur
 						if (!this._AModifier(lignerec.No_Magasin))
 						{
 							this.MessageErr(LoadPack.StringFormat("Le code magasin ({0}) n'est pas défini, le fichier est ignoré", lignerec.Magasin.ToUpper()));
+							contextemetier.RollBack();
 							return;
 						}
 					}
@@ -547,6 +548,7 @@ namespace mellaNia.Importateur
 						if (!this._AModifier(lignerec.No_Collection))
 						{
 							this.MessageErr(LoadPack.StringFormat("Le code collection ({0}) n'est pas défini, le fichier est ignoré", lignerec.Collection.ToUpper()));
+							contextemetier.RollBack();
 							return;
 						}
 					}

@@ -148,7 +148,7 @@ namespace mellaNia.EDI
                                         nombreSegments = 1;
                                         erreurBgmSignalee = false;
                                     }
-                                    else if (this._TypeImport != typeMessage)
+                                    else if (this._TypeImport != typeMessage && ligneEdi.NomSegment != "UNZ")
                                     {
                                         finDeMessageNormal = true;
                                         if (!erreurBgmSignalee)
@@ -208,20 +208,20 @@ namespace mellaNia.EDI
                                                     case "69":
                                                     case "63":
                                                         BuffChamp.DateLiv = ligneEdi.Segments[1].ChampSegments[1].Champ;
-                                                        if (BuffChamp.DateLiv.Length > 2)
+                                                        if (BuffChamp.DateLiv.Length > 8)
                                                             BuffChamp.DateLiv = BuffChamp.DateLiv.Substring(0, 8);
                                                         break;
                                                     case "171":
                                                     case "11":
                                                         BuffChamp.DateBon = ligneEdi.Segments[1].ChampSegments[1].Champ;
-                                                        if (BuffChamp.DateBon.Length > 2)
+                                                        if (BuffChamp.DateBon.Length > 8)
                                                             BuffChamp.DateBon = BuffChamp.DateBon.Substring(0, 8);
                                                         break;
                                                     case "137":
-                                                        if (BuffChamp.DateLiv.Length > 2)
+                                                        if (BuffChamp.DateLiv.Length > 8)
                                                             BuffChamp.DateLiv = BuffChamp.DateLiv.Substring(0, 8);
                                                         BuffChamp.DateBon = ligneEdi.Segments[1].ChampSegments[1].Champ;
-                                                        if (BuffChamp.DateBon.Length > 2)
+                                                        if (BuffChamp.DateBon.Length > 8)
                                                             BuffChamp.DateBon = BuffChamp.DateBon.Substring(0, 8);
                                                         break;
                                                 }
@@ -258,7 +258,7 @@ namespace mellaNia.EDI
                                                         if (ligneEdi.Segments.Count <= 3)
                                                             break;
                                                         if (ligneEdi.Segments[3].ChampSegments[0].Champ == "SEA")
-                                                            BuffChamp.Collection = ligneEdi.Segments[4].ChampSegments[0].Champ;
+                                                            BuffChamp.Collection = ligneEdi.Segments.Count > 4 ? ligneEdi.Segments[4].ChampSegments[0].Champ : BuffChamp.Collection;
                                                         else
                                                             this._IExtracteur.Message(LoadPack.StringFormat("Segment \"{0}\" non supporté : {1}", ligneEdi.Segments[3].ChampSegments[0].Champ, Ligne));
                                                         break;
@@ -276,7 +276,7 @@ namespace mellaNia.EDI
                                                         if (ligneEdi.Segments[3].ChampSegments[0].Champ != "DIV")
                                                             this._IExtracteur.Message(LoadPack.StringFormat("Segment \"{0}\" non supporté : {1}", ligneEdi.Segments[3].ChampSegments[0].Champ, Ligne));
                                                         else
-                                                            BuffChamp.Code_Rayon = ligneEdi.Segments[3].ChampSegments[0].Champ;
+                                                            BuffChamp.Code_Rayon = ligneEdi.Segments.Count > 4 ? ligneEdi.Segments[4].ChampSegments[0].Champ : BuffChamp.Code_Rayon;
                                                         break;
                                                     default:
                                                         this._IExtracteur.Message(LoadPack.StringFormat("Segment \"{0}\" non supporté : {1}", ligneEdi.Segments[1].ChampSegments[0].Champ, Ligne));
@@ -304,6 +304,8 @@ namespace mellaNia.EDI
                                                     this._IExtracteur.Message(LoadPack.StringFormat("Segment \"{0}\" non supporté : {1}", "PRI", Ligne));
                                                     break;
                                                 }
+                                                while (ligneEdi.Segments[1].ChampSegments.Count < 4)
+                                                    ligneEdi.Segments[1].ChampSegments.Add(new EanComD96A.ChampSegment());
                                                 Valeur = ligneEdi.Segments[1].ChampSegments[0].Champ.ToUpper();
                                                 switch (Valeur)
                                                 {
@@ -665,13 +667,13 @@ namespace mellaNia.EDI
                 if (chars[0] == UNA.Suspensif)
                     ++nombreSuspensifs;
                 if (chars[0] == UNA.Terminaison && (nombreSuspensifs & 1) == 0)
-                    return str;
+                    break;
                 if (chars[0] == '\n' || chars[0] == '\r')
                     str = "";
                 if (chars[0] != UNA.Suspensif)
                     nombreSuspensifs = 0;
             }
-            return str.Replace(UNA.Suspensif.ToString() + UNA.Terminaison.ToString(), EanComD96A.TagTerminaison).Replace(UNA.Suspensif.ToString() + UNA.Donnee.ToString(), EanComD96A.TagDonnee).Replace(UNA.Suspensif.ToString() + UNA.Element.ToString(), EanComD96A.TagElement).Replace(UNA.Suspensif.ToString() + UNA.Decimal.ToString(), EanComD96A.TagDecimal).Replace(UNA.Suspensif.ToString() + UNA.Suspensif.ToString(), EanComD96A.TagSuspensif);
+            return str.Replace(UNA.Suspensif.ToString() + UNA.Suspensif.ToString(), EanComD96A.TagSuspensif).Replace(UNA.Suspensif.ToString() + UNA.Terminaison.ToString(), EanComD96A.TagTerminaison).Replace(UNA.Suspensif.ToString() + UNA.Donnee.ToString(), EanComD96A.TagDonnee).Replace(UNA.Suspensif.ToString() + UNA.Element.ToString(), EanComD96A.TagElement).Replace(UNA.Suspensif.ToString() + UNA.Decimal.ToString(), EanComD96A.TagDecimal);
         }
 
         private class BuffChamp
