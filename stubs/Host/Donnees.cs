@@ -150,7 +150,6 @@ namespace RepGestionSQL
         }
 
         public object ContextReturnData { get; set; }
-        public object ContextReturnDatas => ContextReturnData;
 
         public void Execute(ProgressTraitment Source)
         {
