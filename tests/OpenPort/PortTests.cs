@@ -156,11 +156,9 @@ namespace Tests.OpenPort
             port.Close();
         }
 
-        [Fact]
-        public void Partage_DeuxPortsUnMemeNom_FermeAuDernierClose()
+        /// <summary>Deux ports ouverts sur le même nom écrivent A et B ; le second reste ouvert à la fermeture du premier, écrit C, puis ferme.</summary>
+        static void Partager(TOptionPort option)
         {
-            string peripherique = Path.GetTempFileName();
-            var option = new TOptionLPT { PortName = peripherique };
             IPort premier = option.CreatePort(), second = option.CreatePort();
 
             premier.Open();
@@ -171,8 +169,16 @@ namespace Tests.OpenPort
             Assert.True(((xPort)second).IsOpen);
             second.Write(Encoding.ASCII.GetBytes("C"));
             second.Close();
-
             Assert.False(((xPort)second).IsOpen);
+        }
+
+        [Fact]
+        public void Partage_DeuxPortsUnMemeNom_FermeAuDernierClose()
+        {
+            string peripherique = Path.GetTempFileName();
+
+            Partager(new TOptionLPT { PortName = peripherique });
+
             Assert.Equal("ABC", File.ReadAllText(peripherique));
             File.Delete(peripherique);
         }
@@ -193,15 +199,8 @@ namespace Tests.OpenPort
             var ecoute = new TcpListener(IPAddress.Loopback, 0);
             ecoute.Start();
             var option = new TOptionIP { PortName = "http://127.0.0.1:" + ((IPEndPoint)ecoute.LocalEndpoint).Port };
-            IPort premier = option.CreatePort(), second = option.CreatePort();
 
-            premier.Open();
-            second.Open();
-            premier.Write(Encoding.ASCII.GetBytes("A"));
-            second.Write(Encoding.ASCII.GetBytes("B"));
-            premier.Close();
-            second.Write(Encoding.ASCII.GetBytes("C"));
-            second.Close();
+            Partager(option);
             Imprimer(option.CreatePort(), Encoding.ASCII.GetBytes("D"));
 
             Assert.Equal("ABC", Recu(ecoute));
