@@ -23,6 +23,10 @@ namespace Tests.Referencier
     {
         static readonly (OptionImportion, string) Polaris = (OptionImportion.MagasinPolaris, "True"), TypeDate = (OptionImportion.TypeDate, "yyyyMMdd");
 
+        /// <summary>Le serveur FTP des tâches (REFERENCIER_FTP, vsftpd sur cette machine) et son élément URL des arguments.</summary>
+        static readonly Uri Ftp = new Uri(Environment.GetEnvironmentVariable("REFERENCIER_FTP") ?? "ftp://ftpref:ftpref@127.0.0.1:2121/home/ftpref");
+        static readonly string UrlFtp = $"<URL Host=\"{Ftp.Host}\" Port=\"{Ftp.Port}\" Path=\"\" Utilisateur=\"{Ftp.UserInfo.Split(':')[0]}\" MotDePasse=\"{Ftp.UserInfo.Split(':')[1]}\" />";
+
         ContexteReplicateur Contexte() => new ContexteReplicateur(Connection, UserParams, new RepEnvironment());
 
         static string Dossier()
@@ -122,8 +126,7 @@ namespace Tests.Referencier
         [Fact]
         public void Importations_ParFTP_SansRetelechargerLesAnciens_SupprimeLesFichiersPris()
         {
-            var ftp = new Uri(Environment.GetEnvironmentVariable("REFERENCIER_FTP") ?? "ftp://ftpref:ftpref@127.0.0.1:2121/home/ftpref");
-            string dossier = ftp.AbsolutePath, prefixe = "magasins-" + Guid.NewGuid().ToString("N");
+            string dossier = Ftp.AbsolutePath, prefixe = "magasins-" + Guid.NewGuid().ToString("N");
             File.WriteAllLines(Path.Combine(dossier, prefixe + "-ancien.csv"), new[] { "M8;Ancien" });
             File.SetLastWriteTime(Path.Combine(dossier, prefixe + "-ancien.csv"), DateTime.Now.AddDays(-10));
             File.WriteAllLines(Path.Combine(dossier, prefixe + "-nouveau.csv"), new[] { "M7;Nouveau" });
@@ -131,10 +134,9 @@ namespace Tests.Referencier
             Process.Start("chmod", "600 " + Path.Combine(dossier, prefixe + "-illisible.csv")).WaitForExit();
             string archive = Dossier();
             Execute($"UPDATE param_referencier SET options = '{Option(TImp.Magasin, "TXT", new[] { (Magasin, 1), (Libelle, 2) }).ToXml().Replace("'", "''")}'");
-            string[] compte = ftp.UserInfo.Split(':');
 
             new TacheCronImportation { LastExecutionWithoutError = DateTime.Now }.Lancer(Contexte(), new StringReader($@"<CronArgsImportation>
-                <No_Param_Referencier>1</No_Param_Referencier><URL Host=""{ftp.Host}"" Port=""{ftp.Port}"" Path="""" Utilisateur=""{compte[0]}"" MotDePasse=""{compte[1]}"" />
+                <No_Param_Referencier>1</No_Param_Referencier>{UrlFtp}
                 <NameFiles>{prefixe}*</NameFiles><NonReTelechargement>true</NonReTelechargement><DeleteServeur>true</DeleteServeur><Archive>true</Archive><CheminArchive>{archive}</CheminArchive><TypeImportations>Magasin</TypeImportations>
                 <TypeFileImport><ImportFile TImp=""Magasin"" TypeFile=""{prefixe}*"" /></TypeFileImport></CronArgsImportation>"));
 
@@ -150,15 +152,13 @@ namespace Tests.Referencier
         [Fact]
         public void Photos_ParFTP_UnFichierNonTelecharge_ResteSurLeServeur()
         {
-            var ftp = new Uri(Environment.GetEnvironmentVariable("REFERENCIER_FTP") ?? "ftp://ftpref:ftpref@127.0.0.1:2121/home/ftpref");
-            string fichier = Path.Combine(ftp.AbsolutePath, "photo" + Guid.NewGuid().ToString("N") + "_1.png");
+            string fichier = Path.Combine(Ftp.AbsolutePath, "photo" + Guid.NewGuid().ToString("N") + "_1.png");
             using (var image = new Bitmap(10, 10))
                 image.Save(fichier, ImageFormat.Png);
             Process.Start("chmod", "600 " + fichier).WaitForExit();
-            string[] compte = ftp.UserInfo.Split(':');
 
             new TacheCronPhotoParDossier { LastExecutionWithoutError = DateTime.Now }.Lancer(Contexte(), new StringReader($@"<CronArgsPhotoParDossier>
-                <URL Host=""{ftp.Host}"" Port=""{ftp.Port}"" Path="""" Utilisateur=""{compte[0]}"" MotDePasse=""{compte[1]}"" /><NameFiles>{Path.GetFileName(fichier)}</NameFiles>
+                {UrlFtp}<NameFiles>{Path.GetFileName(fichier)}</NameFiles>
                 <FormeNom>&lt;modele&gt;_&lt;ordre&gt;.png</FormeNom><DeleteServeur>true</DeleteServeur></CronArgsPhotoParDossier>"));
 
             Assert.True(File.Exists(fichier));
