@@ -280,7 +280,7 @@ CREATE TABLE soldeprix (
     pourcentage numeric(9,4)
 );
 
--- [D] Référentiels (ICategorie1..4, ISaison, IMarque, ISous_Famille, ITailleGrille) : une ligne crée ou met à jour la ligne de son code.
+-- Référentiels (ICategorie1..4, ISaison, IMarque, ISous_Famille, ITailleGrille) : une ligne crée ou met à jour la ligne de son code.
 CREATE TABLE categorie1 (no_categorie1 bigserial PRIMARY KEY, code_categorie1 varchar(20), libelle varchar(100));
 CREATE TABLE categorie2 (no_categorie2 bigserial PRIMARY KEY, code_categorie2 varchar(20), libelle varchar(100));
 CREATE TABLE categorie3 (no_categorie3 bigserial PRIMARY KEY, code_categorie3 varchar(20), libelle varchar(100));
@@ -293,7 +293,7 @@ CREATE TABLE grille_taille (no_grille_taille bigserial PRIMARY KEY, code_grille_
 -- Les tailles de chaque grille.
 CREATE TABLE grille_taille_libtaille (no_grille_taille bigint, no_libtaille bigint);
 
--- [E] Commandes (ICommande, ICommandeTwo) et leurs acquittements (IAcquittementCde), transferts (ITransfert), ventes (IVente),
+-- Commandes (ICommande, ICommandeTwo) et leurs acquittements (IAcquittementCde), transferts (ITransfert), ventes (IVente),
 -- inventaires (IInventaireBarres) : les tables des inventaires.
 CREATE TABLE inventaire (
     no_inventaire bigserial PRIMARY KEY,
@@ -309,7 +309,7 @@ CREATE TABLE inventairedet (
     qte integer NOT NULL DEFAULT 0
 );
 
--- [F] Clients, disponibilités par taille, grilles de colis, budgets et objectifs, chèques cadeaux, réservations,
+-- Clients, disponibilités par taille, grilles de colis, budgets et objectifs, chèques cadeaux, réservations,
 -- descriptions internet des modèles (les changements de modèle déplacent critcode et article).
 CREATE TABLE client (
     no_client bigserial PRIMARY KEY,
@@ -387,8 +387,8 @@ CREATE TABLE descriptioninternet (
     description text
 );
 
--- [C] Importation des modèles (IModeleNew : liste du showroom tmpmodele) et création des modèles du showroom
--- (UtilitaireTmpModele, MetierModele). Les tables des référentiels sont celles de [D], dispotaille et colisgrille celles de [F].
+-- Importation des modèles (IModeleNew : liste du showroom tmpmodele) et création des modèles du showroom
+-- (UtilitaireTmpModele, MetierModele). Les tables des référentiels, dispotaille et colisgrille sont celles d'au-dessus.
 -- La classification des modèles est la sous-famille (modele.no_classification ; no_sous_famille en est l'autre nom).
 CREATE VIEW classification AS SELECT no_sous_famille AS no_classification, code_sous_famille AS code, libelle, t_coderef FROM sous_famille;
 CREATE FUNCTION classLibelle(integer, text) RETURNS text LANGUAGE sql AS 'SELECT $2';

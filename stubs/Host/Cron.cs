@@ -46,7 +46,7 @@ namespace RepGestionBase
         public RepEnvironment RepEnvironment { get; }
         public Daemon Daemon => RepEnvironment.Daemon;
         public TemplateObjet.ProgressTraitment ProgressTraitment { get; } = new TemplateObjet.ProgressTraitment();
-        // [C]: Logs is ContexteMetier's (ModeleHote.cs), so that business objects given this context write to its log.
+        // Logs is ContexteMetier's (ModeleHote.cs), so that business objects given this context write to its log.
 
         /// <summary>Ouvre le journal Nom de la tâche, écrit dans le dossier temporaire du réplicateur, jusqu'au Dispose.</summary>
         public IDisposable UseLog(string Nom, bool Info = false, bool Warning = false, bool Debug = false)
@@ -73,7 +73,7 @@ namespace RepGestionBase
 
 namespace TemplateObjet.API
 {
-    public partial class CronTacheRunOutArgs // partial: [C] adds members in UMessage.cs
+    public partial class CronTacheRunOutArgs // partial: more members in UMessage.cs
     {
         public bool IsError { get; set; }
         public string Message { get; set; } = "";

@@ -12,7 +12,7 @@ using TemplateObjet.ParamsControl;
 
 namespace RepGestionBase
 {
-    public partial class ContexteMetier // partial: [C] adds members in ModeleHote.cs
+    public partial class ContexteMetier // partial: more members in ModeleHote.cs
     {
         private ContexteTransaction _Transaction;
 
@@ -105,7 +105,7 @@ namespace RepGestionBase
 namespace RepGestionSQL
 {
     /// <summary>Lecteur de résultat qui convertit les valeurs comme le lecteur de l'hôte (un numéro lu en chaîne...).</summary>
-    public partial class SQLResultReader // partial: [C] adds members in ModeleHote.cs
+    public partial class SQLResultReader // partial: more members in ModeleHote.cs
     {
         private readonly DbDataReader _Reader;
         public SQLResultReader(DbDataReader Reader) { _Reader = Reader; }
@@ -163,7 +163,7 @@ namespace RepGestionSQL
         }
     }
 
-    public static partial class StringSQL // partial: [C] adds members in ModeleHote.cs
+    public static partial class StringSQL // partial: more members in ModeleHote.cs
     {
         public static string GenerationIN(List<long> Valeurs) => Valeurs.Count == 0 ? "NULL" : string.Join(",", Valeurs);
         public static string FormatSQLDate(DateTime Date) => Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
@@ -225,7 +225,7 @@ namespace RepGestionSQL
 
 namespace TemplateObjet.API
 {
-    public static partial class ProcedureFormatage // partial: [C] adds members in ModeleHote.cs
+    public static partial class ProcedureFormatage // partial: more members in ModeleHote.cs
     {
         /// <summary>Code d'un document tel que l'hôte l'affiche.</summary>
         public static string PCode(IParamsValues UserParams, object Format, long Code) => Code.ToString(CultureInfo.InvariantCulture);

@@ -7,7 +7,7 @@ using RepGestionSQL;
 
 namespace ralrifen_GestionStock.Metier.BaseSetup
 {
-    public static partial class MetierCollection // partial: [C] adds members in MetierModele.cs
+    public static partial class MetierCollection // partial: more members in MetierModele.cs
     {
         /// <summary>La collection dont la période (date_debut..date_fin) contient la date ; 0 s'il n'y en a pas.
         /// (Le booléen de l'hôte n'a pas d'effet ici.)</summary>

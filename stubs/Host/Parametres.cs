@@ -47,7 +47,7 @@ namespace TemplateObjet.ParamsControl
 
 namespace TemplateObjet.ParamsControl.LocalComportement
 {
-    public partial class LocalComportementValues // partial: [C] adds members in ModeleHote.cs
+    public partial class LocalComportementValues // partial: more members in ModeleHote.cs
     {
         public int TailleDecimal = 2;
         public string CollectionDefaut = "";
@@ -58,7 +58,7 @@ namespace TemplateObjet.ParamsControl.LocalComportement
 
 namespace TemplateObjet.SystemCaches
 {
-    public partial class SystemCache // partial: [C] adds members in UMessage.cs
+    public partial class SystemCache // partial: more members in UMessage.cs
     {
         public SystemCache(DbConnection SqlConnection)
         {
@@ -75,7 +75,7 @@ namespace TemplateObjet.SystemCaches
 
     public class CacheMagasins
     {
-        internal readonly DbConnection _Connection; // internal: [C] reads the profiles on it (UMessage.cs)
+        internal readonly DbConnection _Connection; // internal: UMessage.cs reads the profiles on it
         public CacheMagasins(DbConnection SqlConnection) { _Connection = SqlConnection; }
 
         /// <summary>Le magasin de numéro No ; avec Vide, un magasin sans code s'il n'existe pas.</summary>
