@@ -309,8 +309,7 @@ namespace Port
                                     ProgressTraitment?.CancelCheck();
 
                                     memoryStream.Seek(0, SeekOrigin.Begin);
-                                    var printTask = client.PrintJobAsync(request,cancellation);
-                                    await printTask.ConfigureAwait(false);
+                                    await client.PrintJobAsync(request,cancellation).ConfigureAwait(false);
                                     success = true;
                                 }
                                 catch (CancelException ce)
@@ -560,8 +559,7 @@ namespace Port
                             PrintQuality = SharpIpp.Protocol.Models.PrintQuality.normal
                         }
                     };
-                    var printTask = client.PrintJobAsync(request);
-                    await printTask.ConfigureAwait(false);
+                    await client.PrintJobAsync(request).ConfigureAwait(false);
                 }
                 finally
                 {
