@@ -12,7 +12,6 @@ using RepMetier;
 using U = logger.UTrace;
 using d = RepCommon.Constantes;
 using sb = ralrifen_Systeme.Utilitaire;
-using Ucib = ralrifen_Systeme.Utilitaire.UtilitairePostgres;
 using I = RepGestionBase.Replication.Instructions;
 using mellaNia.Common;
 using RepGestionBase.Replication;
@@ -574,7 +573,7 @@ namespace mellaNia.Importateur
 
             if (stModele.No_CritMod != null)
                 LoadCritmod(contextemetier, stModele.No_CritMod.Value,
-                    stModele.NoMagasins.Count > 0 ? (long)stModele.NoMagasins[0].No.Value : System.Convert.ToInt64(contextemetier.RepNoMagasin),
+                    stModele.NoMagasins.Count > 0 ? stModele.NoMagasins[0].No.Value : System.Convert.ToInt64(contextemetier.RepNoMagasin),
                     stModele, _No_Saison == 0 ? (long?)null : _No_Saison);
             else if (stModele.No_Modele != null)
                 _LoadModele(contextemetier, stModele.No_Modele.Value, stModele, false);
@@ -666,14 +665,14 @@ namespace mellaNia.Importateur
             {
                 stModele.NoTmpModele = noTmpModele;
 
-                I lisntins = new I();
+                I instructions = new I();
                 contextemetier.SQLReader(String.Format("SELECT DISTINCT e.no_entcde, t.no_tmpmodele FROM entcde AS e LEFT JOIN ligcde as l USING(no_entcde) LEFT JOIN tmpmodele as t USING(no_critmod) WHERE e.entmulti IN(SELECT entmulti FROM entcde WHERE tag = '{0}') and t.no_tmpmodele = {1}", TagEntCde.Replace("'", "''"), stModele.NoTmpModele), d =>
                 {
-                    lisntins.Add(new InstInsertToUpdateMagic("tmpmodelecde", new string[] { "no_entcde", "no_tmpmodele" }, new Field[] { new Field("no_entcde", d.DataReader.GetInt64(0)), new Field("no_tmpmodele", d.DataReader.GetInt64(1)) }));
-                    lisntins.Add(new InsUpdateMagic("tmpmodele", new Field[] { new Field("iscde", true) }, d.DataReader.GetInt64(1)));
+                    instructions.Add(new InstInsertToUpdateMagic("tmpmodelecde", new string[] { "no_entcde", "no_tmpmodele" }, new Field[] { new Field("no_entcde", d.DataReader.GetInt64(0)), new Field("no_tmpmodele", d.DataReader.GetInt64(1)) }));
+                    instructions.Add(new InsUpdateMagic("tmpmodele", new Field[] { new Field("iscde", true) }, d.DataReader.GetInt64(1)));
                 });
 
-                contextemetier.SendToReplicateur(100, lisntins, d.RepPriorities.MOYENNE, d.JobTypes.ADMIN_USER, null, false);
+                contextemetier.SendToReplicateur(100, instructions, d.RepPriorities.MOYENNE, d.JobTypes.ADMIN_USER, null, false);
 
             }
             #endregion
