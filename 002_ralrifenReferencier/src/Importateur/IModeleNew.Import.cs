@@ -352,7 +352,7 @@ namespace mellaNia.Importateur
 						icode_niveau1.Champ = AutoNiveau == null ? null : AutoNiveau.ToString();
 				}
 				v.Niveau1.LibellePolaris = ALaBonneTaille(icode_niveau1.Champ, dcniveau1);
-				if ((TBool)_InfoImportation[OptionImportion.CodeNiv1].TBool == TBool.False)
+				if (_InfoImportation[OptionImportion.CodeNiv1].TBool == TBool.False)
 				{
 					Cle = Cle + "-" + v.Niveau1.LibelleFourn;
 				}
@@ -371,7 +371,7 @@ namespace mellaNia.Importateur
 						icode_niveau2.Champ = AutoNiveau == null ? null : AutoNiveau.ToString();
 				}
 				v.Niveau2.LibellePolaris = ALaBonneTaille(icode_niveau2.Champ, dcniveau2);
-				if ((TBool)_InfoImportation[OptionImportion.CodeNiv2].TBool == TBool.False)
+				if (_InfoImportation[OptionImportion.CodeNiv2].TBool == TBool.False)
 				{
 					Cle = Cle + "-" + v.Niveau2.LibelleFourn;
 				}
@@ -391,7 +391,7 @@ namespace mellaNia.Importateur
 						icode_niveau3.Champ = AutoNiveau == null ? null : AutoNiveau.ToString();
 				}
 				v.Niveau3.LibellePolaris = ALaBonneTaille(icode_niveau3.Champ, dcniveau3);
-				if ((TBool)_InfoImportation[OptionImportion.CodeNiv3].TBool == TBool.False)
+				if (_InfoImportation[OptionImportion.CodeNiv3].TBool == TBool.False)
 				{
 					Cle = Cle + "-" + v.Niveau3.LibelleFourn;
 				}
@@ -411,7 +411,7 @@ namespace mellaNia.Importateur
 						icode_niveau4.Champ = AutoNiveau == null ? null : AutoNiveau.ToString();
 				}
 				v.Niveau4.LibellePolaris = ALaBonneTaille(icode_niveau4.Champ, dcniveau4);
-				if ((TBool)_InfoImportation[OptionImportion.CodeNiv4].TBool == TBool.False)
+				if (_InfoImportation[OptionImportion.CodeNiv4].TBool == TBool.False)
 				{
 					Cle = Cle + "-" + v.Niveau4.LibelleFourn;
 				}
@@ -586,7 +586,7 @@ namespace mellaNia.Importateur
 			GroupRef magasinRef = null;
 			if ((iMagasin = _InfoImportation[ChampDImportation.Magasin]).Actif)
 			{
-                if ((TBool)_InfoImportation[OptionImportion.MagasinPolaris].TBool == TBool.False)
+                if (_InfoImportation[OptionImportion.MagasinPolaris].TBool == TBool.False)
 				{
 					magasinRef = _CalculNoNew(c, ALaBonneTaille(iMagasin.Champ, dcmagasin), _ErrNoMagasinRef, _RMagasinNew, ref _OpenMagasin, "ref_magasin", "code_magasin", LoadResources.LoadPack.Translate("Le code magasin ({0}) n'est pas défini"), ref Cle, null);
 				}
@@ -612,30 +612,30 @@ namespace mellaNia.Importateur
             }
 
 			libelle_rfs = v.Code_Modele.Replace("'", "''");
-			if ((TBool)_InfoImportation[OptionImportion.CrontroleMarque].TBool == TBool.False)
+			if (_InfoImportation[OptionImportion.CrontroleMarque].TBool == TBool.False)
 			{
 				libelle_rfs = libelle_rfs + "-" + v.Marque.LibelleFourn;
 			}
-			if ((TBool)_InfoImportation[OptionImportion.CrontroleCat1].TBool == TBool.False)
+			if (_InfoImportation[OptionImportion.CrontroleCat1].TBool == TBool.False)
 			{
 				libelle_rfs = libelle_rfs + "-" + v.Categorie1.LibelleFourn;
 
 			}
-			if ((TBool)_InfoImportation[OptionImportion.CrontroleCat2].TBool == TBool.False)
+			if (_InfoImportation[OptionImportion.CrontroleCat2].TBool == TBool.False)
 			{
 				libelle_rfs = libelle_rfs + "-" + v.Categorie2.LibelleFourn;
 
 			}
-			if ((TBool)_InfoImportation[OptionImportion.CrontroleCat3].TBool == TBool.False)
+			if (_InfoImportation[OptionImportion.CrontroleCat3].TBool == TBool.False)
 			{
 				libelle_rfs = libelle_rfs + "-" + v.Categorie3.LibelleFourn;
 
 			}
-			if ((TBool)_InfoImportation[OptionImportion.CrontroleCat4].TBool == TBool.False)
+			if (_InfoImportation[OptionImportion.CrontroleCat4].TBool == TBool.False)
 			{
 				libelle_rfs = libelle_rfs + "-" + v.Categorie4.LibelleFourn;
 			}
-			if ((TBool)_InfoImportation[OptionImportion.CrontroleRFS].TBool == TBool.False)
+			if (_InfoImportation[OptionImportion.CrontroleRFS].TBool == TBool.False)
 			{
 				libelle_rfs = libelle_rfs + "-" + v.RFS_Original;
 			}
@@ -663,7 +663,7 @@ namespace mellaNia.Importateur
 			if ((igrille = _InfoImportation[ChampDImportation.Taille]).Actif)
 			{
 				string champ = "";
-				if ((TBool)_InfoImportation[OptionImportion.CodeTaille].TBool == TBool.False)
+				if (_InfoImportation[OptionImportion.CodeTaille].TBool == TBool.False)
 				{
 					taille.Taille = ALaBonneTaille(igrille.Champ, dctaille);
 				}
