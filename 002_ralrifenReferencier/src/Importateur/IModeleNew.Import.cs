@@ -26,7 +26,7 @@ namespace mellaNia.Importateur
 
 		protected override void Import(ProgressTraitment Source, int Cpt, string Ligne)
 		{
-			const int si = 100;
+			const int diviseurPrix = 100;
 			ContexteMetier c = _IExtracteur.CreateContexteMetier(Source);
 			
 			StructureModele v = new StructureModele();
@@ -118,7 +118,7 @@ namespace mellaNia.Importateur
             string libelle_rfs,coderfspere;
 			TemplateObjet.ParamsControl.TypeParametre.Arrondi arrondi;
 			structureTaille taille;
-			InfoChamp iGroupe3, iMarque, iCollection, iCoef, iTaxe, idatecde;
+			InfoChamp iGroupe3, iMarque, iCollection, iCoef, iRemise, idatecde;
 			InfoChamp iPACoef, iPA_Polaris, iPVCoef, iPVHTCoef, istcokalert, iPAFourn;
 			InfoChamp iMagasin;
 
@@ -215,18 +215,18 @@ namespace mellaNia.Importateur
 			}
 			if ((iCollection = _InfoImportation[ChampDImportation.Collection]).Actif)
 			{
-				bool Creatfalse = true;
+				bool collectionACalculer = true;
 				if (_InfoImportation[OptionImportion.CreationCollection].TBool == TBool.True)
 				{
 					long? AutoCollection = MetierCollection.AutoCreateCollection(c,_InfoImportation[OptionImportion.ConstructionLibelleCollection].String, iCollection.Champ, _InfoImportation[OptionImportion.ConstructionCollectionDateDebut].String, _CacheCollection);
 					if (AutoCollection != null)
 					{
 						v.Collection.No = AutoCollection.Value;
-						Creatfalse = false;
+						collectionACalculer = false;
 					}
 
 				}
-				if (Creatfalse)
+				if (collectionACalculer)
 				{
 					v.Collection = _CalculNoNew(c, ALaBonneTaille(iCollection.Champ, dccollection), _ErrNoCollectionRef, _RCollectionNew, ref _OpenCollection, "ref_collection", "code_collection", LoadResources.LoadPack.Translate("Le code collection ({0}) n'est pas défini"), ref Cle2, null);
 				}
@@ -479,7 +479,7 @@ namespace mellaNia.Importateur
 			
 			if ((TBool)_InfoImportation[OptionImportion.TypeDePrix].Donnee == TBool.True)
 			{
-				v.Ecotaxe = v.Ecotaxe / si;
+				v.Ecotaxe = v.Ecotaxe / diviseurPrix;
 			}
 
 			v.ProprieteCritmod = new string[40];
@@ -704,9 +704,9 @@ namespace mellaNia.Importateur
 				taille.FTaille = iCoef.ChampNumeric;
 			}
 			
-			if ((iTaxe = _InfoImportation[ChampDImportation.Remise]).Actif)
+			if ((iRemise = _InfoImportation[ChampDImportation.Remise]).Actif)
 			{
-				v.CoefPa = 1 - iTaxe.ChampNumeric / 100;
+				v.CoefPa = 1 - iRemise.ChampNumeric / 100;
 			}
 			if ((idatecde = _InfoImportation[ChampDImportation.dateCdeShowroom]).Actif)
 			{
@@ -780,10 +780,10 @@ namespace mellaNia.Importateur
 					}
 					if ((TBool)_InfoImportation[OptionImportion.TypeDePrix].Donnee == TBool.True)
 					{
-						taille.PCF = taille.PCF / si;
-						taille.PA_Reel = taille.PA_Reel / si;
-						taille.Pv = taille.Pv / si;
-						taille.PvHT = taille.PvHT / si;
+						taille.PCF = taille.PCF / diviseurPrix;
+						taille.PA_Reel = taille.PA_Reel / diviseurPrix;
+						taille.Pv = taille.Pv / diviseurPrix;
+						taille.PvHT = taille.PvHT / diviseurPrix;
 					}
 					taille.Pv = GetPV(taille.Pv.Value, arrondi);
 					taille.PvHT = GetPV(taille.PvHT.Value, arrondi);
@@ -869,8 +869,8 @@ namespace mellaNia.Importateur
                                 }
                                 if ((TBool)_InfoImportation[OptionImportion.TypeDePrix].Donnee == TBool.True)
 								{
-									taille.PCF = taille.PCF / si;
-                                    taille.PA_Reel = taille.PA_Reel / si;
+									taille.PCF = taille.PCF / diviseurPrix;
+                                    taille.PA_Reel = taille.PA_Reel / diviseurPrix;
                                 }
 								break;
 							case 1:
@@ -884,8 +884,8 @@ namespace mellaNia.Importateur
 								}
 								if ((TBool)_InfoImportation[OptionImportion.TypeDePrix].Donnee == TBool.True)
 								{
-									taille.Pv = taille.Pv / si;
-									taille.PvHT = taille.PvHT / si;
+									taille.Pv = taille.Pv / diviseurPrix;
+									taille.PvHT = taille.PvHT / diviseurPrix;
 								}
 								taille.Pv = GetPV(taille.Pv.Value, arrondi);
 								taille.PvHT = GetPV(taille.PvHT.Value, arrondi);
@@ -949,7 +949,7 @@ namespace mellaNia.Importateur
 				{
 					v.PvHT = taille.PvHT;
 				}
-				if (((iPAFourn = _InfoImportation[ChampDImportation.PA]).Actif && (iPA_Polaris = _InfoImportation[ChampDImportation.PA_Reel]).Actif) && !iTaxe.Actif && !v.CoefPa.HasValue)
+				if (((iPAFourn = _InfoImportation[ChampDImportation.PA]).Actif && (iPA_Polaris = _InfoImportation[ChampDImportation.PA_Reel]).Actif) && !iRemise.Actif && !v.CoefPa.HasValue)
 				{
 					if (v.PCF != 0 && v.PA_Reel != 0)
 					{
