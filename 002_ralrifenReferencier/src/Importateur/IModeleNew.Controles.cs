@@ -115,35 +115,25 @@ namespace mellaNia.Importateur
 					stModele.No_SequencePhoto = new long?();
 				}
 			});
-			MetierColis metierColis1;
 			if (stModele.GrilleColis.LibelleFourn != null && stModele.GrilleColis.LibelleFourn != "")
 			{
-				metierColis1 = MetierColis.LoadFromColisGrilleLibelle(contextemetier, stModele.GrilleColis.LibelleFourn);
-				stModele.GrilleColis.No = metierColis1.GetColisGrilleNoColisGrille();
+				stModele.GrilleColis.No = MetierColis.LoadFromColisGrilleLibelle(contextemetier, stModele.GrilleColis.LibelleFourn).GetColisGrilleNoColisGrille();
 			}
-			MetierColis metierColis2;
 			if (stModele.GrilleColis1.LibelleFourn != null && stModele.GrilleColis1.LibelleFourn != "")
 			{
-				metierColis2 = MetierColis.LoadFromColisGrilleLibelle(contextemetier, stModele.GrilleColis1.LibelleFourn);
-				stModele.GrilleColis1.No = metierColis2.GetColisGrilleNoColisGrille();
+				stModele.GrilleColis1.No = MetierColis.LoadFromColisGrilleLibelle(contextemetier, stModele.GrilleColis1.LibelleFourn).GetColisGrilleNoColisGrille();
 			}
-			MetierColis metierColis3;
 			if (stModele.GrilleColis2.LibelleFourn != null && stModele.GrilleColis2.LibelleFourn != "")
 			{
-				metierColis3 = MetierColis.LoadFromColisGrilleLibelle(contextemetier, stModele.GrilleColis2.LibelleFourn);
-				stModele.GrilleColis2.No = metierColis3.GetColisGrilleNoColisGrille();
+				stModele.GrilleColis2.No = MetierColis.LoadFromColisGrilleLibelle(contextemetier, stModele.GrilleColis2.LibelleFourn).GetColisGrilleNoColisGrille();
 			}
-			MetierColis metierColis4;
 			if (stModele.GrilleColis3.LibelleFourn != null && stModele.GrilleColis3.LibelleFourn != "")
 			{
-				metierColis4 = MetierColis.LoadFromColisGrilleLibelle(contextemetier, stModele.GrilleColis3.LibelleFourn);
-				stModele.GrilleColis3.No = metierColis4.GetColisGrilleNoColisGrille();
+				stModele.GrilleColis3.No = MetierColis.LoadFromColisGrilleLibelle(contextemetier, stModele.GrilleColis3.LibelleFourn).GetColisGrilleNoColisGrille();
 			}
-			MetierColis metierColis5;
 			if (stModele.GrilleColis4.LibelleFourn != null && stModele.GrilleColis4.LibelleFourn != "")
 			{
-				metierColis5 = MetierColis.LoadFromColisGrilleLibelle(contextemetier, stModele.GrilleColis4.LibelleFourn);
-				stModele.GrilleColis4.No = metierColis5.GetColisGrilleNoColisGrille();
+				stModele.GrilleColis4.No = MetierColis.LoadFromColisGrilleLibelle(contextemetier, stModele.GrilleColis4.LibelleFourn).GetColisGrilleNoColisGrille();
 			}
 			bool modifCritmod;
 			if (!stModele.ModifCritmod)
@@ -212,8 +202,7 @@ namespace mellaNia.Importateur
 					if (data.DataReader.IsDBNull(2) || data.DataReader.GetString(2) != stModele._Tailles[data.DataReader.GetString(0).Trim()].Taille)
 						++erreur;
 					long? noCritModLu = data.DataReader.IsDBNull(4) ? (long?)null : data.DataReader.GetInt64(4);
-					long? noCritMod = stModele.No_CritMod;
-					if (noCritModLu != noCritMod && !doublonSupport)
+					if (noCritModLu != stModele.No_CritMod && !doublonSupport)
 						++erreur;
 				}
 			});
