@@ -171,7 +171,7 @@ namespace mellaNia.Importateur
 			else
 				magasins = StringSQL.GenerationIN(this._ListMagasin);
 			if (magasins == "")
-				throw new UEG_Exception(16777326, Array.Empty<object>());
+				throw new UEG_Exception((int)CodeRetourErreur.PAS_MAGASIN_DANS_DROIT_UTILISATEUR, Array.Empty<object>());
 			TTypeDeCode typeDeCode = TTypeDeCode.GENCOD;
 			if (this._InfoImportation[OptionImportion.CodePolaris].TBool == mellaNia.Common.TBool.True)
 				typeDeCode = TTypeDeCode.POLARIS;
