@@ -76,7 +76,7 @@ namespace mellaNia.Importateur
                 {      //MAJ des quantitéss
 
                     StructureModele st = stExistant;
-                    List<structureTaille> LinquesTailles = new List<structureTaille>();
+                    List<structureTaille> listeTailles = new List<structureTaille>();
                     if (_dateCdeShowroom.Actif)
                     {
                         st.Dateprecde = stModele.Dateprecde;
@@ -117,11 +117,11 @@ namespace mellaNia.Importateur
                         }
                         if (!aCree)
                         {
-                            LinquesTailles.Add(tailleNew);
+                            listeTailles.Add(tailleNew);
                         }
                     }
-                    LinquesTailles.AddRange(st.Tailles);
-                    st.Tailles = LinquesTailles.ToArray();
+                    listeTailles.AddRange(st.Tailles);
+                    st.Tailles = listeTailles.ToArray();
                 }
             }
         }
