@@ -277,9 +277,9 @@ namespace mellaNia.Importateur
                 for (byte ind = 1; ind <= stModele.ProprieteCritmod.Length; ind++)
                 {
                     if (ind > 40) break;
-                    bool critmodd_prop = false;
-                    TypePropriete type = (TypePropriete)contextemetier.UserParams.GetInt32("Params" + (critmodd_prop ? "Mod" : "Crit") + "TypePropriete" + ind);
-                    string formule = contextemetier.UserParams.GetString("Params" + (critmodd_prop ? "Mod" : "Crit") + "FormulePropriete" + ind);
+                    bool modele_prop = false;
+                    TypePropriete type = (TypePropriete)contextemetier.UserParams.GetInt32("Params" + (modele_prop ? "Mod" : "Crit") + "TypePropriete" + ind);
+                    string formule = contextemetier.UserParams.GetString("Params" + (modele_prop ? "Mod" : "Crit") + "FormulePropriete" + ind);
 
                     switch (type)
                     {
@@ -484,7 +484,7 @@ namespace mellaNia.Importateur
                     decimal pv1; pv1 = default(decimal);
                     decimal pvht; pvht = default(decimal);
 
-                    bool test = false;
+                    bool articleExistant = false;
                     if (stModele.No_CritMod != null)
                     {
                         if (stModele.Pm != true)
@@ -497,16 +497,16 @@ namespace mellaNia.Importateur
                             contextemetier.SQLReader($"SELECT a.pa_hc, a.pa, a.pva, a.pamp, a.pvaht FROM article AS a WHERE a.no_critmod = '{stModele.No_CritMod}' AND a.no_magasin = '{mag}' LIMIT 1",
                             data =>
                             {
-                                test = true;
-                                r_pcf = (decimal)data.DataReader.GetDecimal(0);
-                                r_pa = (decimal)data.DataReader.GetDecimal(1);
-                                r_pv = (decimal)data.DataReader.GetDecimal(2);
-                                r_pamp = (decimal)data.DataReader.GetDecimal(3);
-                                r_pvht = (decimal)data.DataReader.GetDecimal(4);
+                                articleExistant = true;
+                                r_pcf = data.DataReader.GetDecimal(0);
+                                r_pa = data.DataReader.GetDecimal(1);
+                                r_pv = data.DataReader.GetDecimal(2);
+                                r_pamp = data.DataReader.GetDecimal(3);
+                                r_pvht = data.DataReader.GetDecimal(4);
 
                             });
 
-                            if (test)
+                            if (articleExistant)
                             {
                                 pra = r_pcf;
                                 pa = r_pa;
@@ -531,7 +531,7 @@ namespace mellaNia.Importateur
                         }
                         else  // Add article
                         {
-                            if (!test)
+                            if (!articleExistant)
                             {
                                 pa = ZeroToNull(stTaille.PA_Reel) ?? stModele.PA_Reel ?? 0;
                                 pra = ZeroToNull(stTaille.PCF) ?? stModele.PCF ?? 0;
