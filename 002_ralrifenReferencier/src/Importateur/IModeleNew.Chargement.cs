@@ -137,7 +137,7 @@ namespace mellaNia.Importateur
             listtaille.AddRange(dicTaille.Values);
 
             //PCF
-            bool b = false;
+            bool prixRepris = false;
             foreach (var item in listtaille)
             {
                 if (item.PCF != null || item.Pv != null)
@@ -152,9 +152,9 @@ namespace mellaNia.Importateur
                     }
                     else
                     {
-                        if (!b)
+                        if (!prixRepris)
                         {
-                            b = true;
+                            prixRepris = true;
                             modele.PCF = item.PCF;
                             modele.Pv = item.Pv;
                         }
@@ -162,7 +162,7 @@ namespace mellaNia.Importateur
                 }
             }
 
-            b = false;
+            prixRepris = false;
             ctx.SQLReader(String.Format(@"SELECT distinct lt.libelle, d.libellefour, (SELECT max(code) FROM code as c LEFT JOIN critcode as cc USING(no_code) WHERE cc.no_dispotaille = d.no_dispotaille and c.type = 1), a.pa_hc as pcf, a.pva, a.pa as pa, d.ftaille, lt.ordre
                 FROM dispotaille as d
                 LEFT JOIN libtaille as lt USING(no_libtaille)             
@@ -390,11 +390,11 @@ namespace mellaNia.Importateur
         }
         #endregion LoadModeleGrille
 
-        private StructureModele fusionFiche(ContexteMetier contextemetier, StructureModele stModele, Int64 value)
+        private StructureModele fusionFiche(ContexteMetier contextemetier, StructureModele stModele, Int64 noTmpModele)
         {
             StructureModele modele = new StructureModele();
 
-            contextemetier.SQLReader(String.Format("SELECT modele FROM tmpmodele WHERE no_tmpmodele = {0}", value), (data) =>
+            contextemetier.SQLReader(String.Format("SELECT modele FROM tmpmodele WHERE no_tmpmodele = {0}", noTmpModele), (data) =>
             {
                 modele = SerializableJSON<StructureModele>.LoadFromJSON(data.DataReader.GetString(0));
             });
