@@ -80,7 +80,7 @@ namespace mellaNia.Importateur
 			ParamsControl.TypeParametre.Arrondi arrondi = GetArrondi();
 			LigneRec OneLigne = new LigneRec();
 			string ril      = "";
-			string gencodor = null;
+			string cleCollection = null;
 			string gencod   = Gencod(Ligne, true);
 			
 			InfoTable itm    = (InfoTable)(IExtracteur.InfoTables["ref_magasin"]);
@@ -197,7 +197,7 @@ namespace mellaNia.Importateur
 			InfoCollection = _InfoImportation[ChampDImportation.Collection];
 			if(InfoCollection.Actif)
 			{
-				OneLigne.No_Collection = _CalculNo(Source, ALaBonneTaille(InfoCollection.Champ, dc), _ErrCollection, _RCollection, ref _OpenCollection, ref OneLigne.Collection, "ref_collection", "code_collection", LoadPack.Translate("Le code collection ({0}) n'est pas défini"), ref gencodor);
+				OneLigne.No_Collection = _CalculNo(Source, ALaBonneTaille(InfoCollection.Champ, dc), _ErrCollection, _RCollection, ref _OpenCollection, ref OneLigne.Collection, "ref_collection", "code_collection", LoadPack.Translate("Le code collection ({0}) n'est pas défini"), ref cleCollection);
 			}
 			else
 				OneLigne.No_Collection = _No_Collection;
@@ -339,7 +339,7 @@ namespace mellaNia.Importateur
 				string no_groupetaxe = SqlDataResult.DataReader.GetString(3);
 				
 				string no_article = "";
-				decimal PA = 0, PA_Reel = 0, PVTTC = 0;
+				decimal PA = 0, PV = 0, PVHT = 0;
 				bool Pm = false;
 				if(!SqlDataResult.DataReader.IsDBNull(2))
 				{
@@ -347,11 +347,11 @@ namespace mellaNia.Importateur
 					PA = SqlDataResult.DataReader.GetDecimal(4);
 					Pm = SqlDataResult.DataReader.GetBoolean(6);
 					if(!SqlDataResult.DataReader.IsDBNull(5))
-					                                        PA_Reel = SqlDataResult.DataReader.GetDecimal(5);
+					                                        PV = SqlDataResult.DataReader.GetDecimal(5);
 					if(!SqlDataResult.DataReader.IsDBNull(7))
-					                                        PVTTC = SqlDataResult.DataReader.GetDecimal(7);
+					                                        PVHT = SqlDataResult.DataReader.GetDecimal(7);
 				}
-				Reader.ContextReturnData = new object[]{no_critMod, no_libTaille, no_article, no_groupetaxe, PA, PA_Reel, Pm, PVTTC};
+				Reader.ContextReturnData = new object[]{no_critMod, no_libTaille, no_article, no_groupetaxe, PA, PV, Pm, PVHT};
 			}
 		}
 		
@@ -400,8 +400,8 @@ namespace mellaNia.Importateur
 						foreach(MetierRecCde recCde in dicEnt.Values)
 							recCde.Cloture(metier);
 					List<long> datas = new List<long>();
-					foreach(var valregl in dicEnt.Values)
-						datas.AddRange(valregl.GetNoEntetes());
+					foreach(var recCde in dicEnt.Values)
+						datas.AddRange(recCde.GetNoEntetes());
 					metier.SQLReader(string.Format("SELECT DISTINCT e.code_ent, co.libelle FROM entmvt AS e LEFT JOIN collection AS co USING(no_collection) WHERE e.entmulti IN(SELECT entmulti FROM entmvt WHERE no_entmvt IN({0}))", StringSQL.GenerationIN(datas)),
 					                delegate(SQLReaderResult data)
 					                {
@@ -442,14 +442,10 @@ namespace mellaNia.Importateur
 				          	res = x.No_Collection.CompareTo(y.No_Collection);
 				          	if(res != 0)
 				          		return res;
-				          	string x1 = x.TagCde;
-				          	string y1 = y.TagCde;
-				          	res = x1.CompareTo(y1);
+				          	res = x.TagCde.CompareTo(y.TagCde);
 				          	if(res != 0)
 				          		return res;
-				          	string x2 = x.TagMvt;
-				          	string y2 = y.TagMvt;
-				          	res = x2.CompareTo(y2);
+				          	res = x.TagMvt.CompareTo(y.TagMvt);
 				          	return res;
 				          });
 				Dictionary<long, int> dicMinNum = new Dictionary<long,int>();
