@@ -79,7 +79,7 @@ namespace mellaNia.Importateur
 			var arrondi = GetArrondi();
 			LigneRec lignerec = new LigneRec();
 			string fichierRef = string.Empty;
-			string memoimp = null;
+			string cleCollection = null;
 			string gencod = Gencod(Ligne, true);
             
             var infoTableMagasin = _IExtracteur.InfoTables.ReturnObject("ref_magasin");
@@ -199,7 +199,7 @@ namespace mellaNia.Importateur
 			InfoChamp infoCollection = this._InfoImportation[ChampDImportation.Collection];
 			if (infoCollection.Actif)
 			{
-				lignerec.No_Collection = this._CalculNo(Source, ALaBonneTaille(infoCollection.Champ, infoCodeCollection), this._ErrCollection, this._RCollection, ref this._OpenCollection, ref lignerec.Collection, "ref_collection", "code_collection", LoadPack.Translate("Le code collection ({0}) n'est pas défini"), ref memoimp, null);
+				lignerec.No_Collection = this._CalculNo(Source, ALaBonneTaille(infoCollection.Champ, infoCodeCollection), this._ErrCollection, this._RCollection, ref this._OpenCollection, ref lignerec.Collection, "ref_collection", "code_collection", LoadPack.Translate("Le code collection ({0}) n'est pas défini"), ref cleCollection, null);
 			}
 			else
 			{
@@ -390,11 +390,11 @@ namespace mellaNia.Importateur
                 decimal PV = default(decimal);
                 decimal PVHT = default(decimal);
                 bool PM = false;
-				string noartim = "";
+				string noArticle = "";
 				if (!SqlDataResult.DataReader.IsDBNull(2))
 				{
 					Reader.CancelCheck();
-					noartim = SqlDataResult.DataReader.GetString(2);
+					noArticle = SqlDataResult.DataReader.GetString(2);
 					PA = SqlDataResult.DataReader.GetDecimal(4);
 					PM = SqlDataResult.DataReader.GetBoolean(6);
 					if (!SqlDataResult.DataReader.IsDBNull(5))
@@ -410,7 +410,7 @@ namespace mellaNia.Importateur
 				{
 					noCritMod,
 					noLibTaille,
-					noartim,
+					noArticle,
 					noGroupeTaxe,
 					PA,
 					PV,
@@ -516,9 +516,7 @@ namespace mellaNia.Importateur
 					{
 						return cmp;
 					}
-					string tagMvtX = x.TagMvt;
-					string tagMvtY = y.TagMvt;
-					cmp = tagMvtX.CompareTo(tagMvtY);
+					cmp = x.TagMvt.CompareTo(y.TagMvt);
 					if (cmp != 0)
 					{
 						return cmp;
