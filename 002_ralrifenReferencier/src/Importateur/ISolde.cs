@@ -86,7 +86,7 @@ namespace mellaNia.Importateur
 				_ListMagasin = new List<string>();
 				var No_Magasin = "";
 				var c = info.Champ;
-				if ((TBool)_InfoImportation[OptionImportion.MagasinPolaris].TBool == TBool.False)
+				if (_InfoImportation[OptionImportion.MagasinPolaris].TBool == TBool.False)
 				{
 					No_Magasin = _CalculNo(Source, ALaBonneTaille(info.Champ, c1), _ErrMagasin, _RMagasin, ref _OpenMagasin, ref c, "ref_magasin", "code_magasin", LoadPack.Translate("Le code magasin ({0}) n'est pas défini"), ref cle);
 					if (No_Magasin == "" || No_Magasin == "%nil%")
@@ -480,7 +480,7 @@ namespace mellaNia.Importateur
 
 				lignesolde.Tailles.Add(No_Article, taille);
 			}
-			else if ((TBool)_InfoImportation[OptionImportion.CrontroleTaille].TBool == TBool.False)
+			else if (_InfoImportation[OptionImportion.CrontroleTaille].TBool == TBool.False)
 				MessageErr(LoadPack.StringFormat("Seconde entrée pour le gencod ({0})", gencod));
 		}
 
