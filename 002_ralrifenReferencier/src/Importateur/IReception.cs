@@ -90,7 +90,7 @@ namespace mellaNia.Importateur
             InfoChamp infoMagasin = this._InfoImportation[ChampDImportation.Magasin];
 			if (infoMagasin.Actif)
 			{
-				if ((int)this._InfoImportation[OptionImportion.MagasinPolaris].TBool == 0)
+				if (this._InfoImportation[OptionImportion.MagasinPolaris].TBool == TBool.False)
 				{
 					lignerec.No_Magasin = this._CalculNo(Source, ALaBonneTaille(infoMagasin.Champ, infoCodeMagasin), this._ErrMagasin, this._RMagasin, ref this._OpenMagasin, ref lignerec.Magasin, "ref_magasin", "code_magasin", LoadPack.Translate("Le code magasin ({0}) n'est pas défini"), ref fichierRef, null);
 					if (lignerec.No_Magasin == "")
@@ -284,7 +284,7 @@ namespace mellaNia.Importateur
 				{
 					MetierMonnaiesParites monnaieSource = null;
 					MetierMonnaiesParites monnaieCible = null;
-					if ((int)(TBool)this._InfoImportation[OptionImportion.Inversermonnaies].Donnee == 0)
+					if ((TBool)this._InfoImportation[OptionImportion.Inversermonnaies].Donnee == TBool.False)
 					{
 						monnaieSource = this.RetourMonnaiesMagasin(contextemetier, lignerec.No_Magasin);
 						monnaieCible = this._MetierMonnaiesParites;
@@ -303,7 +303,7 @@ namespace mellaNia.Importateur
 					{
 						structuretaille.PA_Reel = monnaieSource.ToConvert(structuretaille.PA_Reel, monnaieCible, this._UserParams.LocalComportement.TailleDecimal);
 					}
-					if ((int)(TBool)this._InfoImportation[OptionImportion.ChangementMonnaisPA].Donnee == 0)
+					if ((TBool)this._InfoImportation[OptionImportion.ChangementMonnaisPA].Donnee == TBool.False)
 					{
 						if (infoPV.Actif)
 						{
@@ -444,7 +444,7 @@ namespace mellaNia.Importateur
 
 		private ContexteMetier.ContexteTransaction Transaction(ContexteMetier contextemetier, Dictionary<string, MetierEntrer> dicEnt)
 		{
-			if ((int)(TBool)this._InfoImportation[OptionImportion.TransactionOff].Donnee == 0)
+			if ((TBool)this._InfoImportation[OptionImportion.TransactionOff].Donnee == TBool.False)
 			{
 				var transaction = contextemetier.Transaction(true);
 				transaction.EvCloture += (EventHandler<ContexteMetier.ContextEventCommitArgs>) delegate
@@ -459,7 +459,7 @@ namespace mellaNia.Importateur
 		private void listBon(ContexteMetier contextemetier, Dictionary<string, MetierEntrer> dicEnt)
 		{
 			
-				if ((int)this._InfoImportation[OptionImportion.NoCloture].TBool == 0)
+				if (this._InfoImportation[OptionImportion.NoCloture].TBool == TBool.False)
 				{
 					foreach (MetierEntrer entrer in dicEnt.Values)
 					{
@@ -590,7 +590,7 @@ namespace mellaNia.Importateur
 						switch ((TBonMvt)this._InfoImportation[OptionImportion.MvtRpBon].Donnee)
 						{
 						case TBonMvt.LD:
-							if ((int)this._InfoImportation[OptionImportion.MvtRp].TBool == 0)
+							if (this._InfoImportation[OptionImportion.MvtRp].TBool == TBool.False)
 							{
 								metierEntrer.SetAllFlagType(TypeMvt.EntBonLiv);
 							}
@@ -729,7 +729,7 @@ namespace mellaNia.Importateur
 								cumulQte[taille.No_LibTaille] += taille.Qte;
 								taille.Qte = ((cumulQte[taille.No_LibTaille] > 0 || this._InfoImportation[OptionImportion.stocknegatiffix].TBool == TBool.True) ? cumulQte[taille.No_LibTaille] : 0);
 								int ecart = taille.Qte - dicStockATaille[taille.No_LibTaille];
-								if (dicStockATaille[taille.No_LibTaille] + ecart < 0 && (int)this._InfoImportation[OptionImportion.stocknegatiffix].TBool == 0)
+								if (dicStockATaille[taille.No_LibTaille] + ecart < 0 && this._InfoImportation[OptionImportion.stocknegatiffix].TBool == TBool.False)
 								{
 									ecart = -dicStockATaille[taille.No_LibTaille];
 								}
@@ -762,7 +762,7 @@ namespace mellaNia.Importateur
 							cumulQte[taille.No_LibTaille] += taille.Qte;
 							taille.Qte = ((cumulQte[taille.No_LibTaille] > 0 || this._InfoImportation[OptionImportion.stocknegatiffix].TBool == TBool.True) ? cumulQte[taille.No_LibTaille] : 0);
 							int ecart = taille.Qte - dicStockATaille[taille.No_LibTaille];
-							if (dicStockATaille[taille.No_LibTaille] + ecart < 0 && (int)this._InfoImportation[OptionImportion.stocknegatiffix].TBool == 0)
+							if (dicStockATaille[taille.No_LibTaille] + ecart < 0 && this._InfoImportation[OptionImportion.stocknegatiffix].TBool == TBool.False)
 							{
 								ecart = -dicStockATaille[taille.No_LibTaille];
 							}
@@ -812,7 +812,7 @@ namespace mellaNia.Importateur
 				Source.Stats.ChangeToStep(0, cptprog);
 				Source.Stats.Invalidate();
 				contextemetier.SendToReplicateur(AddControlFile(), RepPriorities.medium, JobTypes.New);
-				if ((int)(TBool)this._InfoImportation[OptionImportion.TransactionOff].Donnee == 0)
+				if ((TBool)this._InfoImportation[OptionImportion.TransactionOff].Donnee == TBool.False)
 				{
 					contextemetier.Commit();
 				}
