@@ -84,7 +84,7 @@ namespace mellaNia.TacheCron
                     // recupération des donnée
                     String racine = ContexteMetier.Daemon.Config.TmpExePath.TrimEnd(Path.DirectorySeparatorChar);
 
-                    String dosecopy = racine + Path.DirectorySeparatorChar
+                    String dossierCopie = racine + Path.DirectorySeparatorChar
                                              + "importphoto"
                                              + "-" + ContexteMetier.Daemon.Licence.Name
                                                  .Replace("'", "_")
@@ -93,15 +93,15 @@ namespace mellaNia.TacheCron
                                                  .Replace("*", "_")
                                                  .Replace("?", "_");
                     DirectoryInfo direct = null;
-                    if (Directory.Exists(dosecopy))
+                    if (Directory.Exists(dossierCopie))
                     {
-                        direct = new DirectoryInfo(dosecopy);
+                        direct = new DirectoryInfo(dossierCopie);
 
-                        _Message("Suppression des fichiers temporaires dans le dossier {0}".StringFormat(dosecopy));
-                        IOPlus.DeleteDossier(dosecopy);
+                        _Message("Suppression des fichiers temporaires dans le dossier {0}".StringFormat(dossierCopie));
+                        IOPlus.DeleteDossier(dossierCopie);
                     }
-                    direct = Directory.CreateDirectory(dosecopy);
-                    _Message("Création du dossier {0}".StringFormat(dosecopy));
+                    direct = Directory.CreateDirectory(dossierCopie);
+                    _Message("Création du dossier {0}".StringFormat(dossierCopie));
                     if (_Configuration.URL.Host != "")
                     {
                         //  téléchargement des fichiers si c'est un FTP
@@ -131,7 +131,7 @@ namespace mellaNia.TacheCron
 
                                             try
                                             {
-                                                ftps.Download(ContexteMetier.ProgressTraitment, @"" + finfo.Name, dosecopy.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar + finfo.Name);
+                                                ftps.Download(ContexteMetier.ProgressTraitment, @"" + finfo.Name, dossierCopie.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar + finfo.Name);
                                             }
                                             catch (Exception Exception)
                                             {
@@ -173,13 +173,13 @@ namespace mellaNia.TacheCron
                                 {
                                     ListeDone.Add(finfo.Name, "");
                                     _ListeCopy.Add(finfo.Name.ToLower());
-                                    finfo.CopyTo(dosecopy.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar + finfo.Name, true);
+                                    finfo.CopyTo(dossierCopie.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar + finfo.Name, true);
 
                                 }
                             }
                         }
                     }
-                    Extracteur.DecompressionLocal(dosecopy, ListeDone, _ListeExtraction);
+                    Extracteur.DecompressionLocal(dossierCopie, ListeDone, _ListeExtraction);
 
                     string lamodif = "^" + _Configuration.FormeNom.Replace('/', '\\') + "$";
 
@@ -228,12 +228,12 @@ namespace mellaNia.TacheCron
                         {
                             if (fmt.IsMatch(dinfo.Name.ToLower()))
                             {
-                                foreach (Match json in fmt.Matches(dinfo.Name.ToLower()))
+                                foreach (Match match in fmt.Matches(dinfo.Name.ToLower()))
                                 {
-                                    GroupCollection groupes = json.Groups;
+                                    GroupCollection groupes = match.Groups;
                                     string coderef = groupes["coderefpolaris"].Value.Trim();
-                                    string coderef1 = groupes["modelepolaris"].Value.Trim();
-                                    string coderef2 = groupes["marquepolaris"].Value.Trim();
+                                    string codeModele = groupes["modelepolaris"].Value.Trim();
+                                    string marque = groupes["marquepolaris"].Value.Trim();
 
                                     string niveau1 = groupes["niveau1polaris"].Value.Trim();
                                     string niveau2 = groupes["niveau2polaris"].Value.Trim();
@@ -249,7 +249,7 @@ namespace mellaNia.TacheCron
                                         nocritmod = Convert.ToInt64(groupes["nocritmodpolaris"].Value.Trim());
 
                                     string cherche = string.Format("{0}-{1}-{2}-{3}-{4}-{5}-{6}-{7}-{8}-{9}"
-                                        , coderef1
+                                        , codeModele
                                         , niveau1
                                         , niveau2
                                         , niveau3
@@ -257,24 +257,24 @@ namespace mellaNia.TacheCron
                                         , lelibellemodele
                                         , codebarre
                                         , nocritmod
-                                        , coderef2
+                                        , marque
                                         , coderef);
 
                                     if (!photo.ContainsKey(cherche))
                                     {
-                                        var donut = new _DonnnePhoto();
-                                        donut.Code_Modele = coderef1;
-                                        donut.Niveau1 = niveau1;
-                                        donut.Niveau2 = niveau2;
-                                        donut.Niveau3 = niveau3;
-                                        donut.Niveau4 = niveau4;
-                                        donut.LibelleModele = lelibellemodele;
-                                        donut.codebarre = codebarre;
-                                        donut.no_critmod = nocritmod;
-                                        donut.marque = coderef2;
-                                        donut.coderef = coderef;
+                                        var donneePhoto = new _DonnnePhoto();
+                                        donneePhoto.Code_Modele = codeModele;
+                                        donneePhoto.Niveau1 = niveau1;
+                                        donneePhoto.Niveau2 = niveau2;
+                                        donneePhoto.Niveau3 = niveau3;
+                                        donneePhoto.Niveau4 = niveau4;
+                                        donneePhoto.LibelleModele = lelibellemodele;
+                                        donneePhoto.codebarre = codebarre;
+                                        donneePhoto.no_critmod = nocritmod;
+                                        donneePhoto.marque = marque;
+                                        donneePhoto.coderef = coderef;
 
-                                        photo.Add(cherche, donut);
+                                        photo.Add(cherche, donneePhoto);
                                     }
                                     filePhoto file = new filePhoto();
                                     file.FileName = dinfo.FullName;
