@@ -159,10 +159,9 @@ namespace mellaNia.EDI
                                     }
                                     else
                                     {
-                                        string nomSegment = ligneEdi.NomSegment;
                                         string Valeur;
                                         string qualifiant;
-                                        switch (nomSegment)
+                                        switch (ligneEdi.NomSegment)
                                         {
                                             case "UNS":
                                             case "BGM":
@@ -901,8 +900,7 @@ namespace mellaNia.EDI
                 foreach (string str in Ligne.Split(UNA.Element))
                 {
                     EanComD96A.ChampSegment champSegment = new EanComD96A.ChampSegment();
-                    string valeur = str.Replace(EanComD96A.TagTerminaison, UNA.Terminaison.ToString()).Replace(EanComD96A.TagDonnee, UNA.Donnee.ToString()).Replace(EanComD96A.TagElement, UNA.Element.ToString()).Replace(EanComD96A.TagDecimal, UNA.Decimal.ToString()).Replace(EanComD96A.TagSuspensif, UNA.Suspensif.ToString());
-                    champSegment.Champ = valeur;
+                    champSegment.Champ = str.Replace(EanComD96A.TagTerminaison, UNA.Terminaison.ToString()).Replace(EanComD96A.TagDonnee, UNA.Donnee.ToString()).Replace(EanComD96A.TagElement, UNA.Element.ToString()).Replace(EanComD96A.TagDecimal, UNA.Decimal.ToString()).Replace(EanComD96A.TagSuspensif, UNA.Suspensif.ToString());
                     champSegmentList.Add(champSegment);
                 }
                 return champSegmentList;
