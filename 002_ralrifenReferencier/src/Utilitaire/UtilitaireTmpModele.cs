@@ -129,22 +129,22 @@ namespace mellaNia.Utilitaire
                 oargs.Message = string.Format("Traitement de l'importation des modèles temporaires terminé. {0} modèles traités dont {1} en erreur", cpt, cpterreur);
                 if (oargs.IsError)
                 {
-                    StringBuilder p_Arreter = new StringBuilder();
-                    p_Arreter.AppendLine($"<p class=\"salutations\">");
-                    p_Arreter.AppendLine(LoadPack.Translate("Bonjour,"));
-                    p_Arreter.AppendLine($"</p>");
-                    p_Arreter.AppendLine($"<p>");
-                    p_Arreter.AppendLine(LoadPack.Translate("Vous recevez ce message pour vous prévenir que conformément à votre demande, l'importation des modèles du showrrom"));
-                    p_Arreter.AppendLine($"</p>");
-                    p_Arreter.AppendLine(LoadPack.Translate("La tâche a renvoyé les erreurs visible dans le journal suivant :"));
-                    p_Arreter.AppendLine($"</p>");
-                    p_Arreter.AppendLine($"<code>");
-                    p_Arreter.AppendLine(oargs.Message.Replace("\n", "<br/>"));
-                    p_Arreter.AppendLine($"</code>");
-                    p_Arreter.AppendLine($"<p>");
-                    p_Arreter.AppendLine(SUlogInfo.GetLien(ctx.Logs));
-                    p_Arreter.AppendLine($"</p>");
-                    p_Arreter.AppendLine();
+                    StringBuilder p_Corps = new StringBuilder();
+                    p_Corps.AppendLine($"<p class=\"salutations\">");
+                    p_Corps.AppendLine(LoadPack.Translate("Bonjour,"));
+                    p_Corps.AppendLine($"</p>");
+                    p_Corps.AppendLine($"<p>");
+                    p_Corps.AppendLine(LoadPack.Translate("Vous recevez ce message pour vous prévenir que conformément à votre demande, l'importation des modèles du showrrom"));
+                    p_Corps.AppendLine($"</p>");
+                    p_Corps.AppendLine(LoadPack.Translate("La tâche a renvoyé les erreurs visible dans le journal suivant :"));
+                    p_Corps.AppendLine($"</p>");
+                    p_Corps.AppendLine($"<code>");
+                    p_Corps.AppendLine(oargs.Message.Replace("\n", "<br/>"));
+                    p_Corps.AppendLine($"</code>");
+                    p_Corps.AppendLine($"<p>");
+                    p_Corps.AppendLine(SUlogInfo.GetLien(ctx.Logs));
+                    p_Corps.AppendLine($"</p>");
+                    p_Corps.AppendLine();
 
                     UMessage p_Message = new UMessage();
                     List<string> p_ListStrings = new List<string>();
@@ -154,7 +154,7 @@ namespace mellaNia.Utilitaire
 						p_ListStrings.Add(nomprofil);
                     }
                     p_Message.AddRecipients(p_ListStrings.ToArray());
-                    p_Message.BigBody = p_Arreter.ToString();
+                    p_Message.BigBody = p_Corps.ToString();
                     p_Message.Subject = LoadPack.StringFormat("Tâche «Importation Showroom» finie !");
                     p_Message.SmallBody = string.Format("Bjr, la tâche automatisée 'Importation Showroom' ne s'est pas exécutée correctement et a renvoyé des erreurs !");
 
