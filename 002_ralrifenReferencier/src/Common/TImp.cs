@@ -77,7 +77,7 @@ namespace mellaNia.Common
         Remise, MCodeRef, CCodeRef, Groupe3, FCoef, GencodBis,
         Libelle,
         Code_Client, Nom, Prenom, Adresse, CodePostal, Ville, Telephone, Email, Montant, DateDebut, DateFin, Description,
-        // [C] les propriétés des critères et des modèles (IModeleNew)
+        // les propriétés des critères et des modèles (IModeleNew)
         CritPropriete1, CritPropriete2, CritPropriete3, CritPropriete4, CritPropriete5, CritPropriete6, CritPropriete7, CritPropriete8,
         CritPropriete9, CritPropriete10, CritPropriete11, CritPropriete12, CritPropriete13, CritPropriete14, CritPropriete15,
         CritPropriete16, CritPropriete17, CritPropriete18, CritPropriete19, CritPropriete20, CritPropriete21, CritPropriete22,
