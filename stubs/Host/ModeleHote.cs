@@ -171,16 +171,6 @@ namespace RepCommon
     }
 }
 
-namespace logger
-{
-    public static class UTrace { }
-}
-
-namespace ralrifen_Systeme.Utilitaire
-{
-    public static class UtilitairePostgres { }
-}
-
 // Les espaces de noms que les fichiers des modèles importent sans en utiliser de type ici.
 namespace NetworkLayer { internal static class EspaceDeNoms { } }
 namespace RepMetier.CoreMetier { internal static class EspaceDeNoms { } }

@@ -9,7 +9,6 @@ using RepGestionSQL;
 using logger;
 using NetworkLayer;
 using RepMetier;
-using U = logger.UTrace;
 using d = RepCommon.Constantes;
 using sb = ralrifen_Systeme.Utilitaire;
 using I = RepGestionBase.Replication.Instructions;
