@@ -48,7 +48,7 @@ namespace RepGestionBase
 
 namespace RepGestionBase.Replication
 {
-    public partial class NoReturns
+    public class NoReturns
     {
         /// <summary>Les clés créées par les MagicField des instructions.</summary>
         public List<Field> ListMagic { get; } = new List<Field>();

@@ -6,10 +6,6 @@ using RepGestionSQL;
 
 namespace RepGestionBase.Replication
 {
-    public partial class NoReturns // partial: more members in ModeleHote.cs
-    {
-    }
-
     public partial class Field // partial: more members in ModeleHote.cs
     {
         public Field(string Nom, object Valeur)
